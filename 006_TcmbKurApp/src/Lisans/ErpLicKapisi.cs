@@ -289,7 +289,7 @@ public sealed class ErpLicKapisi : ILicenseGate, IDisposable
         // module code.
         if (d.Allowed && !d.HasModule(modulKodu))
         {
-            durum = LicenseState.ModuleMissing;
+            durum = LicenseState.ModuleNotLicensed;
             neden = modulKodu;
         }
 
@@ -298,7 +298,7 @@ public sealed class ErpLicKapisi : ILicenseGate, IDisposable
         // A missing plan counts as Deneme. Any plan other than DENEME counts as Cevrimici.
         var kaynak = plan is not null && plan.Equals("DENEME", StringComparison.OrdinalIgnoreCase)
             ? LisansKaynagi.Deneme
-            : plan is null ? LisansKaynagi.Deneme : LisansKaynagi.Cevrimici;
+            : plan is null ? LisansKaynagi.Deneme : LisansKaynagi.Lisans;
         var bas = d.Grant?.StartsAt ?? d.Offline?.StartsAt;
         var bit = d.Grant?.EndsAt ?? d.Offline?.EndsAt;
         return new LisansBilgisi(durum, kaynak, modulKodu, bas?.UtcDateTime, bit?.UtcDateTime, d.CheckedAt.UtcDateTime, neden);
