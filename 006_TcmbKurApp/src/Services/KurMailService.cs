@@ -76,7 +76,7 @@ public sealed class KurMailService : IKurMailci
     {
         // Only failed automatic runs that have a run id are checked for duplicates; manual runs
         // and successful runs always reach the send.
-        if (s.Basarili || s.Istek.Tetik != KurCalismaTetik.Otomat || s.CalismaId == Guid.Empty)
+        if (s.Basarili || s.Istek.Tetik != KurCalismaTetik.Zamanli || s.CalismaId == Guid.Empty)
         {
             return false;
         }

@@ -139,7 +139,7 @@ public sealed class KurWorker : BackgroundService
         {
             var hedef = a.HedefGun(DateTime.Now);
             var s = await _import.CalistirAsync(
-                new KurCalismaIstegi(hedef, KurCalismaTetik.Zamanlayici, "zamanlayıcı"), ct);
+                new KurCalismaIstegi(hedef, KurCalismaTetik.Zamanli, "zamanlayıcı"), ct);
             // The time is recorded after every completed import, even one with Basarili false, but
             // not when the call throws.
             _settings.SetString("Schedule.LastRunUtc", DateTime.UtcNow.ToString("O"));
@@ -207,7 +207,7 @@ public sealed class KurWorker : BackgroundService
         _next = KurZamanlama.Sonraki(KurZamanlama.Zamanlama(a), d);
         // Kontrol her gün sabit saatte.
         _nextKontrol = a.KontrolAktif
-            ? KurZamanlama.Sonraki(KurZamanlama.Ayar(ScheduleMode.DailyRange,
+            ? KurZamanlama.Sonraki(KurZamanlama.Ayar(ScheduleMode.Daily,
                 0, a.KontrolHour, a.KontrolMinute, 1, 1), d)
             : null;
         // Saving the planned times is best effort: a settings write failure must not stop the

@@ -6,7 +6,7 @@ namespace TcmbKur.Core.Kur;
 public interface IKurMailci
 {
     /// <summary>
-    /// Returns the subject and body that were built for the report.
+    /// Returns the delivery status ("Kapalı", "Atlandı", "Hata", "Gönderildi") and its error.
     /// </summary>
-    Task<(string konu, string icerik)> GonderAsync(KurCalismaSonucu sonuc, CancellationToken ct);
+    Task<(string Durum, string? Hata)> GonderAsync(KurCalismaSonucu sonuc, CancellationToken ct);
 }
