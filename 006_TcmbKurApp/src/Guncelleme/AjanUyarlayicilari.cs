@@ -196,11 +196,11 @@ public static class AjanUyarlayicilari
             // later failed attempt.
             if (ulasilamadi)
             {
-                return OtomatikKayitSonucu.Uyarla(OtomatikKayitDurumu.UlasilamadiGostergesi);
+                return OtomatikKayitSonucu.Uyarla(OtomatikKayitDurumu.Ulasilamadi);
             }
             // Reached when registration is required, not revoked, no key is held and the last
             // attempt did not fail; an existing registration without a key reads as not yet ready.
-            return OtomatikKayitSonucu.Uyarla(kayitVar ? OtomatikKayitDurumu.KayitliHenuz : OtomatikKayitDurumu.Bilinmiyor);
+            return OtomatikKayitSonucu.Uyarla(kayitVar ? OtomatikKayitDurumu.Bekliyor : OtomatikKayitDurumu.Bilinmiyor);
         }
     }
 }
