@@ -19,7 +19,7 @@ namespace Calsalor.Blazor
     /// ve PDF (tarayıcı yazdır) dışa aktarma. Saf veri motoru <see cref="CalsalorGridEngine"/>'dedir;
     /// bu bileşen yalnız arayüzü çizer. Çeviriler parametre olarak alınır.
     /// </summary>
-    public class CalsalorGrid<TItem> : ComponentBase, IDisposable
+    public partial class CalsalorGrid<TItem> : ComponentBase, IDisposable
     {
         // ---------------- Parametreler ----------------
 

@@ -93,7 +93,7 @@ public static class ConnectionStringBuilder
             Server: dataSource,
             Port: port,
             Database: b.InitialCatalog ?? "",
-            AuthMode: useWindows ? SqlAuthMode.Windows : SqlAuthMode.SqlServer,
+            AuthMode: useWindows ? SqlAuthMode.Windows : SqlAuthMode.Sql,
             Username: useWindows ? null : b.UserID,
             Password: useWindows ? null : b.Password,
             Encrypt: encrypt,

@@ -1,7 +1,3 @@
-global using Calsalor.Blazor.Base.Core;
-global using Calsalor.Blazor.Base.Extensions;
-global using Calsalor.Blazor.Base.Services;
-global using Calsalor.Blazor.Features.ConnectionProfiles.Services;
 global using System.Data;
 global using System.Diagnostics;
 global using System.Text.Json;

@@ -3,6 +3,7 @@ using System.IO;
 using Erp.Licensing.Client;
 using Calsalor.Blazor;
 using Calsalor.Blazor.Servis;
+using Calsalor.Blazor.Data;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Win32;
 using TcmbKur.Core.Net;
@@ -49,6 +50,8 @@ if (RunMode.From(args) == AppMode.Setup)
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseWindowsService(); // Windows hizmeti altında çalışınca; masaüstünde no-op
+// Derleme çıktısından çalışınca _content/ ve _framework/ dosyaları statik varlık bildiriminden gelir (yayında no-op).
+builder.WebHost.UseStaticWebAssets();
 
 // Port güvenliği: yapılandırılan adres doluysa boştaki bir porta geçilir.
 string? portNotu = null;
@@ -134,6 +137,7 @@ builder.Services.AddAntiforgery(o => o.Cookie.SecurePolicy = cerezIlkesi);
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddCalsalorMarka();
+builder.Services.AddCalsalorSqlGridSablonDeposu(sp => sp.GetRequiredService<DbOptions>().ConnectionString, "TCMBKUR");
 } // kurulum.Hazir (kimlik doğrulama + etkileşimli UI)
 
 if (OperatingSystem.IsWindows())

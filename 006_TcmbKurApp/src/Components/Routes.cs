@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
+using RouteData = Microsoft.AspNetCore.Components.RouteData;
 using Microsoft.Extensions.Localization;
 using TcmbKur.App.Components.Layout;
 using TcmbKur.App.Components.Shared;

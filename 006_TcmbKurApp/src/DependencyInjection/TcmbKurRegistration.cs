@@ -90,7 +90,7 @@ public static class TcmbKurRegistration
             // the service account keeps them readable. Off Windows, the library's default key
             // location is used.
             dpApiBuilder.PersistKeysToFileSystem(new DirectoryInfo(dpProtect))
-                        .ProtectKeysWithDpapi(localMachine: true);
+                        .ProtectKeysWithDpapi(protectToLocalMachine: true);
         }
 
         // Auth (Blazor Server, cookie)

@@ -11,7 +11,7 @@ namespace TcmbKur.App.Services
         LogoWriterFactory writerFactory,
         Microsoft.Extensions.Logging.ILogger<KurGeriAlmaService> log)
     {
-        public async Task<LogoGeriAlmaSonucu> GeriAlAsync(Guid calismaId, string kullanici, CancellationToken ct)
+        public async Task<LogoGeriAlmaSonucu> GeriAlAsync(Guid calismaId, string kullanici, CancellationToken ct = default)
         {
             // All checks run before any writer is created. A missing run, a repeat rollback, a run
             // with no performed writes or a bad connection setting never touches the accounting

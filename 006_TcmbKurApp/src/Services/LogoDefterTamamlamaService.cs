@@ -50,7 +50,7 @@ public sealed class LogoDefterTamamlamaService
     /// </summary>
     /// <exception cref="InvalidOperationException">Logo bağlantı ayarları geçersiz.</exception>
     public async Task<LogoDefterSonucu> UygulaAsync(
-        IReadOnlyList<LogoDefterIsi> isler, CancellationToken ct)
+        IReadOnlyList<LogoDefterIsi> isler, CancellationToken ct = default)
     {
         // An empty list returns before settings are read, so a broken connection setting raises no
         // error when there is nothing to write.

@@ -38,7 +38,7 @@ public sealed class LogoKurGorunumService
     /// Bağlantı ayarı geçersizse <see cref="InvalidOperationException"/> (açıklama iletide).
     /// </summary>
     public async Task<LogoKurGorunum> YukleAsync(
-        DateOnly? bas, DateOnly? bit, LogoKurKapsam kapsam, CancellationToken ct)
+        DateOnly? bas, DateOnly? bit, LogoKurKapsam kapsam, CancellationToken ct = default)
     {
         var ayarlar = _ayarlar.Oku();
         if (ayarlar.LogoConnHatasi is { } hata)
@@ -106,7 +106,7 @@ public sealed class LogoKurGorunumService
     /// <summary>
     /// This lists tables only, using the same connection check as YukleAsync.
     /// </summary>
-    public async Task<IReadOnlyList<LogoKurTablosu>> FirmalarAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<LogoKurTablosu>> FirmalarAsync(CancellationToken ct = default)
     {
         var ayarlar = _ayarlar.Oku();
         if (ayarlar.LogoConnHatasi is { } hata)

@@ -44,7 +44,7 @@ public sealed class LogoTabloIdOgrenmeService
     /// ya da öğrenme kapalıysa <see cref="System.InvalidOperationException"/>.
     /// </summary>
     public async Task<LogoTabloIdOgrenmeSonucu> OgrenAsync(string tablo, int lref,
-        DateTime baslangic, CancellationToken ct)
+        DateTime baslangic, CancellationToken ct = default)
     {
         // The switch is checked first, so a disabled service never reads settings or opens a Logo
         // connection.

@@ -218,3 +218,10 @@ public static class ErisimKapsami
         return (-1, -1);
     }
 }
+
+/// <summary>Panelin erişim kapsamı: yalnız bu sunucudan (127.0.0.1) ya da yerel ağdan.</summary>
+public enum ErisimTuru
+{
+    YalnizSunucu,
+    YerelAg,
+}

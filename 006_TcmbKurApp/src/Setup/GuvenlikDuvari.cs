@@ -142,6 +142,12 @@ public sealed class GuvenlikDuvari
     }
 }
 
+/// <summary>Bir komutu çalıştırıp çıkış kodunu ve çıktısını döndürür (testlerde yerine sahtesi konur).</summary>
+public interface IProcessRunner
+{
+    CommandResult Run(string fileName, string arguments);
+}
+
 public readonly record struct CommandResult(int ExitCode, string StdOut, string StdErr)
 {
     /// <summary>

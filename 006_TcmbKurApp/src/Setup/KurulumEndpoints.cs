@@ -244,7 +244,7 @@ namespace TcmbKur.App.Setup;
                              ?? LogoCfgOkuyucu.Parola(s, req.Kullanici);
                 // Discovery connects to master with a 15 s connect timeout. The query is capped at
                 // SorguSuresi through a linked token, so a client disconnect also stops it.
-                var cs = SqlBaglanti.Olustur(s, "master", req.Kullanici, parola, timeout: 15);
+                var cs = SqlBaglanti.Olustur(s, "master", req.Kullanici, parola, zamanAsimiSn: 15);
                 try
                 {
                     using var iptal = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -283,7 +283,8 @@ namespace TcmbKur.App.Setup;
                 return Results.Json(new BaglantiTestSonucu(
                     false, sunucu, veritabani, "",
                     "SQL sunucusu ve Logo veritabanı adı zorunludur.",
-                    "Listeden bir veritabanı seçin ya da “Listede yok / başka bir sunucu” bölümünden yazın."));
+                    "Listeden bir veritabanı seçin ya da “Listede yok / başka bir sunucu” bölümünden yazın.",
+                    null, false, 0, 0));
             }
             // Parola önceliği: gönderilen > kayıtlı > LOGODB.CFG.
             var parola = KayitliParola.Uygula(req.Parola, KayitliCs(), sunucu, req.Kullanici)
@@ -343,7 +344,7 @@ namespace TcmbKur.App.Setup;
         // Akıllı parola: 1) Wizard'dan gönderilmiş → 2) kayıtlı → 3) LOGODB.CFG.
         var parola = KayitliParola.Uygula(req.Parola, KayitliCs(), sunucu, req.Kullanici)
                      ?? LogoCfgOkuyucu.Parola(sunucu, req.Kullanici);
-        var cs = SqlBaglanti.Olustur(sunucu, veritabani, req.Kullanici, parola, timeout: 20);
+        var cs = SqlBaglanti.Olustur(sunucu, veritabani, req.Kullanici, parola, zamanAsimiSn: 20);
 
         // The service name is resolved before any database change, so a name conflict aborts setup
         // without touching the database.
@@ -490,7 +491,7 @@ namespace TcmbKur.App.Setup;
             // The state decides the branch: NotFound installs a new service, and any other state
             // rewrites the listening address and restarts.
             var var = svc.Query(servisAdi);
-            if (var != ServiceState.NotFound)
+            if (var != ServiceState.NotInstalled)
             {
                 // Servis zaten kuruluysa mevcut komut satırındaki dinleme adresini güncelle.
                 var mevcutYol = svc.QueryBinPath(servisAdi);
@@ -516,7 +517,7 @@ namespace TcmbKur.App.Setup;
                 }
             }
 
-            if (var == ServiceState.NotFound)
+            if (var == ServiceState.NotInstalled)
             {
                 // An install failure aborts setup. The result of Start is not checked here, so the
                 // health wait below is what reveals a failed start.
@@ -539,13 +540,13 @@ namespace TcmbKur.App.Setup;
             {
                 // Sihirbaz bu servisin içinde çalışıyorsa yeniden başlatma ayrı süreçte yapılır;
                 // tarayıcı bekleme sayfasına yönlendirilir.
-                ServisBekleme.Calistir(Calsalor.Blazor.Servis.CalsalorAyrikServisKomutu.Islem.Restart, servisAdi);
+                ServisBekleme.Calistir(Calsalor.Blazor.Servis.CalsalorAyrikServisKomutu.Islem.YenidenBaslat, servisAdi);
                 adimlar.Add(new Adim("Servis", true,
                     $"{servisAdi} yeniden başlatılıyor — panel birkaç saniye içinde açılacak."));
                 // This branch returns success before the health wait. The caller gets the waiting
                 // page address in adresMesaji instead.
                 return (true, ServisBekleme.Sayfa(
-                    Calsalor.Blazor.Servis.CalsalorAyrikServisKomutu.Islem.Restart,
+                    Calsalor.Blazor.Servis.CalsalorAyrikServisKomutu.Islem.YenidenBaslat,
                     "/", servisAdi));
             }
             else

@@ -7,3 +7,10 @@ public static class RunMode
             ? AppMode.Setup
             : AppMode.Normal;
 }
+
+/// <summary>Programın çalışma şekli: normal servis/panel ya da kurulum sihirbazı.</summary>
+public enum AppMode
+{
+    Normal,
+    Setup,
+}

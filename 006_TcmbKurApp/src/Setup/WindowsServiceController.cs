@@ -170,3 +170,15 @@ public sealed class WindowsServiceController
     /// </summary>
     private static string Quote(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
 }
+
+/// <summary>sc.exe'nin bildirdiği servis durumu; servis yoksa (hata 1060) <see cref="NotInstalled"/>.</summary>
+public enum ServiceState
+{
+    Unknown,
+    NotInstalled,
+    Stopped,
+    StartPending,
+    StopPending,
+    Running,
+    Paused,
+}

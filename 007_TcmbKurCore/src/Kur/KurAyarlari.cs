@@ -1,4 +1,5 @@
 using TcmbKur.Core.Data.Config;
+using TcmbKur.Core.Scheduling;
 
 namespace TcmbKur.Core.Kur;
 
@@ -94,4 +95,61 @@ public enum KurTaniTuru
     Erisilemedi,
     Lisans,
     Yapilandirma
+}
+
+/// <summary>
+/// Kur işinin o anki ayarları (<see cref="KurAyarOkuyucu"/> okur). Varsayılanlar tohum değerleridir.
+/// </summary>
+public sealed class KurAyarlari
+{
+    // Zamanlama
+    public ScheduleMode Mode { get; init; } = ScheduleMode.Daily;
+    public int Hour { get; init; } = 6;
+    public int Minute { get; init; }
+    public int IntervalMinutes { get; init; } = 60;
+    public int LookbackDays { get; init; } = 10;
+    public bool RunAtStart { get; init; } = true;
+
+    // Yazım
+    public bool DailyYaz { get; init; } = true;
+    public bool Onayli { get; init; }
+    public bool Guncelle { get; init; }
+    public bool BirimeBol { get; init; }
+    /// <summary>Seçili döviz kodları; boşsa XDR dışındaki bütün kodlar.</summary>
+    public IReadOnlyList<string> Kodlar { get; init; } = [];
+    public KurEslestirme Eslestirme { get; init; } = KurEslestirme.Varsayilan;
+    /// <summary>1 = yarının kuru, 0 = bugünün.</summary>
+    public int HedefOfset { get; init; }
+    public bool BultenAyniGun { get; init; }
+    public bool ErkenCekimEngelle { get; init; } = true;
+
+    // Kontrol
+    public bool KontrolAktif { get; init; }
+    public int KontrolHour { get; init; } = 16;
+    public int KontrolMinute { get; init; }
+    public bool KontrolYalnizEksik { get; init; }
+    public bool KontrolEksikseCek { get; init; } = true;
+
+    // E-posta
+    public bool MailAktif { get; init; }
+    public string MailAlicilar { get; init; } = "";
+    public string MailKonu { get; init; } = "TCMB Kurları — {tarih} (Bülten {bultenNo})";
+    public bool MailEkExcel { get; init; } = true;
+    public bool MailEkCsv { get; init; }
+    public bool MailYalnizHata { get; init; }
+
+    // Logo
+    public string LogoConnectionString { get; init; } = "";
+    /// <summary>Logo bağlantısı kullanılamıyorsa nedeni; null ise bağlantı dizesi hazır.</summary>
+    public string? LogoConnHatasi { get; init; }
+    public int LogoKullaniciNo { get; init; }
+    public IReadOnlyList<int> FirmaNolari { get; init; } = [];
+
+    /// <summary>Verilen andaki hedef tarih (HedefOfset kadar ileri).</summary>
+    public DateOnly HedefGun(DateTime now) => DateOnly.FromDateTime(now).AddDays(HedefOfset);
+
+    /// <summary>Kod seçili mi; seçim boşsa XDR dışındaki her kod seçilidir (Ayarlar'ın varsayılanı).</summary>
+    public bool KodSecili(string kod) => Kodlar.Count == 0
+        ? !string.Equals(kod, "XDR", StringComparison.OrdinalIgnoreCase)
+        : Kodlar.Contains(kod, StringComparer.OrdinalIgnoreCase);
 }

@@ -25,9 +25,9 @@ public enum OrtakTabloSecimi { Otomatik, Goster, Gizle }
 
 public enum LogoYazimSinifi
 {
-    Eklendi,
+    Yen,
     Guncellendi,
-    EksikTamamlandi
+    Doldurulan
 }
 
 public enum LogoYazimIslem
@@ -59,9 +59,9 @@ public enum LogoDefterAlani
 public enum LogoDefterEngeli
 {
     Yok,
-    KullaniciSecilmemis,
+    KullaniciYok,
     AdayYok,
-    TabloIdBilinmiyor
+    TabloIdYok
 }
 
 public enum LogoDefterIslemi
@@ -81,7 +81,7 @@ public enum LogoDefterKaynak
 public enum LogoDenetimKaynagi
 {
     Yok,
-    Capiblock,
+    Damga,
     Gecmis
 }
 
@@ -91,9 +91,9 @@ public enum LogoDenetimKaynagi
 /// </summary>
 public enum LogoTabloIdOgrenmeDurumu
 {
-    Ogrenildi,
+    Bulundu,
     TabloTaninmiyor,
     AdayYok,
     Belirsiz,
-    Celiski
+    Cakisma
 }

@@ -17,6 +17,10 @@ public class MainLayout : LayoutComponentBase
     [Inject] private ILogger<MainLayout> Log { get; set; } = default!;
     [Inject] private IStringLocalizer<AppStrings> L { get; set; } = default!;
     [Inject] private ICalsalorMarkaBaglami Marka { get; set; } = default!;
+    [Inject] private NavigationManager Navigation { get; set; } = default!;
+
+    private string _shell = "";
+    protected override void OnInitialized() => _shell = Navigation.BaseUri ?? "/";
 
     /// <summary>
     /// Set by reference capture during the first render. Until then it is null despite the
@@ -106,7 +110,11 @@ public class MainLayout : LayoutComponentBase
             __builder2.OpenComponent<Microsoft.AspNetCore.Components.Web.ErrorBoundary>(16);
             __builder2.AddAttribute(17, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
             {
-                __builder3.AddContent(18, Body);
+                __builder3.OpenComponent<CascadingValue<string>>(72);
+                __builder3.AddComponentParameter(73, "Value", _shell);
+                __builder3.AddComponentParameter(74, "IsFixed", true);
+                __builder3.AddComponentParameter(75, "ChildContent", Body);
+                __builder3.CloseComponent();
             }));
             __builder2.AddAttribute(19, "ErrorContent", (Microsoft.AspNetCore.Components.RenderFragment<System.Exception>)((hata) => (__builder3) =>
             {

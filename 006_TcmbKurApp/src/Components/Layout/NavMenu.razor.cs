@@ -170,7 +170,7 @@ public class NavMenu : ComponentBase
             __builder2.OpenElement(89, "li");
             __builder2.AddAttribute(90, "class", NavItemClass("service"));
             __builder2.OpenElement(91, "a");
-            __builder2.AddAttribute(92, "href", "/service");
+            __builder2.AddAttribute(92, "href", "/kurulum");
             __builder2.AddAttribute(93, "class", "calsalor-nav-link");
             __builder2.AddAttribute(94, "onclick", "calsalorDrawer.onNavClick()");
             __builder2.AddMarkupContent(95, "<i class=\"ti ti-server calsalor-nav-icon\"></i>\n                            ");

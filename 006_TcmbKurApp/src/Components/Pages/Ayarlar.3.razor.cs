@@ -186,7 +186,7 @@ namespace TcmbKur.App.Components.Pages
             LicenseState.SeatLimit => L["Setup.License.SeatLimit"],
             LicenseState.DeviceLimit => L["Setup.License.DeviceLimit"],
             LicenseState.ModuleNotLicensed => L["Setup.License.ModuleNotLicensed"],
-            LicenseState.UsageLimit => L["Setup.License.UsageLimit"],
+            LicenseState.UsageLimitExceeded => L["Setup.License.UsageLimit"],
             _ when _lisans is null => L["Setup.License.Unknown"],
             _ when _lisans.Deneme => L["Setup.License.Trial"],
             LicenseState.Grace => L["Setup.License.Grace"],

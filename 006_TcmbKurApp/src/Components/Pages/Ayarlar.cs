@@ -232,7 +232,7 @@ public partial class Ayarlar : ComponentBase, IDisposable
         _busy = true; _logoTest = null; StateHasChanged();
         try
         {
-            _logoDbler = await LogoDbDiscovery.BulAsync(LogoCs());
+            _logoDbler = await LogoDbDiscovery.BulAsync(LogoCs(), CancellationToken.None);
             // Finding zero databases is shown as a failure, even though the connection worked.
             _logoTestOk = _logoDbler.Count > 0;
             _logoTest = string.Format(System.Globalization.CultureInfo.CurrentCulture,
@@ -268,7 +268,7 @@ public partial class Ayarlar : ComponentBase, IDisposable
         _busy = true; _logoTest = null; StateHasChanged();
         try
         {
-            var eksik = await WriterFactory(LogoCs()).TestAsync();
+            var eksik = await WriterFactory(LogoCs()).TestAsync(CancellationToken.None);
             // An empty list means the test passed. Otherwise each returned item goes into the
             // notice on its own line.
             _logoTestOk = eksik.Count == 0;
@@ -288,7 +288,7 @@ public partial class Ayarlar : ComponentBase, IDisposable
         _busy = true; _logoTest = null; StateHasChanged();
         try
         {
-            _firmalar = await WriterFactory(LogoCs()).FirmalariListeleAsync();
+            _firmalar = await WriterFactory(LogoCs()).FirmalariListeleAsync(CancellationToken.None);
             _logoTestOk = true;
             _logoTest = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 L["Settings.Logo.FirmsFound"].Value, _firmalar.Count);
@@ -306,7 +306,7 @@ public partial class Ayarlar : ComponentBase, IDisposable
         _busy = true; _logoTest = null; StateHasChanged();
         try
         {
-            var liste = await WriterFactory(LogoCs()).KullanicilariListeleAsync();
+            var liste = await WriterFactory(LogoCs()).KullanicilariListeleAsync(CancellationToken.None);
             // Kesfetilen liste kayitli kullaniciyi icermiyorsa acilis listesinde tut,
             // yoksa kayit sessizce kaybolur ve kullanici adi doldurulamaz.
             _kullanicilar = _logoKullaniciNo > 0 && !liste.Any(k => k.Nr == _logoKullaniciNo)
@@ -461,13 +461,13 @@ public partial class Ayarlar : ComponentBase, IDisposable
 
     private string VekilModAciklamasi() => _vekilMod switch
     {
-        VekilMod.YokSay => L["Settings.Proxy.Mode.None.Hint"].Value,
-        VekilMod.El => L["Settings.Proxy.Mode.Manual.Hint"].Value,
+        VekilMod.Yok => L["Settings.Proxy.Mode.None.Hint"].Value,
+        VekilMod.Elle => L["Settings.Proxy.Mode.Manual.Hint"].Value,
         _ => L["Settings.Proxy.Mode.Auto.Hint"].Value
     };
 
     private string? VekilAdresHatasi() =>
-        _vekilMod == VekilMod.El ? VekilSunucu.AdresHatasi(_vekilAdres) : null;
+        _vekilMod == VekilMod.Elle ? VekilSunucu.AdresHatasi(_vekilAdres) : null;
 
     /// <summary>
     /// Any proxy input change drops the last access result, so a result from old settings is not

@@ -2,27 +2,18 @@ using System.Security.Cryptography;
 using Erp.Ajan;
 using Calsalor.Blazor;
 using Erp.Licensing.Client.Blazor;
-using TcmbKur.App.Tcmb;
 using TcmbKur.App.Lisans;
 using TcmbKur.Core.Lisans;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Configuration;
-using TcmbKur.Core.Db;
-using TcmbKur.Core.Diagnostics;
 using TcmbKur.Core.Logo;
 using TcmbKur.Core.Net;
-using TcmbKur.Core.Options;
 using TcmbKur.Core.Security;
-using TcmbKur.Core.ServiceControl;
-using TcmbKur.Core.Services;
 
 namespace TcmbKur.App.Components.Pages;
 
-[Authorize(Policy = "AdminOnly")]
-[Route("/ayarlar")]
-[Route("/kurulum")]
 public partial class Ayarlar : ComponentBase, IDisposable
 {
     /// <summary>

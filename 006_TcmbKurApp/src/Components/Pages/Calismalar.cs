@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
+using TcmbKur.App.Components.Shared;
 using TcmbKur.App.Resources;
 using TcmbKur.App.Services;
 using TcmbKur.Core;
@@ -548,7 +549,7 @@ public class Calismalar : ComponentBase
             // Titles come from the localizer, so this list has to be rebuilt if the culture is
             // expected to change.
             Key = "Baslangic", Title = L["Runs.Started"], Width = "150px", Type = GridColType.Date,
-            Format = "dd.MM.yyyy HH:mm", Filter = CalsalorColFilterKind.DateRange,
+            Format = "dd.MM.yyyy HH:mm", Filter = CalsalorColFilterKind.Date,
             Text = c => c.BaslangicUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
             Value = c => c.BaslangicUtc.ToLocalTime(), CssClass = "text-nowrap",
         },
@@ -567,13 +568,13 @@ public class Calismalar : ComponentBase
         new CalsalorColumn<KurCalismaKaydi>
         {
             Key = "Hedef", Title = L["Runs.Target"], Width = "110px", Type = GridColType.Date, Format = "dd.MM.yyyy",
-            Filter = CalsalorColFilterKind.DateRange,
+            Filter = CalsalorColFilterKind.Date,
             Text = c => c.HedefTarih.ToString("dd.MM.yyyy"), Value = c => c.HedefTarih.ToDateTime(TimeOnly.MinValue),
         },
         new CalsalorColumn<KurCalismaKaydi>
         {
             Key = "Bulten", Title = L["Rates.BulletinDate"], Width = "110px", Type = GridColType.Date, Format = "dd.MM.yyyy",
-            Filter = CalsalorColFilterKind.DateRange,
+            Filter = CalsalorColFilterKind.Date,
             Text = c => c.BultenTarihi?.ToString("dd.MM.yyyy") ?? "",
             Value = c => c.BultenTarihi?.ToDateTime(TimeOnly.MinValue),
         },

@@ -587,7 +587,7 @@ public class Dashboard : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         // Columns are built once, before the first load, and omit the change column.
-        _columns = RateColumns.Build(L, withDelta: false);
+        _columns = RateColumns.Build(L, dateVisible: false);
         await YukleAsync();
     }
 

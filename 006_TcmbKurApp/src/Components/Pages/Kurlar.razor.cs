@@ -406,7 +406,7 @@ public class Kurlar : ComponentBase
 
     protected override void OnInitialized()
     {
-        _columns = RateColumns.Build(L, withDate: true);
+        _columns = RateColumns.Build(L, dateVisible: true);
         try
         {
             // Item2 of the manual-target range becomes the default single date and the range end.
@@ -472,7 +472,7 @@ public class Kurlar : ComponentBase
         try
         {
             var sonuc = await Import.CalistirAsync(
-                new KurCalismaIstegi(DateOnly.FromDateTime(_hedef.Value), KurCalismaTetik.EtlElle, await Kullanici()));
+                new KurCalismaIstegi(DateOnly.FromDateTime(_hedef.Value), KurCalismaTetik.Elle, await Kullanici()));
             Sonuc(sonuc);
             // Only an exception keeps the dialog open. A result that reports failure still closes
             // it, and the error is shown in the page alert.
@@ -538,7 +538,7 @@ public class Kurlar : ComponentBase
         _busy = true; _mesaj = null; StateHasChanged();
         try
         {
-            var (durum, hata) = await Mail.BultenGonderAsync(t, _mailAlici, await Kullanici());
+            var (durum, hata) = await Mail.BultenGonderAsync(t, _mailAlici, await Kullanici(), CancellationToken.None);
             // Success is an exact match on the returned status text. Any other status, including
             // null, is shown as a failure.
             _hata = durum != "Gönderildi";

@@ -18,6 +18,7 @@ namespace TcmbKur.App.Components.Pages;
 [AllowAnonymous]
 [Route("/kurtarma")]
 [Layout(typeof(EmptyLayout))]
+[ExcludeFromInteractiveRouting]
 public class Kurtarma : ComponentBase
 {
     /// <summary>

@@ -21,6 +21,7 @@ namespace TcmbKur.App.Components.Pages
     
     [Microsoft.AspNetCore.Authorization.AllowAnonymousAttribute()]
     [Microsoft.AspNetCore.Components.LayoutAttribute(typeof(EmptyLayout))]
+    [Microsoft.AspNetCore.Components.ExcludeFromInteractiveRoutingAttribute]
     [Microsoft.AspNetCore.Components.RouteAttribute("/login")]
     public partial class Login : Microsoft.AspNetCore.Components.ComponentBase
     {

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
+using TcmbKur.App.Components.Shared;
 using TcmbKur.App.Resources;
 using TcmbKur.App.Services;
 using TcmbKur.Core.Kur;
@@ -54,7 +55,7 @@ public class LogoKurlar : ComponentBase
     /// </summary>
     private LogoKurOzet _ozet = new(0, 0, 0, 0, 0, 0);
     private List<CalsalorColumn<LogoKurKiyasSatiri>> _columns = new();
-    private CalsalorAralik _aralik = CalsalorAralik.Yil;
+    private CalsalorAralik _aralik = CalsalorAralik.BuYil;
     /// <summary>
     /// "genel" means the common table; "ayar", "tum" or a firm number are the other accepted
     /// values.
@@ -871,7 +872,7 @@ public class LogoKurlar : ComponentBase
 
             var gorunum = await Gorunum.YukleAsync(
                 baslangic, bitis,
-                LogoKurKapsami.Coz(_firmaSecim, _ortakSecim));
+                LogoKurKapsam.Coz(_firmaSecim, _ortakSecim));
 
             _satirlar = gorunum.Satirlar;
             _ozet = gorunum.Ozet;
@@ -989,7 +990,7 @@ public class LogoKurlar : ComponentBase
     /// <summary>
     /// Recomputed on every render from the current firm and daily selections.
     /// </summary>
-    private bool YalnizOrtak => LogoKurKapsami.Coz(_firmaSecim, _ortakSecim).YalnizOrtak;
+    private bool YalnizOrtak => LogoKurKapsam.Coz(_firmaSecim, _ortakSecim).YalnizOrtak;
 
     private Task AralikDegisti(CalsalorAralik t)
     {
@@ -1168,8 +1169,8 @@ public class LogoKurlar : ComponentBase
             ? L[_ortak.Dahil ? "LogoRates.Common.Show" : "LogoRates.Common.Hide"]
             : _ortak.Kaynak switch
             {
-                LogoKurKaynagi.Logo => L["LogoRates.Common.Included"],
-                LogoKurKaynagi.Yok  => L["LogoRates.Common.Excluded"],
+                LogoKurKaynagi.Ortak => L["LogoRates.Common.Included"],
+                LogoKurKaynagi.Firma => L["LogoRates.Common.Excluded"],
                 _                   => L["LogoRates.Common.Unknown"],
             };
 
@@ -1185,8 +1186,8 @@ public class LogoKurlar : ComponentBase
             ? "bg-secondary-subtle text-secondary"
             : _ortak.Kaynak switch
             {
-                LogoKurKaynagi.Logo => "bg-primary-subtle text-primary",
-                LogoKurKaynagi.Yok  => "bg-secondary-subtle text-secondary",
+                LogoKurKaynagi.Ortak => "bg-primary-subtle text-primary",
+                LogoKurKaynagi.Firma => "bg-secondary-subtle text-secondary",
                 _                   => "bg-info-subtle text-info",
             };
 
@@ -1203,7 +1204,7 @@ public class LogoKurlar : ComponentBase
                 // sorting work on DateTime values.
                 Key = "Tarih", Title = L["LogoRates.Date"], Width = "110px",
                 Type = GridColType.Date, Format = "dd.MM.yyyy",
-                Filter = CalsalorColFilterKind.DateRange,
+                Filter = CalsalorColFilterKind.Date,
                 Text = s => s.Tarih.ToString("dd.MM.yyyy"),
                 Value = s => s.Tarih.ToDateTime(TimeOnly.MinValue),
                 CssClass = "text-nowrap",
@@ -1212,7 +1213,7 @@ public class LogoKurlar : ComponentBase
             {
                 Key = "Bulten", Title = L["Rates.BulletinDate"], Width = "110px",
                 Type = GridColType.Date, Format = "dd.MM.yyyy",
-                Filter = CalsalorColFilterKind.DateRange,
+                Filter = CalsalorColFilterKind.Date,
                 Text = s => s.BultenTarihi?.ToString("dd.MM.yyyy") ?? "",
                 Value = s => s.BultenTarihi?.ToDateTime(TimeOnly.MinValue),
                 CssClass = "text-nowrap text-muted",
@@ -1220,7 +1221,7 @@ public class LogoKurlar : ComponentBase
             new()
             {
                 Key = "Firma", Title = L["Runs.Firm"], Width = "170px",
-                Filter = CalsalorColFilterKind.MultiSelect,
+                Filter = CalsalorColFilterKind.Set,
                 FilterValue = s => Firma(s),
                 Text = s => Firma(s),
                 Value = s => Firma(s),
@@ -1229,7 +1230,7 @@ public class LogoKurlar : ComponentBase
             new()
             {
                 Key = "Tablo", Title = L["Runs.Table"], Width = "150px", DefaultHidden = true,
-                Filter = CalsalorColFilterKind.MultiSelect,
+                Filter = CalsalorColFilterKind.Set,
                 FilterValue = s => s.Tablo,
                 Text = s => s.Tablo,
                 Value = s => s.Tablo,
@@ -1238,7 +1239,7 @@ public class LogoKurlar : ComponentBase
             new()
             {
                 Key = "Kod", Title = L["Rates.Code"], Width = "90px",
-                Filter = CalsalorColFilterKind.MultiSelect,
+                Filter = CalsalorColFilterKind.Set,
                 FilterValue = s => s.Kod,
                 Text = s => s.Kod,
                 Value = s => s.Kod,
@@ -1247,7 +1248,7 @@ public class LogoKurlar : ComponentBase
             new()
             {
                 Key = "Durum", Title = L["LogoRates.Status"], Width = "150px",
-                Filter = CalsalorColFilterKind.MultiSelect,
+                Filter = CalsalorColFilterKind.Set,
                 FilterValue = s => Etiket(s.Durum),
                 Text = s => Etiket(s.Durum),
                 Value = s => Etiket(s.Durum),
@@ -1334,7 +1335,7 @@ public class LogoKurlar : ComponentBase
         {
             Key = "Onayli", Title = L["LogoRates.Approved"], Width = "90px",
             DefaultHidden = true,
-            Filter = CalsalorColFilterKind.MultiSelect,
+            Filter = CalsalorColFilterKind.Set,
             FilterValue = s => s.Onayli ? L["Common.Yes"] : L["Common.No"],
             Text = s => s.Onayli ? L["Common.Yes"] : L["Common.No"],
             Value = s => s.Onayli,
@@ -1352,7 +1353,7 @@ public class LogoKurlar : ComponentBase
         _columns.Add(new CalsalorColumn<LogoKurKiyasSatiri>
         {
             Key = "Ekleyen", Title = L["LogoRates.CreatedBy"], Width = "130px",
-            Filter = CalsalorColFilterKind.MultiSelect,
+            Filter = CalsalorColFilterKind.Set,
             FilterValue = s => s.Denetim.Ekleyen,
             Text = s => s.Denetim.Ekleyen,
             Value = s => s.Denetim.Ekleyen,
@@ -1361,7 +1362,7 @@ public class LogoKurlar : ComponentBase
         _columns.Add(new CalsalorColumn<LogoKurKiyasSatiri>
         {
             Key = "Degistiren", Title = L["LogoRates.ModifiedBy"], Width = "130px",
-            Filter = CalsalorColFilterKind.MultiSelect,
+            Filter = CalsalorColFilterKind.Set,
             FilterValue = s => s.Denetim.Degistiren,
             Text = s => s.Denetim.Degistiren,
             Value = s => s.Denetim.Degistiren,
@@ -1389,7 +1390,7 @@ public class LogoKurlar : ComponentBase
         {
             Key = "DenetimKaynagi", Title = L["LogoRates.AuditSource"], Width = "150px",
             DefaultHidden = true,
-            Filter = CalsalorColFilterKind.MultiSelect,
+            Filter = CalsalorColFilterKind.Set,
             FilterValue = s => DenetimKaynakAd(s.Denetim.Kaynak),
             Text = s => DenetimKaynakAd(s.Denetim.Kaynak),
             Value = s => DenetimKaynakAd(s.Denetim.Kaynak),
@@ -1411,7 +1412,7 @@ public class LogoKurlar : ComponentBase
     {
         KurKaynak.DovizAlis  => L["Rates.ForexBuying"],
         KurKaynak.DovizSatis => L["Rates.ForexSelling"],
-        KurKaynak.EftAlis    => L["Rates.BanknoteBuying"],
+        KurKaynak.EfektifAlis => L["Rates.BanknoteBuying"],
         _                    => L["Rates.BanknoteSelling"],
     };
 

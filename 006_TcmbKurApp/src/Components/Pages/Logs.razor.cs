@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using TcmbKur.App.Logging;
+using TcmbKur.App.Components.Shared;
 using TcmbKur.App.Resources;
 
 namespace TcmbKur.App.Components.Pages;
@@ -400,7 +401,7 @@ public class Logs : ComponentBase
             // The query always starts at row 0 and takes at most EnCokSatir rows, so only the
             // first 5000 records of the range reach the grid, and its filters, groups and exports
             // work on those alone.
-            _entries = LogRepo.GetPaged(level: null, olayTipi: null, bas: bas, bit: bit, atla: 0, al: EnCokSatir);
+            _entries = LogRepo.GetPaged(level: null, search: null, basUtc: bas, bitUtc: bit, skip: 0, take: EnCokSatir);
         }
         catch (Exception ex)
         {
@@ -434,8 +435,8 @@ public class Logs : ComponentBase
             // The count uses the same bound as the delete below, so the confirmation shows how
             // many records that delete targets.
             sayi = bas is null
-                ? LogRepo.Say()
-                : LogRepo.Say(bit: bas);
+                ? LogRepo.Say(null, null)
+                : LogRepo.Say(null, bitUtc: bas);
         }
         catch (Exception ex)
         {

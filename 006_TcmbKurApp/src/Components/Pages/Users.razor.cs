@@ -303,7 +303,7 @@ public class Users : ComponentBase {
         Key = "Role",
         Title = L["Users.Role"].Value,
         Width = "130px",
-        Filter = CalsalorColFilterKind.Select,
+        Filter = CalsalorColFilterKind.Set,
         FilterValue = u => u.Role,
         Text = u => u.Role,
         Value = u => u.Role,
@@ -318,7 +318,7 @@ public class Users : ComponentBase {
         Key = "Active",
         Title = L["Users.Active"].Value,
         Width = "100px",
-        Filter = CalsalorColFilterKind.Select,
+        Filter = CalsalorColFilterKind.Set,
         FilterValue = u => u.IsActive ? L["Users.Yes"].Value : L["Users.No"].Value,
         Text = u => u.IsActive ? L["Users.Yes"].Value : L["Users.No"].Value,
         Value = u => u.IsActive,
@@ -333,8 +333,8 @@ public class Users : ComponentBase {
         Key = "LastLogin",
         Title = L["Users.LastLogin"].Value,
         Width = "160px",
-        Type = GridColType.DateTime,
-        Filter = CalsalorColFilterKind.DateRange,
+        Type = GridColType.Date,
+        Filter = CalsalorColFilterKind.Date,
         CssClass = "text-muted small",
         Text = u => u.LastLoginUtc?.ToLocalTime().ToString("dd.MM.yyyy HH:mm") ?? "—",
         Value = u => u.LastLoginUtc?.ToLocalTime()
@@ -344,7 +344,7 @@ public class Users : ComponentBase {
         Title = L["Users.Created"].Value,
         Width = "140px",
         DefaultHidden = true,
-        Type = GridColType.DateTime,
+        Type = GridColType.Date,
         CssClass = "text-muted small",
         Text = u => u.CreatedUtc.ToLocalTime().ToString("dd.MM.yyyy"),
         Value = u => u.CreatedUtc.ToLocalTime()
@@ -576,7 +576,7 @@ public class Users : ComponentBase {
                                              L["Users.Delete"].Value,
                                              L["Users.Delete"].Value,
                                              L["Common.Cancel"].Value,
-                                             destructive: true);
+                                             danger: true);
     if (!confirmed) return;
 
     try {

@@ -5,7 +5,9 @@ using Microsoft.AspNetCore.Components.Server.ProtectedBrowserStorage;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using TcmbKur.App.Resources;
-using TcmbKur.Core.Zaman;
+using Calsalor.Blazor;
+using AralikTuru = Calsalor.Blazor.CalsalorAralik;
+using TarihAraligi = Calsalor.Blazor.CalsalorTarihAraligi;
 
 namespace TcmbKur.App.Components.Shared;
 
@@ -29,6 +31,8 @@ public class CalsalorAralikCipleri : ComponentBase
     [Parameter] public EventCallback<AralikTuru> ValueChanged { get; set; }
     [Parameter] [EditorRequired] public string StorageKey { get; set; } = "";
     [Parameter] public bool Disabled { get; set; }
+    /// <summary>Sayfaların geçtiği etiketler; aynı Range.* anahtarları burada L ile okunur.</summary>
+    [Parameter] public CalsalorAralikEtiketleri? Etiketler { get; set; }
 
     private static readonly AralikTuru[] Turler =
         [AralikTuru.Bugun, AralikTuru.BuHafta, AralikTuru.BuAy, AralikTuru.BuYil, AralikTuru.Tumu];
@@ -95,7 +99,7 @@ public class CalsalorAralikCipleri : ComponentBase
             // stays in effect.
             var r = await Depo.GetAsync<string>(Anahtar);
             if (r.Success && !string.IsNullOrWhiteSpace(r.Value))
-                kayitli = TarihAraligi.Parse(r.Value);
+                kayitli = Enum.TryParse<AralikTuru>(r.Value, out var a) ? a : null;
         }
         catch { /* ilk çizim / prerender: depo henüz hazır değil */ }
 

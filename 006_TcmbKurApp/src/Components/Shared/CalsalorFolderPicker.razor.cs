@@ -25,6 +25,10 @@ public class CalsalorFolderPicker : ComponentBase
     [Parameter] public string Title { get; set; } = "";
     [Parameter] public string? BaslangicYolu { get; set; }
     [Parameter] public EventCallback<string?> OnSelected { get; set; }
+    /// <summary>Sayfanın geçtiği etiketler; aynı Folder.* anahtarları burada L ile okunur.</summary>
+    [Parameter] public CalsalorFolderPickerEtiketleri? Etiketler { get; set; }
+    /// <summary>Yol kutusunda örnek olarak gösterilen yol.</summary>
+    [Parameter] public string? Ornek { get; set; }
 
     private List<string> _suruculer = new();
     private List<string> _altlar = new();
@@ -69,7 +73,7 @@ public class CalsalorFolderPicker : ComponentBase
         b.AddAttribute(10, "type", "text");
         b.AddAttribute(11, "class", "form-control form-control-sm font-monospace");
         b.AddAttribute(12, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, EnterGit));
-        b.AddAttribute(13, "placeholder", "C:\\LOGO\\TIGER3");
+        b.AddAttribute(13, "placeholder", Ornek ?? "C:\\LOGO\\TIGER3");
         b.AddAttribute(14, "value", BindConverter.FormatValue(_giris));
         // The path box is two-way bound to _giris; Ac overwrites it with the path that was
         // actually opened.

@@ -248,11 +248,11 @@ public class ServiceControlPanel : ComponentBase
         var binPath = WindowsServiceController.BuildBinPath(Environment.ProcessPath, url)
             + " --environment Production";
         return new ServiceDefinition(
-            name: "ERP TcmbKur",
-            binPath: binPath,
-            displayName: "ERP TcmbKur - Logo ERP TCMB Kur Servisi",
-            description: "Logo ERP için TCMB kur servisi: günlük döviz kurlarını indirir, Logo kur tablolarına yazar, e-posta ile raporlar. Blazor yönetim paneli.",
-            url: url);
+            ServiceName: "ERP TcmbKur",
+            BinPath: binPath,
+            DisplayName: "ERP TcmbKur - Logo ERP TCMB Kur Servisi",
+            Description: "Logo ERP için TCMB kur servisi: günlük döviz kurlarını indirir, Logo kur tablolarına yazar, e-posta ile raporlar. Blazor yönetim paneli.",
+            Urls: url);
     }
 
     private async Task RunAsync(Func<WindowsServiceController, CommandResult> action)
