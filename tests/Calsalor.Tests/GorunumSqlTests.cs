@@ -63,44 +63,27 @@ public sealed class GorunumSqlTests : BunitContext
     public void Kaydedilen_varsayilan_gorunum_yeni_acilista_sql_deposundan_uygulanir()
     {
         var cut = Ciz(Depo("ali"));
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L65");
         Tikla(cut, "th[data-col=Tutar]");
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L67");
         Tikla(cut, "th[data-col=Tutar]");                             // azalan
         cut.InvokeAsync(() => cut.Find("tr.calsalor-filter-row th:nth-child(1) input").Input("b")).GetAwaiter().GetResult();
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L70");
         Tikla(cut, "button:contains('Görünümler')");
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L72");
         Tikla(cut, "button:contains('Farklı kaydet')");
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L74");
         cut.InvokeAsync(() => cut.Find(".calsalor-gorunum-alt input").Input("Büyükten küçüğe")).GetAwaiter().GetResult();
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L76");
         Tikla(cut, ".calsalor-gorunum-alt button:contains('Tamam')");
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L78");
         cut.WaitForAssertion(() => Assert.Contains("Büyükten küçüğe", cut.Find("button:contains('Görünümler')").TextContent));
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L80");
 
         Tikla(cut, "button:contains('Görünümler')");
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L83");
         Tikla(cut, "button[title=Varsayılan]");
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L85");
         cut.WaitForAssertion(() => Assert.Equal("★", cut.Find("button[title=Varsayılan]").TextContent));
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L87");
 
         // Aynı kullanıcının yeni açılışı: varsayılan görünüm (sıra + filtre) kendiliğinden gelir.
         var ikinci = Ciz(Depo("ali"));
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L91");
         ikinci.WaitForAssertion(() => Assert.Equal(["AB3", "ab1"], Kodlar(ikinci)));
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L93");
         Assert.Equal("b", ikinci.Find("tr.calsalor-filter-row th:nth-child(1) input").GetAttribute("value"));
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L95");
         // Başka kullanıcı görmez.
         var baska = Ciz(Depo("veli"));
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L98");
         Tikla(baska, "button:contains('Görünümler')");
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L100");
         baska.WaitForAssertion(() => Assert.Contains("Kayıtlı görünüm yok", baska.Markup));
-        Console.Error.WriteLine($"T {System.Diagnostics.Stopwatch.GetTimestamp()/10000000.0:F2} L102");
     }
 
     [Fact]
