@@ -142,7 +142,7 @@ public sealed class LogoServisTests : IClassFixture<LogoServisSunucusu>
             NullLogger<LogoTabloIdOgrenmeService>.Instance);
 
         var sonuc = await Servis("true").OgrenAsync("LG_EXCHANGE_001", lref, baslangic);
-        Assert.Equal(LogoTabloIdOgrenmeDurumu.Bulundu, sonuc.Durum);
+        Assert.Equal(LogoTabloIdOgrenmeDurumu.Ogrenildi, sonuc.Durum);
         Servis("true").Kaydet(sonuc.Kanit!);
 
         Assert.Equal(420, depo.Harita()["LG_EXCHANGE_001"]);

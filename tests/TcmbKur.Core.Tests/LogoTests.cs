@@ -124,7 +124,7 @@ public sealed class LogoTests : IClassFixture<LogoSunucusu>
         Assert.Equal((0, guncellenen, tamamlanan, 1), (s.Eklenen, s.Guncellenen, s.Tamamlanan, s.Atlanan));
         var y = Assert.Single(s.Kayitlar);
         Assert.Equal(("USD", LogoYazimIslem.Update, 1.0, 0.0), (y.Kod, y.Islem, y.OncekiRates1, y.OncekiRates3));
-        Assert.Equal(guncelle ? LogoYazimSinifi.Guncellendi : LogoYazimSinifi.Doldurulan, LogoYazimSiniflandirma.Sinifla(y));
+        Assert.Equal(guncelle ? LogoYazimSinifi.Guncellendi : LogoYazimSinifi.EksikTamamlandi, LogoYazimSiniflandirma.Sinifla(y));
         Assert.Equal([r1, 2, 3, 4], (await SatirlarAsync(1, Gun))["USD"]);
     }
 
@@ -234,9 +234,9 @@ public sealed class LogoTests : IClassFixture<LogoSunucusu>
     }
 
     [Theory]
-    [InlineData(0, 1, 0, LogoDefterEngeli.KullaniciYok)]
+    [InlineData(0, 1, 0, LogoDefterEngeli.KullaniciSecilmemis)]
     [InlineData(1, 0, 0, LogoDefterEngeli.AdayYok)]
-    [InlineData(1, 2, 0, LogoDefterEngeli.TabloIdYok)]
+    [InlineData(1, 2, 0, LogoDefterEngeli.TabloIdBilinmiyor)]
     public void Gecmis_onizlemesi_engeli_bildirir(int kullanici, int aday, int isSayisi, LogoDefterEngeli engel)
     {
         var o = LogoDefterYazim.Onizle(aday, isSayisi, kullanici);
@@ -258,7 +258,7 @@ public sealed class LogoTests : IClassFixture<LogoSunucusu>
         var adaylar = await Okuyucu().DefterAdaylariAsync(tablo, lref, default);
         var sonuc = LogoTabloIdOgrenme.Ogren(tablo, lref, baslangic, adaylar, DateTimeOffset.Now);
 
-        Assert.Equal(LogoTabloIdOgrenmeDurumu.Bulundu, sonuc.Durum);
+        Assert.Equal(LogoTabloIdOgrenmeDurumu.Ogrenildi, sonuc.Durum);
         Assert.Equal((tablo, 412, lref), (sonuc.Kanit!.Tablo, sonuc.Kanit.TabloId, sonuc.Kanit.Lref));
         Assert.Equal(LogoTabloIdOgrenmeDurumu.TabloTaninmiyor, LogoTabloIdOgrenme.Ogren("L_CAPIFIRM", lref, baslangic, adaylar, DateTimeOffset.Now).Durum);
 

@@ -7,12 +7,12 @@ public static class LogoYazimSiniflandirma
 {
     public static LogoYazimSinifi Sinifla(LogoYazimKaydi y)
     {
-        if (y.Islem == LogoYazimIslem.Insert) return LogoYazimSinifi.Yen;
+        if (y.Islem == LogoYazimIslem.Insert) return LogoYazimSinifi.Eklendi;
         // Every changed column was empty (0) before: the write only filled gaps.
         static bool Dolgu(double? once, double simdi) => once is not { } o || o == simdi || o == 0;
         return Dolgu(y.OncekiRates1, y.Rates1) && Dolgu(y.OncekiRates2, y.Rates2)
             && Dolgu(y.OncekiRates3, y.Rates3) && Dolgu(y.OncekiRates4, y.Rates4)
-            ? LogoYazimSinifi.Doldurulan
+            ? LogoYazimSinifi.EksikTamamlandi
             : LogoYazimSinifi.Guncellendi;
     }
 }
@@ -45,9 +45,9 @@ public static class LogoDefterYazim
     public static LogoDefterOnizlemesi Onizle(int adaySayisi, int isSayisi, int kullaniciNo)
     {
         var atlanan = Math.Max(0, adaySayisi - isSayisi);
-        if (kullaniciNo <= 0) return new(false, LogoDefterEngeli.KullaniciYok, "", 0, adaySayisi);
+        if (kullaniciNo <= 0) return new(false, LogoDefterEngeli.KullaniciSecilmemis, "", 0, adaySayisi);
         if (adaySayisi == 0) return new(false, LogoDefterEngeli.AdayYok, "", 0, 0);
-        if (isSayisi == 0) return new(false, LogoDefterEngeli.TabloIdYok, LogoGecmis.SabitiOlmayanlar, 0, atlanan);
+        if (isSayisi == 0) return new(false, LogoDefterEngeli.TabloIdBilinmiyor, LogoGecmis.SabitiOlmayanlar, 0, atlanan);
         return new(true, LogoDefterEngeli.Yok, LogoGecmis.Tablo, isSayisi, atlanan);
     }
 }

@@ -121,7 +121,7 @@ public sealed class LogoExchangeWriter : ILogoExchangeWriter
                 await LogoSql.GuncelleAsync(con, tx, tablo, mevcut.Lref, yazilan, edate, onay, onayTarih, ct);
                 var kayit = Kayit(nr, tablo, LogoYazimIslem.Update, mevcut.Lref, tarih, tur, k.Kod, yazilan, mevcut);
                 kayitlar.Add(kayit);
-                if (LogoYazimSiniflandirma.Sinifla(kayit) == LogoYazimSinifi.Doldurulan) tamamlanan++;
+                if (LogoYazimSiniflandirma.Sinifla(kayit) == LogoYazimSinifi.EksikTamamlandi) tamamlanan++;
                 else guncellenen++;
             }
         }

@@ -83,10 +83,10 @@ public static class LogoTabloIdOgrenme
         var idler = pencere.Select(a => a.TabloId).Distinct().ToList();
         // A fixed id that the window does not confirm is a conflict, not a new id.
         if (LogoGecmis.TabloId(t) is { } sabit && !idler.Contains(sabit))
-            return Sonuc(LogoTabloIdOgrenmeDurumu.Cakisma, pencere);
+            return Sonuc(LogoTabloIdOgrenmeDurumu.Celiski, pencere);
         if (idler.Count > 1 && LogoGecmis.TabloId(t) is null) return Sonuc(LogoTabloIdOgrenmeDurumu.Belirsiz, pencere);
         var secilen = LogoGecmis.TabloId(t) ?? idler[0];
-        var sonuc = Sonuc(LogoTabloIdOgrenmeDurumu.Bulundu, pencere);
+        var sonuc = Sonuc(LogoTabloIdOgrenmeDurumu.Ogrenildi, pencere);
         return sonuc with { Kanit = Sec(sonuc, secilen) };
     }
 

@@ -25,9 +25,9 @@ public enum OrtakTabloSecimi { Otomatik, Goster, Gizle }
 
 public enum LogoYazimSinifi
 {
-    Yen,
+    Eklendi,
     Guncellendi,
-    Doldurulan
+    EksikTamamlandi
 }
 
 public enum LogoYazimIslem
@@ -59,9 +59,9 @@ public enum LogoDefterAlani
 public enum LogoDefterEngeli
 {
     Yok,
-    KullaniciYok,
+    KullaniciSecilmemis,
     AdayYok,
-    TabloIdYok
+    TabloIdBilinmiyor
 }
 
 public enum LogoDefterIslemi
@@ -81,7 +81,7 @@ public enum LogoDefterKaynak
 public enum LogoDenetimKaynagi
 {
     Yok,
-    Damga,
+    Capiblock,
     Gecmis
 }
 
@@ -91,9 +91,9 @@ public enum LogoDenetimKaynagi
 /// </summary>
 public enum LogoTabloIdOgrenmeDurumu
 {
-    Bulundu,
+    Ogrenildi,
     TabloTaninmiyor,
     AdayYok,
     Belirsiz,
-    Cakisma
+    Celiski
 }

@@ -29,6 +29,9 @@ public sealed partial class Oturum
         public override string ToString() => _sb.ToString();
     }
 
+    private static readonly System.Text.RegularExpressions.Regex TarihSabiti =
+        new(@"^\d{4}-\d{2}-\d{2}([ T]\d{2}:\d{2}(:\d{2}(\.\d{1,7})?)?)?$", System.Text.RegularExpressions.RegexOptions.Compiled);
+
     private static string Lit(string s) => "'" + s.Replace("'", "''") + "'";
 
     private string Yaz(Tok x) => x.Tur switch
@@ -88,6 +91,13 @@ public sealed partial class Oturum
             if (x.Op("+") && Birlestirme(t, i, bas, son))
             {
                 y.Ekle("||");
+                continue;
+            }
+            if (x.Tur == TT.Metin && !(i > bas && t[i - 1].Is("LIKE")) && TarihSabiti.IsMatch(x.Deger)
+                && DateTime.TryParse(x.Deger, CultureInfo.InvariantCulture, DateTimeStyles.None, out var tarih))
+            {
+                // Tarih sabiti, parametrelerle aynı biçimde saklanır ve karşılaştırılır.
+                y.Ekle(Lit(tarih.ToString(SqlTipi.TarihBicimi, CultureInfo.InvariantCulture)));
                 continue;
             }
             if (x.Tur != TT.Ad && x.Tur != TT.Tirnakli)

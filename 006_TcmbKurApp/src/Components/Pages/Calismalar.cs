@@ -794,15 +794,15 @@ public class Calismalar : ComponentBase
     /// </summary>
     static string RozetSinifi(LogoYazimKaydi y) => LogoYazimSiniflandirma.Sinifla(y) switch
     {
-        LogoYazimSinifi.Yen => "bg-success-subtle text-success",
-        LogoYazimSinifi.Doldurulan => "bg-warning-subtle text-warning-emphasis",
+        LogoYazimSinifi.Eklendi => "bg-success-subtle text-success",
+        LogoYazimSinifi.EksikTamamlandi => "bg-warning-subtle text-warning-emphasis",
         _ => "bg-info-subtle text-info",
     };
 
     string RozetMetni(LogoYazimKaydi y) => LogoYazimSiniflandirma.Sinifla(y) switch
     {
-        LogoYazimSinifi.Yen => L["Runs.Inserted"],
-        LogoYazimSinifi.Doldurulan => L["Runs.Op.Fill"],
+        LogoYazimSinifi.Eklendi => L["Runs.Inserted"],
+        LogoYazimSinifi.EksikTamamlandi => L["Runs.Op.Fill"],
         _ => L["Runs.Updated"],
     };
 

@@ -759,7 +759,7 @@ public class LogoKurlar : ComponentBase
             {
                 // A Bulundu result without evidence does not match this arm. It falls through to
                 // the default "unknown" message, so nothing can be saved without a Kanit.
-                case LogoTabloIdOgrenmeDurumu.Bulundu when o.Kanit is { } kanit:
+                case LogoTabloIdOgrenmeDurumu.Ogrenildi when o.Kanit is { } kanit:
                     b.OpenElement(441, "div");
                     b.AddAttribute(442, "class", "d-flex flex-wrap align-items-center gap-2 small");
                     b.OpenElement(443, "span");
@@ -808,7 +808,7 @@ public class LogoKurlar : ComponentBase
                     break;
 
                 // Conflicting candidates are only listed; nothing can be saved from here.
-                case LogoTabloIdOgrenmeDurumu.Cakisma:
+                case LogoTabloIdOgrenmeDurumu.Celiski:
                     b.OpenElement(469, "div");
                     b.AddAttribute(470, "class", "small text-danger");
                     b.AddContent(471, L["LogoRates.Learn.Conflict"].Value);
@@ -927,8 +927,8 @@ public class LogoKurlar : ComponentBase
                 _hata = false;
                 _mesaj = onizleme.Engel switch
                 {
-                    LogoDefterEngeli.KullaniciYok => L["LogoRates.Backfill.NoUser"],
-                    LogoDefterEngeli.TabloIdYok => string.Format(
+                    LogoDefterEngeli.KullaniciSecilmemis => L["LogoRates.Backfill.NoUser"],
+                    LogoDefterEngeli.TabloIdBilinmiyor => string.Format(
                         L["LogoRates.Backfill.NoTableId"], onizleme.Aday),
                     _ => L["LogoRates.Backfill.None"],
                 };
@@ -1402,7 +1402,7 @@ public class LogoKurlar : ComponentBase
     /// </summary>
     private string DenetimKaynakAd(LogoDenetimKaynagi k) => k switch
     {
-        LogoDenetimKaynagi.Damga  => L["LogoRates.Detail.SourceStamp"],
+        LogoDenetimKaynagi.Capiblock  => L["LogoRates.Detail.SourceStamp"],
         LogoDenetimKaynagi.Gecmis => L["LogoRates.Detail.SourceHistory"],
         _                         => L["LogoRates.Detail.SourceNone"],
     };
