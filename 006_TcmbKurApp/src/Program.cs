@@ -307,7 +307,8 @@ app.MapGet("/set-culture", (string culture, string? redirect, Microsoft.AspNetCo
     var hedef = "/";
     if (!string.IsNullOrEmpty(redirect))
     {
-        if (Uri.TryCreate(redirect, UriKind.Absolute, out var mutlak))
+        // Unix'te "/yol?x" örtük dosya URI'si (file:///yol%3Fx) sayılır; o yerel yol olarak alınır.
+        if (Uri.TryCreate(redirect, UriKind.Absolute, out var mutlak) && (!mutlak.IsFile || mutlak.IsUnc))
         {
             hedef = mutlak.PathAndQuery;
         }

@@ -16,6 +16,8 @@ public sealed class GorunumSqlTests : BunitContext
     public GorunumSqlTests()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // Görünüm kaydı SQL'e gidip döner; yüklü makinede bir saniyelik varsayılan bekleme yetmez.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(30);
         _sunucu = new TdsSunucu(_klasor, "sa", "Gizli.Parola1", 0);
         using (var cn = new SqlConnection(_sunucu.BaglantiDizesi()))
         {

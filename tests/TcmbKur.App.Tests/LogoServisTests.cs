@@ -129,7 +129,7 @@ public sealed class LogoServisTests : IClassFixture<LogoServisSunucusu>
         await using (var con = new SqlConnection(_logo))
         {
             await con.OpenAsync();
-            await using var cmd = new SqlCommand("INSERT INTO L_LOGHIST (TABLEID, DATAREF, MODIFIEDBY, MODIFIEDDATE, MODIFIEDHOUR, MODIFIEDMIN, MODIFIEDSEC, USERNAME, MODIFTXT) "
+            await using var cmd = new SqlCommand("INSERT INTO DEFTERI (TABLEID, DATAREF, MODIFIEDBY, MODIFIEDDATE, MODIFIEDHOUR, MODIFIEDMIN, MODIFIEDSEC, USERNAME, MODIFTXT) "
                 + "VALUES (420, @ref, 1, @gun, @s, @d, @sn, 'LOGO', '')", con);
             var an = DateTime.Now;
             foreach (var (ad, v) in new (string, object)[] { ("@ref", lref), ("@gun", an.Date), ("@s", an.Hour), ("@d", an.Minute), ("@sn", an.Second) })

@@ -103,20 +103,15 @@ public class CoreYardimciTests
     }
 
     [Theory]
-    [InlineData("starttls", SmtpGuvenligi.StartTls, false)]
-    [InlineData("ssltls", SmtpGuvenligi.SslTls, false)]
-    [InlineData("Otomatik", SmtpGuvenligi.Otomatik, false)]
-    [InlineData("", SmtpGuvenligi.StartTls, false)]
-    [InlineData("ssl", SmtpGuvenligi.SslTls, true)]
-    [InlineData("false", SmtpGuvenligi.Yok, true)]
-    public void Smtp_guvenligi_okunur_eski_deger_gecis_notu_birakir(string kayitli, SmtpGuvenligi beklenen, bool not)
+    [InlineData("ssltls", SmtpGuvenligi.SslTls)]
+    [InlineData("Otomatik", SmtpGuvenligi.Otomatik)]
+    [InlineData("", SmtpGuvenligi.StartTls)]
+    [InlineData("1", SmtpGuvenligi.StartTls)]
+    public void Smtp_guvenligi_okunur_taninmayan_deger_starttls(string kayitli, SmtpGuvenligi beklenen)
     {
         var (ayar, _) = Ornek.Ayarlar();
         ayar.SetString("Smtp.Guvenlik", kayitli);
         Assert.Equal(beklenen, SmtpGuvenlik.Oku(ayar));
-        Assert.Equal(not, PostaYoluGecisi.Uyari(ayar) is not null);
-        PostaYoluGecisi.Temizle(ayar);
-        Assert.Null(PostaYoluGecisi.Uyari(ayar));
     }
 
     [Theory]

@@ -36,7 +36,6 @@ public sealed class KurImportTests : IAsyncLifetime
     [InlineData(ScheduleMode.Interval, 45, 6, 0, "2025-03-12 10:00", "2025-03-12 10:45")]
     [InlineData(ScheduleMode.Daily, 60, 6, 30, "2025-03-12 05:00", "2025-03-12 06:30")]
     [InlineData(ScheduleMode.Daily, 60, 6, 30, "2025-03-12 06:30", "2025-03-13 06:30")]
-    [InlineData(ScheduleMode.DailyRange, 0, 16, 0, "2025-03-12 17:00", "2025-03-13 16:00")]
     [InlineData(ScheduleMode.Weekly, 60, 6, 0, "2025-03-12 10:00", "2025-03-17 06:00")] // Çarşamba → Pazartesi
     [InlineData(ScheduleMode.Weekly, 60, 6, 0, "2025-03-17 05:00", "2025-03-17 06:00")]
     [InlineData(ScheduleMode.Monthly, 60, 6, 0, "2025-03-01 07:00", "2025-04-01 06:00")]

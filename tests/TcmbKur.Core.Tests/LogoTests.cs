@@ -250,7 +250,7 @@ public sealed class LogoTests : IClassFixture<LogoSunucusu>
         var lref = s.Kayitlar[0].LogoRef;
         var tablo = LogoExchangeWriter.FirmaTablosu(1);
         var baslangic = new DateTime(2024, 3, 15, 10, 0, 0);
-        const string ekle = "INSERT INTO L_LOGHIST (TABLEID, DATAREF, MODIFIEDBY, MODIFIEDDATE, MODIFIEDHOUR, MODIFIEDMIN, MODIFIEDSEC, USERNAME, MODIFTXT) "
+        const string ekle = "INSERT INTO DEFTERI (TABLEID, DATAREF, MODIFIEDBY, MODIFIEDDATE, MODIFIEDHOUR, MODIFIEDMIN, MODIFIEDSEC, USERNAME, MODIFTXT) "
             + "VALUES (@id, @ref, 1, @gun, @saat, 0, 0, 'LOGO', '')";
         await CalistirAsync(ekle, ("@id", 410), ("@ref", lref), ("@gun", baslangic.Date), ("@saat", 9));
         await CalistirAsync(ekle, ("@id", 412), ("@ref", lref), ("@gun", baslangic.Date), ("@saat", 11));

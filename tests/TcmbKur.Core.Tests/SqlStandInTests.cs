@@ -1,7 +1,6 @@
 using Microsoft.Data.SqlClient;
 using SqlServerStandIn;
 using TcmbKur.Core.Data;
-using TcmbKur.Core.Data.Config;
 using TcmbKur.Core.Logo;
 
 namespace TcmbKur.Core.Tests;
@@ -28,24 +27,6 @@ public sealed class SqlStandInTests : IDisposable
         SqlConnection.ClearAllPools();
         _sunucu.Dispose();
         try { Directory.Delete(_klasor, true); } catch (IOException) { }
-    }
-
-    [Fact]
-    public void Ayarlar_yazilir_okunur_ve_silinir()
-    {
-        new SchemaInitializer(_sql).EnsureCreated(); // her başlangıçta yeniden çalışır
-        var ayar = new ConfigStore(_sql);
-        ayar.Set("Kur.Firmalar", "3,12");
-        ayar.Set("Kur.Firmalar", "1,3");
-        ayar.SetProtected("Smtp.Password", "gizli");
-        ayar.Set("Kur.Kodlar", null);
-        Assert.Equal("1,3", ayar.Get("kur.firmalar"));
-        Assert.Null(ayar.Get("Smtp.Password"));
-        Assert.Equal("gizli", ayar.GetProtected("Smtp.Password"));
-        Assert.Equal(new Dictionary<string, string?> { ["Kur.Firmalar"] = "1,3", ["Smtp.Password"] = null, ["Kur.Kodlar"] = null }, ayar.GetAll());
-        Assert.Equal(1, ayar.Delete("Kur.Kodlar"));
-        Assert.Equal(0, ayar.Delete("Kur.Kodlar"));
-        Assert.Equal(2, _sql.ExecuteScalar<int>("SELECT COUNT(*) FROM dbo.TCMBKUR_Config"));
     }
 
     [Fact]

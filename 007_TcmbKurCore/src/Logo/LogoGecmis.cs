@@ -7,7 +7,7 @@ namespace TcmbKur.Core.Logo;
 public static class LogoGecmis
 {
     /// <summary>Geçmiş tablosunun adı.</summary>
-    public const string Tablo = "L_LOGHIST";
+    public const string Tablo = "DEFTERI";
 
     /// <summary>
     /// Sabit bilinen TABLEID'ler. (inferred) Yalnız genel tablo sabittir; firma tablolarınınki

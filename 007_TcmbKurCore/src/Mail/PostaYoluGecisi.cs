@@ -13,7 +13,5 @@ public static class PostaYoluGecisi
     public static string? Uyari(RuntimeSettings ayarlar) =>
         ayarlar.GetString(Anahtar, "") is { Length: > 0 } not ? not : null;
 
-    public static void Kaydet(RuntimeSettings ayarlar, string not) => ayarlar.SetString(Anahtar, not);
-
     public static void Temizle(RuntimeSettings ayarlar) => ayarlar.Remove(Anahtar);
 }

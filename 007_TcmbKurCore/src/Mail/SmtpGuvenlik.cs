@@ -8,28 +8,9 @@ public static class SmtpGuvenlik
     public const string Anahtar = "Smtp.Guvenlik";
     public const string AnahtarSertifikaAtla = "Smtp.SertifikaAtla";
 
-    /// <summary>
-    /// Kayıtlı kipi okur ("starttls", "ssltls", "otomatik", "yok"). Eski biçimli bir değer
-    /// (ör. "ssl", "true") karşılığına çevrilir ve bu geçiş <see cref="PostaYoluGecisi"/> ile not edilir.
-    /// </summary>
-    public static SmtpGuvenligi Oku(RuntimeSettings ayarlar)
-    {
-        var ham = ayarlar.GetString(Anahtar, "").Trim();
-        if (Coz(ham) is { } kip)
-            return kip;
-        if (ham.Length == 0)
-            return SmtpGuvenligi.StartTls;
-        var eski = ham.ToLowerInvariant() switch
-        {
-            "ssl" or "tls" or "true" or "1" => SmtpGuvenligi.SslTls,
-            "false" or "0" => SmtpGuvenligi.Yok,
-            _ => SmtpGuvenligi.StartTls,
-        };
-        PostaYoluGecisi.Kaydet(ayarlar,
-            $"E-posta güvenlik ayarı eski değerden («{ham}») «{Ad(eski)}» kipine geçirildi. " +
-            "Sunucu ve portu denetleyip bir test e-postası gönderin, sonra kaydedin.");
-        return eski;
-    }
+    /// <summary>Kayıtlı kipi okur ("starttls", "ssltls", "otomatik", "yok"); boş ya da tanınmayan değer STARTTLS'tir.</summary>
+    public static SmtpGuvenligi Oku(RuntimeSettings ayarlar) =>
+        Coz(ayarlar.GetString(Anahtar, "").Trim()) ?? SmtpGuvenligi.StartTls;
 
     public static bool SertifikaAtla(RuntimeSettings ayarlar) => ayarlar.GetBool(AnahtarSertifikaAtla, false);
 
@@ -72,13 +53,5 @@ public static class SmtpGuvenlik
         "otomatik" or "auto" => SmtpGuvenligi.Otomatik,
         "yok" or "none" => SmtpGuvenligi.Yok,
         _ => Enum.TryParse<SmtpGuvenligi>(ham, true, out var k) && Enum.IsDefined(k) && !int.TryParse(ham, out _) ? k : null,
-    };
-
-    private static string Ad(SmtpGuvenligi kip) => kip switch
-    {
-        SmtpGuvenligi.SslTls => "SSL/TLS",
-        SmtpGuvenligi.Yok => "şifresiz",
-        SmtpGuvenligi.Otomatik => "otomatik",
-        _ => "STARTTLS",
     };
 }

@@ -32,7 +32,6 @@ public static class KurZamanlama
             case ScheduleMode.Interval:
                 return simdi.AddMinutes(z.AralikDakika);
             case ScheduleMode.Daily:
-            case ScheduleMode.DailyRange:
             {
                 var an = bugun.ToDateTime(saat);
                 return an > simdi ? an : an.AddDays(1);

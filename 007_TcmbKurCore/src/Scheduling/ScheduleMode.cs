@@ -13,6 +13,4 @@ public enum ScheduleMode : byte
     Weekly = 2,
     /// <summary>Aylık.</summary>
     Monthly = 3,
-    /// <summary>Her gün HH:MM (günlük kontrol raporu).</summary>
-    DailyRange = 4,
 }
