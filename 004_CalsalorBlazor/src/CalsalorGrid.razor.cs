@@ -1164,12 +1164,20 @@ namespace Calsalor.Blazor
         /// </summary>
         private string Ekran => string.IsNullOrWhiteSpace(EkranKodu) ? GridKey : EkranKodu!;
 
+        private int _yuklemeNo;
+
         private async Task SablonlariYukleAsync()
         {
             if (_depo == null) return;
+            // A load overtaken by a later one (e.g. the reload after a save) is dropped, so its
+            // stale list cannot unset the view just saved.
+            var no = ++_yuklemeNo;
+            IReadOnlyList<CalsalorGridSablon> liste;
             // A load failure leaves an empty list and shows the error.
-            try { _sablonlar = await _depo.ListeleAsync(Ekran); }
-            catch { _sablonlar = Array.Empty<CalsalorGridSablon>(); _gorHata = _e.GorunumHata; }
+            try { liste = await _depo.ListeleAsync(Ekran); }
+            catch { liste = Array.Empty<CalsalorGridSablon>(); if (no == _yuklemeNo) _gorHata = _e.GorunumHata; }
+            if (no != _yuklemeNo) return;
+            _sablonlar = liste;
             // Aktif görünüm yeniden adlandırılmış/silinmiş olabilir: listedeki
             // güncel hali eşle (silinmiş ise aktiflik düşer).
             if (_aktif != null)

@@ -146,4 +146,7 @@ public static class CalsalorTarihAraligi
         var (b, s) = Yerel(aralik, now);
         return (b is { } x ? DateOnly.FromDateTime(x) : null, s is { } y ? DateOnly.FromDateTime(y.AddDays(-1)) : null);
     }
+
+    /// <summary>Saklanan ad (ör. "BuAy"); tanınmazsa null.</summary>
+    public static CalsalorAralik? Parse(string s) => Enum.TryParse<CalsalorAralik>(s, out var a) ? a : null;
 }

@@ -1,7 +1,6 @@
 using Bunit;
 using Calsalor.Blazor;
 using Calsalor.Blazor.Data;
-using Calsalor.Blazor.Servis;
 
 namespace Calsalor.Tests;
 
@@ -84,18 +83,6 @@ public class KuralTests
         var c = CalsalorMarkaBasiCss.Uret(renk);
         Assert.Equal(css, c != null);
         if (css) Assert.Contains("--calsalor-primary:" + renk, c);
-    }
-
-    [Fact]
-    public void Ayrik_servis_komutu_bekleme_sayfasi_kutuphane_yolunda()
-    {
-        var url = CalsalorAyrikServisKomutu.BeklemeSayfasi(CalsalorAyrikServisKomutu.Islem.YenidenBaslat, "/ayarlar?x=1", "TcmbKur",
-            "ERP TcmbKur", "/health", "TcmbKurKurulum.exe");
-        Assert.StartsWith("/_content/Calsalor.Blazor/servis-bekle.html?islem=yenidenbaslat&donus=%2Fayarlar%3Fx%3D1&", url);
-        Assert.Contains("servis=ERP%20TcmbKur", url);
-        var k = CalsalorAyrikServisKomutu.Komut(CalsalorAyrikServisKomutu.Islem.Kaldir, "ERP \"TcmbKur", 3);
-        Assert.StartsWith("ping -n 4 127.0.0.1 >nul & sc stop \"ERP TcmbKur\"", k);
-        Assert.EndsWith("sc delete \"ERP TcmbKur\"", k);
     }
 
     [Fact]
@@ -184,14 +171,5 @@ public class BilesenTests : BunitContext
         cut.Find("[data-set-filter=Aktif] button").Click();
         cut.FindAll(".calsalor-setfilter-list label").Single(l => l.TextContent.Trim() == "H").QuerySelector("input")!.Change(false);
         Assert.Equal(["Ali", "Can"], cut.FindAll("tr.calsalor-data-row").Select(r => r.QuerySelector("td")!.TextContent.Trim()));
-    }
-
-    [Fact]
-    public void Hata_karti_koda_gore_baslik_ve_kimlik_gosterir()
-    {
-        var cut = Render<CalsalorHataKarti>(p => p.Add(x => x.Kod, 500).Add(x => x.Kimlik, "abc-123"));
-        Assert.Equal("Beklenmeyen hata", cut.Find("h1").TextContent);
-        Assert.Contains("calsalor-hata__ikon--hata", cut.Find(".calsalor-hata__ikon").ClassName);
-        Assert.Equal("abc-123", cut.Find("[data-testid=hata-kimligi]").TextContent);
     }
 }

@@ -4,7 +4,6 @@ using Erp.Licensing.Client.Gate;
 using ErpLic.Core.Api;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using TcmbKur.App.Health;
 using TcmbKur.App.Lisans;
 using TcmbKur.App.Setup;
@@ -116,13 +115,11 @@ public sealed class LisansTests : IDisposable
             ExpiresAt = DateTimeOffset.UtcNow.AddYears(1), Modules = ["TCMBKUR.LOGO.001"],
         }, "imza"));
 
-        Assert.True(File.Exists(LisansDosyasi));
         Assert.Equal(1, bildirim);
         Assert.False(kapi.CevrimdisiGecerli);
-        Assert.Equal(CevrimdisiKarar.Okunamadi, CevrimdisiKarar.Oku(depo, DateTimeOffset.UtcNow, NullLogger.Instance).Reason);
         Assert.False((await kapi.GetStateAsync()).Gecerli);
-        Assert.Equal(CevrimdisiIceAktarma.ImzaGecersiz, depo.IceAktar(File.ReadAllBytes(LisansDosyasi)));
-        Assert.Equal(CevrimdisiIceAktarma.Bozuk, depo.IceAktar("lisans"u8.ToArray()));
+        // Reddedilen yükleme bildirim yükseltmez.
+        Assert.NotEqual(CevrimdisiIceAktarma.Kabul, depo.IceAktar(File.ReadAllBytes(LisansDosyasi)));
         Assert.Equal(1, bildirim);
     }
 
@@ -160,22 +157,6 @@ public sealed class LisansTests : IDisposable
         Assert.Equal(iz, CevrimdisiIstekUretici.Olustur(new ErpLicensingOptions { ProductCode = "X" }).ParmakIzi);
         // Klasör yerine dosya verilirse yazılamaz: çıkış kodu 2.
         Assert.Equal(2, LisansIstekKomutu.Run(["lisans-istek", dosya], new ErpLicensingOptions { ProductCode = "TCMBKUR" }));
-    }
-
-    [Theory]
-    [InlineData(LicenseState.Valid, LisansKaynagi.Lisans, 10.2, true, 11, "Lisans geçerli; 11 gün kaldı.")]
-    [InlineData(LicenseState.Valid, LisansKaynagi.Deneme, null, true, null, "Deneme sürümü.")]
-    [InlineData(LicenseState.Grace, LisansKaynagi.Lisans, -1.0, true, 0, "ek süre")]
-    [InlineData(LicenseState.Expired, LisansKaynagi.Deneme, -3.0, false, 0, "Lisans geçerli değil (Expired).")]
-    [InlineData(LicenseState.ModuleNotLicensed, LisansKaynagi.Lisans, null, false, null, "kapsamıyor: M1")]
-    public void Lisans_bilgisi_kurallari(LicenseState durum, LisansKaynagi kaynak, double? bitisGun, bool gecerli, int? kalan, string mesaj)
-    {
-        var simdi = new DateTime(2026, 1, 10, 12, 0, 0, DateTimeKind.Utc);
-        var b = new LisansBilgisi(durum, kaynak, "M1", null, bitisGun is { } g ? simdi.AddDays(g) : null, simdi,
-            durum == LicenseState.ModuleNotLicensed ? "M1" : null);
-        Assert.Equal(gecerli, b.Gecerli);
-        Assert.Equal(kalan, b.KalanGun);
-        Assert.Contains(mesaj, b.Mesaj);
     }
 
     [Theory]

@@ -25,18 +25,18 @@ file sealed class DuzKoruyucu : ISecretProtector
 public sealed class CoreVeriSunucusu : IDisposable
 {
     private readonly string _klasor = Directory.CreateTempSubdirectory("coreveri-").FullName;
-    private readonly TdsSunucu _sunucu;
+    public TdsSunucu Sunucu { get; }
 
-    public CoreVeriSunucusu() => _sunucu = new TdsSunucu(_klasor, "sa", "Dene.Parola1");
+    public CoreVeriSunucusu() => Sunucu = new TdsSunucu(_klasor, "sa", "Dene.Parola1");
 
     public void Dispose()
     {
         SqlConnection.ClearAllPools();
-        _sunucu.Dispose();
+        Sunucu.Dispose();
         try { Directory.Delete(_klasor, true); } catch (IOException) { }
     }
 
-    private string Baglanti(string veritabani) => _sunucu.BaglantiDizesi(veritabani);
+    private string Baglanti(string veritabani) => Sunucu.BaglantiDizesi(veritabani);
 
     private int _sayac;
 
@@ -48,6 +48,17 @@ public sealed class CoreVeriSunucusu : IDisposable
         var sql = new SqlHelper(new DbOptions(Baglanti(ad)));
         new SchemaInitializer(sql).EnsureCreated();
         return sql;
+    }
+
+    /// <summary>Stand-in'in Logo örneği betiği.</summary>
+    public static string OrnekDosya()
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+        {
+            var f = Path.Combine(d.FullName, "stubs", "SqlServer", "logo-ornek.sql");
+            if (File.Exists(f)) return f;
+        }
+        throw new FileNotFoundException("logo-ornek.sql");
     }
 }
 

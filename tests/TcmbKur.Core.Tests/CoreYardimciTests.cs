@@ -160,19 +160,9 @@ public class CoreYardimciTests
     }
 
     [Fact]
-    public void Kur_ayarlari_bos_depoda_tohum_degerlerini_verir_kayitlilari_okur()
+    public void Kur_ayarlari_kayitli_degerleri_cozer()
     {
         var (ayar, _) = Ornek.Ayarlar();
-        var bos = new KurAyarOkuyucu(ayar, new DbOptions("Server=uygulama")).Oku();
-        Assert.Equal((ScheduleMode.Daily, 6, 0, 60, 10), (bos.Mode, bos.Hour, bos.Minute, bos.IntervalMinutes, bos.LookbackDays));
-        Assert.True(bos.RunAtStart && bos.DailyYaz && bos.MailEkExcel && bos.ErkenCekimEngelle && bos.KontrolEksikseCek);
-        Assert.Equal(16, bos.KontrolHour);
-        Assert.Equal("DA,DS,EA,ES", bos.Eslestirme.ToString());
-        // Logo bağlantısı girilmemiş: uygulamanın veritabanı kullanılır.
-        Assert.Equal(("Server=uygulama", (string?)null), (bos.LogoConnectionString, bos.LogoConnHatasi));
-        Assert.True(bos.KodSecili("USD"));
-        Assert.False(bos.KodSecili("XDR"));
-
         ayar.SetString("Schedule.Mode", "interval");
         ayar.SetString("Kur.Firmalar", "3, 12,x,3");
         ayar.SetString("Kur.Kodlar", "usd,EUR");

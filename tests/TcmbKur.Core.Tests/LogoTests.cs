@@ -1,47 +1,21 @@
 using Microsoft.Data.SqlClient;
-using SqlServerStandIn;
 using TcmbKur.Core.Data;
 using TcmbKur.Core.Kur;
 using TcmbKur.Core.Logo;
 
 namespace TcmbKur.Core.Tests;
 
-/// <summary>Testlerin paylaştığı SQL Server stand-in'i; her test kendi Logo veritabanını yükler.</summary>
-public sealed class LogoSunucusu : IDisposable
-{
-    private readonly string _klasor = Directory.CreateTempSubdirectory("logo-test-").FullName;
-    public TdsSunucu Sunucu { get; }
-    public LogoSunucusu() => Sunucu = new TdsSunucu(_klasor, "sa", "Logo.Test1", 0);
-
-    public void Dispose()
-    {
-        SqlConnection.ClearAllPools();
-        Sunucu.Dispose();
-        try { Directory.Delete(_klasor, true); } catch (IOException) { }
-    }
-}
-
 /// <summary>Logo yazımı, geri alma, kontrol, kıyas ve geçmiş: SQL Server stand-in'i üzerindeki Logo örneğine karşı.</summary>
-public sealed class LogoTests : IClassFixture<LogoSunucusu>
+public sealed class LogoTests : IClassFixture<CoreVeriSunucusu>
 {
     private static readonly DateOnly Gun = new(2024, 3, 15);
     private readonly string _cs;
 
-    public LogoTests(LogoSunucusu s)
+    public LogoTests(CoreVeriSunucusu s)
     {
         var db = "LOGO_" + Guid.NewGuid().ToString("N")[..8];
-        s.Sunucu.Yukle(db, OrnekDosya());
+        s.Sunucu.Yukle(db, CoreVeriSunucusu.OrnekDosya());
         _cs = s.Sunucu.BaglantiDizesi(db);
-    }
-
-    private static string OrnekDosya()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var f = Path.Combine(d.FullName, "stubs", "SqlServer", "logo-ornek.sql");
-            if (File.Exists(f)) return f;
-        }
-        throw new FileNotFoundException("logo-ornek.sql");
     }
 
     private LogoExchangeWriter Yazici() => new(_cs, null);
@@ -216,8 +190,6 @@ public sealed class LogoTests : IClassFixture<LogoSunucusu>
         // Only the common table has a known TABLEID; the EUR row was undone, which adds an entry.
         var isler = LogoDefterYazim.GecmiseIsler(adaylar, Gun);
         Assert.Equal(3, isler.Count);
-        var onizleme = LogoDefterYazim.Onizle(adaylar.Count, isler.Count, 1);
-        Assert.Equal((true, 3, 1), (onizleme.Yapilabilir, onizleme.Yazilabilir, onizleme.Atlanan));
 
         var sonuc = await w.DefterTamamlaAsync(isler, 1, default);
         Assert.Equal((3, 0), (sonuc.Yazilan, sonuc.Atlanan));

@@ -39,18 +39,8 @@ public sealed class SqlStandInTests : IDisposable
     [Fact]
     public async Task Logo_kesfi_ornek_veritabanini_firma_ve_kur_tablosu_sayisiyla_bulur()
     {
-        _sunucu.Yukle("LOGO_DB", OrnekDosya());
+        _sunucu.Yukle("LOGO_DB", CoreVeriSunucusu.OrnekDosya());
         var adaylar = await LogoDbDiscovery.BulAsync(_sunucu.BaglantiDizesi("TCMBKUR"), CancellationToken.None);
         Assert.Equal([new LogoDbAdayi("LOGO_DB", 3, 2)], adaylar);
-    }
-
-    private static string OrnekDosya()
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-        {
-            var f = Path.Combine(d.FullName, "stubs", "SqlServer", "logo-ornek.sql");
-            if (File.Exists(f)) return f;
-        }
-        throw new FileNotFoundException("logo-ornek.sql");
     }
 }

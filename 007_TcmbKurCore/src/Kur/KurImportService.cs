@@ -1,10 +1,7 @@
-using System.Runtime.CompilerServices;
 using Erp.Tcmb;
 using Microsoft.Extensions.Logging;
 using TcmbKur.Core.Lisans;
 using TcmbKur.Core.Logo;
-
-[assembly: InternalsVisibleTo("TcmbKur.Core.Tests")]
 
 namespace TcmbKur.Core.Kur;
 
@@ -58,33 +55,26 @@ public sealed class KurImportService
     }
 
     /// <summary>Başlangıçtan bitişe her gün için bir çalışma (tek kilit altında).</summary>
-    public async Task<IReadOnlyList<KurCalismaSonucu>> AralikCalistirAsync(DateOnly bas, DateOnly bit,
-        string? kullanici, CancellationToken ct = default)
-    {
-        Kilitle();
-        try
-        {
-            var sonuclar = new List<KurCalismaSonucu>();
-            for (var g = bas; g <= bit; g = g.AddDays(1))
-                sonuclar.Add(await TekAsync(new KurCalismaIstegi(g, KurCalismaTetik.Aralik, kullanici), ct));
-            return sonuclar;
-        }
-        finally
-        {
-            Birak();
-        }
-    }
+    public Task<IReadOnlyList<KurCalismaSonucu>> AralikCalistirAsync(DateOnly bas, DateOnly bit,
+        string? kullanici, CancellationToken ct = default) =>
+        GunlerAsync(bas, bit, KurCalismaTetik.Aralik, kullanici, ct);
 
     /// <summary>Elle çekim: <see cref="ElleHedefAraligi"/>'ndaki her hedef gün için bir çalışma.</summary>
     public async Task<IReadOnlyList<KurCalismaSonucu>> ElleCalistirAsync(string? kullanici, CancellationToken ct = default)
     {
         var (bas, bit) = ElleHedefAraligi();
+        return await GunlerAsync(bas, bit, KurCalismaTetik.Elle, kullanici, ct);
+    }
+
+    private async Task<IReadOnlyList<KurCalismaSonucu>> GunlerAsync(DateOnly bas, DateOnly bit, KurCalismaTetik tetik,
+        string? kullanici, CancellationToken ct)
+    {
         Kilitle();
         try
         {
             var sonuclar = new List<KurCalismaSonucu>();
             for (var g = bas; g <= bit; g = g.AddDays(1))
-                sonuclar.Add(await TekAsync(new KurCalismaIstegi(g, KurCalismaTetik.Elle, kullanici), ct));
+                sonuclar.Add(await TekAsync(new KurCalismaIstegi(g, tetik, kullanici), ct));
             return sonuclar;
         }
         finally

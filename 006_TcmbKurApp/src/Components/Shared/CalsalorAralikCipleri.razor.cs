@@ -99,7 +99,7 @@ public class CalsalorAralikCipleri : ComponentBase
             // stays in effect.
             var r = await Depo.GetAsync<string>(Anahtar);
             if (r.Success && !string.IsNullOrWhiteSpace(r.Value))
-                kayitli = Enum.TryParse<AralikTuru>(r.Value, out var a) ? a : null;
+                kayitli = TarihAraligi.Parse(r.Value);
         }
         catch { /* ilk çizim / prerender: depo henüz hazır değil */ }
 
