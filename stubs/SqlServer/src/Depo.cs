@@ -11,7 +11,6 @@ public sealed class Depo
 {
     private readonly string _klasor;
     private readonly object _kilit = new();
-    public static readonly string[] SistemVeritabanlari = ["master", "tempdb", "model", "msdb"];
 
     public Depo(string klasor)
     {
@@ -73,30 +72,6 @@ public sealed class Depo
         }
     }
 
-    public void Sil(string ad)
-    {
-        lock (_kilit)
-        {
-            var gercek = Bul(ad) ?? throw new TsqlHatasi(3701, $"Cannot drop the database '{ad}', because it does not exist or you do not have permission.");
-            if (SistemVeritabanlari.Contains(gercek, StringComparer.OrdinalIgnoreCase))
-                throw new TsqlHatasi(3708, $"Cannot drop the database '{gercek}' because it is a system database.");
-            SqliteConnection.ClearAllPools();
-            using (var c = Ac("master"))
-            using (var k = c.CreateCommand())
-            {
-                k.CommandText = "DELETE FROM __veritabanlari WHERE ad = $a";
-                k.Parameters.AddWithValue("$a", gercek);
-                k.ExecuteNonQuery();
-            }
-            _liste = null;
-            foreach (var ek in new[] { "", "-wal", "-shm" })
-            {
-                var f = Dosya(gercek) + ek;
-                if (File.Exists(f)) File.Delete(f);
-            }
-        }
-    }
-
     private static string DosyaAdi(string ad)
     {
         var sb = new StringBuilder();
@@ -131,35 +106,12 @@ public static class Islevler
     {
         string Simdi(DateTime t) => t.ToString(SqlTipi.TarihBicimi, CultureInfo.InvariantCulture);
         c.CreateFunction("sysutcdatetime", () => Simdi(DateTime.UtcNow));
-        c.CreateFunction("getutcdate", () => Simdi(DateTime.UtcNow));
-        c.CreateFunction("getdate", () => Simdi(DateTime.Now));
-        c.CreateFunction("sysdatetime", () => Simdi(DateTime.Now));
         c.CreateFunction("sysdatetimeoffset", () => DateTimeOffset.Now.ToString(SqlTipi.TarihBicimi + " zzz", CultureInfo.InvariantCulture));
-        c.CreateFunction("newid", () => Guid.NewGuid().ToString("D"));
         c.CreateFunction("like", (string? desen, string? deger) => Benzer(desen, deger, null));
         c.CreateFunction("like", (string? desen, string? deger, string? kacis) => Benzer(desen, deger, kacis));
         c.CreateFunction("dateadd", (string parca, double? n, object? t) => n is null || t is null or DBNull ? null : TarihEkle(parca, n.Value, t));
-        c.CreateFunction("datediff", (string parca, object? a, object? b) => a is null or DBNull || b is null or DBNull ? (long?)null : TarihFarki(parca, SqlTipi.TarihCoz(a), SqlTipi.TarihCoz(b)));
-        c.CreateFunction("datepart", (string parca, object? t) => t is null or DBNull ? (long?)null : TarihParcasi(parca, SqlTipi.TarihCoz(t)));
-        c.CreateFunction("year", (object? t) => t is null or DBNull ? (long?)null : SqlTipi.TarihCoz(t).Year);
-        c.CreateFunction("month", (object? t) => t is null or DBNull ? (long?)null : SqlTipi.TarihCoz(t).Month);
-        c.CreateFunction("day", (object? t) => t is null or DBNull ? (long?)null : SqlTipi.TarihCoz(t).Day);
-        c.CreateFunction("datefromparts", (long y, long m, long d) => Simdi(new DateTime((int)y, (int)m, (int)d)));
-        c.CreateFunction("eomonth", (object? t) => t is null or DBNull ? null : Simdi(SqlTipi.TarihCoz(t).Date.AddDays(1 - SqlTipi.TarihCoz(t).Day).AddMonths(1).AddDays(-1)));
-        c.CreateFunction("tsql_len", (string? s) => s?.TrimEnd(' ').Length);
-        c.CreateFunction("tsql_left", (string? s, long n) => s is null ? null : s[..(int)Math.Min(Math.Max(n, 0), s.Length)]);
-        c.CreateFunction("tsql_right", (string? s, long n) => s is null ? null : s[(int)(s.Length - Math.Min(Math.Max(n, 0), s.Length))..]);
-        c.CreateFunction("charindex", (string? ara, string? s) => ara is null || s is null ? (long?)null : s.IndexOf(ara, StringComparison.OrdinalIgnoreCase) + 1);
-        c.CreateFunction("charindex", (string? ara, string? s, long bas) => ara is null || s is null ? (long?)null : bas > s.Length ? 0 : s.IndexOf(ara, (int)Math.Max(bas - 1, 0), StringComparison.OrdinalIgnoreCase) + 1);
-        c.CreateFunction("replicate", (string? s, long n) => s is null ? null : string.Concat(Enumerable.Repeat(s, (int)Math.Max(n, 0))));
-        c.CreateFunction("space", (long n) => new string(' ', (int)Math.Max(n, 0)));
-        c.CreateFunction("tsql_cast", (object? v, string tip) => Cevir(v, tip, false));
-        c.CreateFunction("tsql_trycast", (object? v, string tip) => Cevir(v, tip, true));
+        c.CreateFunction("tsql_cast", (object? v, string tip) => Cevir(v, tip));
         c.CreateFunction("has_dbaccess", (string? ad) => ad is null ? (long?)null : depo.Bul(ad) != null ? 1 : 0);
-        c.CreateFunction("db_id", (string? ad) => depo.Kimlik(ad));
-        c.CreateFunction("object_id", (string? ad) => ad is null ? null : Meta.NesneKimligi(depo, null, ad, null));
-        c.CreateFunction("object_id", (string? ad, string? tur) => ad is null ? null : Meta.NesneKimligi(depo, null, ad, tur));
-        c.CreateFunction("tsql_iif", (long? k, object? a, object? b) => k is not null and not 0 ? a : b);
     }
 
     /// <summary>T-SQL LIKE: %, _, [abc], [a-z], [^a]; büyük/küçük harf duyarsız.</summary>
@@ -238,40 +190,8 @@ public static class Islevler
         return d.ToString(SqlTipi.TarihBicimi, ci) + (ofsetli ? s![^7..] : "");
     }
 
-    private static long TarihFarki(string parca, DateTime a, DateTime b) => Parca(parca) switch
-    {
-        "year" => b.Year - a.Year,
-        "quarter" => (b.Year - a.Year) * 4 + (b.Month - 1) / 3 - (a.Month - 1) / 3,
-        "month" => (b.Year - a.Year) * 12 + b.Month - a.Month,
-        "day" or "dayofyear" => (long)(b.Date - a.Date).TotalDays,
-        "week" => (long)((b.Date.AddDays(-(int)b.DayOfWeek) - a.Date.AddDays(-(int)a.DayOfWeek)).TotalDays / 7),
-        "hour" => (long)(Kes(b, TimeSpan.TicksPerHour) - Kes(a, TimeSpan.TicksPerHour)) / TimeSpan.TicksPerHour,
-        "minute" => (long)(Kes(b, TimeSpan.TicksPerMinute) - Kes(a, TimeSpan.TicksPerMinute)) / TimeSpan.TicksPerMinute,
-        "second" => (long)(Kes(b, TimeSpan.TicksPerSecond) - Kes(a, TimeSpan.TicksPerSecond)) / TimeSpan.TicksPerSecond,
-        "millisecond" => (long)(Kes(b, TimeSpan.TicksPerMillisecond) - Kes(a, TimeSpan.TicksPerMillisecond)) / TimeSpan.TicksPerMillisecond,
-        var p => throw new TsqlHatasi(155, $"'{p}' is not a recognized datediff option."),
-    };
-
-    private static long Kes(DateTime d, long birim) => d.Ticks / birim * birim;
-
-    private static long TarihParcasi(string parca, DateTime d) => Parca(parca) switch
-    {
-        "year" => d.Year,
-        "quarter" => (d.Month - 1) / 3 + 1,
-        "month" => d.Month,
-        "dayofyear" => d.DayOfYear,
-        "day" => d.Day,
-        "week" => CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(d, CalendarWeekRule.FirstDay, DayOfWeek.Sunday),
-        "weekday" => (int)d.DayOfWeek + 1,
-        "hour" => d.Hour,
-        "minute" => d.Minute,
-        "second" => d.Second,
-        "millisecond" => d.Millisecond,
-        var p => throw new TsqlHatasi(155, $"'{p}' is not a recognized datepart option."),
-    };
-
-    /// <summary>CAST/CONVERT: değeri hedef tipin SQLite'ta saklanan biçimine çevirir.</summary>
-    public static object? Cevir(object? v, string tipMetni, bool dene)
+    /// <summary>CAST: değeri hedef tipin SQLite'ta saklanan biçimine çevirir.</summary>
+    public static object? Cevir(object? v, string tipMetni)
     {
         if (v is null or DBNull) return null;
         var tip = SqlTipi.Coz(tipMetni) ?? throw new TsqlHatasi(243, $"Type {tipMetni} is not a defined system type.");
@@ -287,7 +207,6 @@ public static class Islevler
             if (tip.Tur == TipTuru.Bit && clr is bool b) return b ? 1L : 0L;
             return SqlTipi.Saklanacak(clr);
         }
-        catch (Exception) when (dene) { return null; }
         catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException)
         {
             throw new TsqlHatasi(245, $"Conversion failed when converting the value '{v}' to data type {tipMetni}.");

@@ -25,13 +25,9 @@ public sealed partial class Oturum : IDisposable
     public string Veritabani { get; private set; }
     private SqliteConnection _c;
     private readonly HashSet<string> _ekli = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _geciciler = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, (object? Deger, SqlTipi? Tip)> _degiskenler = new();
-    private long _sonSayi;
-    private bool _nocount;
     public long IslemNo { get; private set; }
     private static long _islemSayaci;
-    private TsqlHatasi? _sonHata;
 
     public const ushort Select = 0xC1, Insert = 0xC3, Delete = 0xC4, Update = 0xC5;
 
@@ -52,9 +48,6 @@ public sealed partial class Oturum : IDisposable
     public void Sifirla(string girisVeritabani)
     {
         if (IslemdeMi) { try { Sqlite("ROLLBACK"); } catch (TsqlHatasi) { } IslemNo = 0; }
-        _nocount = false;
-        foreach (var g in _geciciler.ToList()) { try { Sqlite($"DROP TABLE IF EXISTS temp.{Q(g)}"); } catch (TsqlHatasi) { } }
-        _geciciler.Clear();
         if (!Veritabani.Equals(girisVeritabani, StringComparison.OrdinalIgnoreCase)) VeritabaniAc(girisVeritabani, false);
     }
 
@@ -65,14 +58,8 @@ public sealed partial class Oturum : IDisposable
         if (parametreler != null)
             foreach (var p in parametreler) _degiskenler[p.Key.ToLowerInvariant()] = p.Value;
         var deyimler = Tsql.Ayir(Tsql.Parcala(sql));
-        try
-        {
-            foreach (var d in deyimler) Yurut(d);
-        }
-        catch (DonusIstisnasi) { }
+        foreach (var d in deyimler) Yurut(d);
     }
-
-    private sealed class DonusIstisnasi : Exception;
 
     private void Yurut(Deyim d)
     {
@@ -81,17 +68,6 @@ public sealed partial class Oturum : IDisposable
             case EgerDeyimi e:
                 if (Kosul(e.Kosul)) Yurut(e.Ise);
                 else if (e.Degilse != null) Yurut(e.Degilse);
-                break;
-            case BlokDeyimi b:
-                foreach (var x in b.Icerik) Yurut(x);
-                break;
-            case DeneDeyimi t:
-                try { foreach (var x in t.Dene) Yurut(x); }
-                catch (TsqlHatasi h)
-                {
-                    _sonHata = h;
-                    foreach (var x in t.Yakala) Yurut(x);
-                }
                 break;
             case BasitDeyim s:
                 Basit(s.Parcalar);
@@ -111,12 +87,6 @@ public sealed partial class Oturum : IDisposable
         switch (k.Tur == TT.Ad ? k.Deger.ToUpperInvariant() : "")
         {
             case "SELECT":
-            case "WITH":
-                if (k.Is("WITH") && Tsql.UstDuzeyBul(t, 1, "INSERT", "UPDATE", "DELETE", "MERGE") is var dml and > 0)
-                {
-                    Dml(t, t[dml].Deger.ToUpperInvariant());
-                    return;
-                }
                 SelectCalistir(t);
                 return;
             case "INSERT": Dml(t, "INSERT"); return;
@@ -125,38 +95,10 @@ public sealed partial class Oturum : IDisposable
             case "MERGE": Merge(t); return;
             case "CREATE": Olustur(t); return;
             case "ALTER": Degistir(t); return;
-            case "DROP": Dusur(t); return;
-            case "TRUNCATE":
-                Calistir0("DELETE FROM " + Cevir(t.Skip(2).ToList()));
-                return;
-            case "DECLARE": Bildir(t); return;
-            case "SET": Ata(t); return;
             case "USE":
                 VeritabaniAc(t[1].Deger, true);
                 return;
-            case "EXEC":
-            case "EXECUTE": Exec(t); return;
-            case "GRANT":
-            case "DENY":
-            case "REVOKE":
-            case "PRINT":
-            case "WAITFOR":
-                return;
-            case "RETURN": throw new DonusIstisnasi();
-            case "RAISERROR":
-            {
-                var a = Tsql.VirgulleBol(t.Skip(2).Take(Tsql.Kapanis(t, 1) - 2).ToList());
-                var mesaj = Convert.ToString(Deger(a[0]), CultureInfo.InvariantCulture) ?? "";
-                var sinif = a.Count > 1 ? Convert.ToInt32(Deger(a[1]), CultureInfo.InvariantCulture) : 16;
-                if (sinif > 10) throw new TsqlHatasi(50000, mesaj, (byte)Math.Min(sinif, 16));
-                return;
-            }
-            case "THROW":
-            {
-                if (t.Count == 1) throw _sonHata ?? new TsqlHatasi(10704, "To rethrow an error, a THROW statement must be used inside a CATCH block.");
-                var a = Tsql.VirgulleBol(t.Skip(1).ToList());
-                throw new TsqlHatasi(Convert.ToInt32(Deger(a[0]), CultureInfo.InvariantCulture), Convert.ToString(Deger(a[1]), CultureInfo.InvariantCulture) ?? "");
-            }
+            case "EXEC": Exec(t); return;
             case "BEGIN":
                 if (!IslemdeMi) { Sqlite("BEGIN IMMEDIATE"); IslemNo = Interlocked.Increment(ref _islemSayaci); _cikti.Islem(true, IslemNo, false); }
                 return;
@@ -166,11 +108,7 @@ public sealed partial class Oturum : IDisposable
             case "ROLLBACK":
                 if (IslemdeMi) { Sqlite("ROLLBACK"); _cikti.Islem(false, IslemNo, false); IslemNo = 0; }
                 return;
-            case "SAVE":
-                return;
         }
-        if (!(k.Tur == TT.Ad && new[] { "OPEN", "CLOSE", "FETCH", "DEALLOCATE", "BREAK", "CONTINUE", "GOTO", "SAVE", "BULK", "BACKUP", "RESTORE", "DBCC", "KILL", "CHECKPOINT", "RECONFIGURE", "SHUTDOWN", "UPDATETEXT", "WRITETEXT", "READTEXT" }.Contains(k.Deger, StringComparer.OrdinalIgnoreCase)))
-            throw new TsqlHatasi(102, $"Incorrect syntax near '{k}'.");
         throw Desteklenmiyor(t);
     }
 
@@ -183,34 +121,10 @@ public sealed partial class Oturum : IDisposable
 
     private void SelectCalistir(List<Tok> t)
     {
-        // SELECT @x = ifade, ... : değişkene atama, sonuç kümesi yok.
-        int sec = Tsql.UstDuzeyBul(t, 0, "SELECT");
-        int ilk = sec + 1;
-        if (ilk < t.Count && t[ilk].IsAny("DISTINCT", "ALL")) ilk++;
-        if (ilk + 1 < t.Count && t[ilk].Tur == TT.Degisken && t[ilk + 1].Op("=") && !t[ilk].Deger.StartsWith("@@", StringComparison.Ordinal))
-        {
-            var son = Tsql.UstDuzeyBul(t, ilk, "FROM", "WHERE", "GROUP", "ORDER", "HAVING", "UNION");
-            var ogeler = Tsql.VirgulleBol(t.GetRange(ilk, (son < 0 ? t.Count : son) - ilk));
-            var yeni = new List<Tok>(t.Take(ilk));
-            var hedefler = new List<string>();
-            for (int i = 0; i < ogeler.Count; i++)
-            {
-                if (i > 0) yeni.Add(new Tok(TT.Isaret, ","));
-                hedefler.Add(ogeler[i][0].Deger.ToLowerInvariant());
-                yeni.AddRange(ogeler[i].Skip(2));
-            }
-            if (son >= 0) yeni.AddRange(t.Skip(son));
-            var r = Sorgu(Cevir(yeni));
-            if (r.Satirlar.Count > 0)
-                for (int i = 0; i < hedefler.Count; i++) DegiskenYaz(hedefler[i], r.Satirlar[^1][i]);
-            _sonSayi = r.Satirlar.Count;
-            return;
-        }
         var sonuc = Sorgu(Cevir(t));
         var sutunlar = Tiplendir(sonuc, SecimListesi(t), null);
         Yay(sonuc, sutunlar);
-        _sonSayi = sonuc.Satirlar.Count;
-        _cikti.Tamam(Select, _nocount ? null : sonuc.Satirlar.Count);
+        _cikti.Tamam(Select, sonuc.Satirlar.Count);
     }
 
     private void Yay(SqliteSonuc sonuc, List<Sutun> sutunlar)
@@ -232,7 +146,7 @@ public sealed partial class Oturum : IDisposable
         _cikti.Sonuc(sutunlar, satirlar);
     }
 
-    /// <summary>INSERT/UPDATE/DELETE: OUTPUT RETURNING olur; etkilenen satır sayısı DONE ile gider.</summary>
+    /// <summary>INSERT/UPDATE/DELETE: etkilenen satır sayısı DONE ile gider.</summary>
     private void Dml(List<Tok> t, string tur)
     {
         t = new List<Tok>(t);
@@ -240,46 +154,11 @@ public sealed partial class Oturum : IDisposable
         if (tur == "INSERT" && !t[dmlBas + 1].Is("INTO")) t.Insert(dmlBas + 1, new Tok(TT.Ad, "INTO"));
         if (tur == "DELETE")
         {
-            if (t[dmlBas + 1].Tur == TT.Ad && t[dmlBas + 1].Is("TOP")) throw Desteklenmiyor(t);
             if (!t[dmlBas + 1].Is("FROM")) t.Insert(dmlBas + 1, new Tok(TT.Ad, "FROM"));
-            // DELETE FROM T FROM T JOIN … biçimi desteklenmez; ikinci FROM'u bildir.
-            if (Tsql.UstDuzeyBul(t, dmlBas + 3, "FROM") > 0) throw Desteklenmiyor(t);
         }
-        var cikis = new List<Tok>();
-        string? hedefTablo = null;
-        int o = Tsql.UstDuzeyBul(t, dmlBas, "OUTPUT");
-        if (o > 0)
-        {
-            int son = Tsql.UstDuzeyBul(t, o + 1, "VALUES", "SELECT", "WHERE", "FROM", "DEFAULT", "INTO", "EXEC");
-            if (son > 0 && t[son].Is("INTO")) throw new TsqlHatasi(50000, "SQL Server stand-in does not support OUTPUT … INTO.");
-            cikis = t.GetRange(o + 1, (son < 0 ? t.Count : son) - o - 1);
-            t.RemoveRange(o, cikis.Count + 1);
-        }
-        hedefTablo = HedefTablo(t, dmlBas, tur);
         var sql = Cevir(t);
-        if (cikis.Count > 0)
-        {
-            var ogeler = Tsql.VirgulleBol(cikis).Select(x => x.Where((p, i) => !(p.IsAny("INSERTED", "DELETED") && i + 1 < x.Count && x[i + 1].Op("."))).Where((p, i) => true).ToList()).ToList();
-            var temiz = ogeler.Select(x => x.Count > 0 && x[0].Op(".") ? x.Skip(1).ToList() : x).ToList();
-            var birlesik = new List<Tok>();
-            foreach (var x in temiz) { if (birlesik.Count > 0) birlesik.Add(new Tok(TT.Isaret, ",")); birlesik.AddRange(x); }
-            sql += " RETURNING " + Cevir(birlesik);
-            var r = Sorgu(sql);
-            var sutunlar = Tiplendir(r, temiz, hedefTablo);
-            Yay(r, sutunlar);
-            _sonSayi = r.Degisen;
-        }
-        else _sonSayi = Calistir0(sql);
-        _cikti.Tamam(tur switch { "INSERT" => Insert, "UPDATE" => Update, _ => Delete }, _nocount ? null : _sonSayi);
-    }
-
-    private static string? HedefTablo(List<Tok> t, int bas, string tur)
-    {
-        int i = bas + 1;
-        if (i < t.Count && t[i].IsAny("INTO", "FROM")) i++;
-        string? ad = null;
-        while (i < t.Count && (t[i].AdMi || t[i].Op("."))) { if (t[i].AdMi) ad = t[i].Deger; i++; }
-        return ad;
+        long sayi = Calistir0(sql);
+        _cikti.Tamam(tur switch { "INSERT" => Insert, "UPDATE" => Update, _ => Delete }, sayi);
     }
 
     // ---------------- SQLite ile çalışma ----------------
@@ -446,15 +325,8 @@ public sealed partial class Oturum : IDisposable
         int sec = Tsql.UstDuzeyBul(t, 0, "SELECT");
         if (sec < 0) return null;
         int i = sec + 1;
-        if (i < t.Count && t[i].IsAny("DISTINCT", "ALL")) i++;
-        if (i < t.Count && t[i].Is("TOP"))
-        {
-            i++;
-            if (i < t.Count && t[i].Op("(")) i = Tsql.Kapanis(t, i) + 1; else i++;
-            if (i < t.Count && t[i].Is("PERCENT")) i++;
-            if (i + 1 < t.Count && t[i].Is("WITH") && t[i + 1].Is("TIES")) i += 2;
-        }
-        var son = Tsql.UstDuzeyBul(t, i, "FROM", "INTO", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT", "OPTION", "FOR");
+        if (i < t.Count && t[i].Is("TOP")) i = Tsql.Kapanis(t, i + 1) + 1;
+        var son = Tsql.UstDuzeyBul(t, i, "FROM", "WHERE", "ORDER");
         return Tsql.VirgulleBol(t.GetRange(i, (son < 0 ? t.Count : son) - i));
     }
 
@@ -465,21 +337,11 @@ public sealed partial class Oturum : IDisposable
         var x = e[0];
         if (x.Op("(") && Tsql.Kapanis(e, 0) == e.Count - 1) return Ipucu(e.Skip(1).Take(e.Count - 2).ToList(), hedefTablo);
         if (x.Op("-") || x.Op("+")) return Ipucu(e.Skip(1).ToList(), hedefTablo);
-        if (x.Tur == TT.Sayi)
-        {
-            if (x.Deger.Contains('.'))
-            {
-                var olcek = x.Deger.Length - x.Deger.IndexOf('.') - 1;
-                return new SqlTipi(TipTuru.Decimal, 0, (byte)Math.Max(x.Deger.Length - 1, olcek), (byte)olcek);
-            }
-            return long.TryParse(x.Deger, out var l) && l > int.MaxValue ? new SqlTipi(TipTuru.Decimal, 0, 19, 0) : SqlTipi.Int;
-        }
+        if (x.Tur == TT.Sayi) return SqlTipi.Int;
         if (x.Tur == TT.Metin) return SqlTipi.NVarChar;
         if (x.Tur == TT.Degisken)
         {
             var ad = x.Deger.ToUpperInvariant();
-            if (ad is "@@ROWCOUNT" or "@@SPID" or "@@TRANCOUNT" or "@@ERROR") return SqlTipi.Int;
-            if (ad is "@@IDENTITY") return new SqlTipi(TipTuru.Decimal, 0, 38, 0);
             if (ad.StartsWith("@@", StringComparison.Ordinal)) return SqlTipi.NVarChar;
             return _degiskenler.TryGetValue(x.Deger.ToLowerInvariant(), out var v) ? v.Tip : null;
         }
@@ -502,36 +364,17 @@ public sealed partial class Oturum : IDisposable
             var argumanlar = Tsql.VirgulleBol(ic);
             switch (x.Deger.ToUpperInvariant())
             {
-                case "COUNT": case "LEN": case "CHARINDEX": case "DATEDIFF": case "DATEPART": case "YEAR": case "MONTH": case "DAY":
-                case "OBJECT_ID": case "DB_ID": case "HAS_DBACCESS": case "COL_LENGTH": case "ERROR_NUMBER": case "ERROR_SEVERITY": case "ERROR_STATE":
+                case "COUNT": case "OBJECT_ID": case "DB_ID": case "HAS_DBACCESS":
                     return SqlTipi.Int;
-                case "COUNT_BIG": return SqlTipi.BigInt;
-                case "SCOPE_IDENTITY": case "IDENT_CURRENT": return new SqlTipi(TipTuru.Decimal, 0, 38, 0);
-                case "SYSUTCDATETIME": case "SYSDATETIME": return SqlTipi.DateTime2;
-                case "GETDATE": case "GETUTCDATE": return SqlTipi.DateTime;
+                case "SYSUTCDATETIME": return SqlTipi.DateTime2;
                 case "SYSDATETIMEOFFSET": return SqlTipi.DateTimeOffset;
-                case "NEWID": return SqlTipi.Guid;
-                case "DATEFROMPARTS": case "EOMONTH": return SqlTipi.Date;
-                case "CAST": case "TRY_CAST":
+                case "CAST":
                 {
                     int a = Tsql.UstDuzeyBul(ic, 0, "AS");
                     return a < 0 ? null : SqlTipi.Coz(TipMetni(ic.Skip(a + 1)));
                 }
-                case "CONVERT": case "TRY_CONVERT": return SqlTipi.Coz(TipMetni(argumanlar[0]));
                 case "DATEADD": return argumanlar.Count == 3 ? Ipucu(argumanlar[2], hedefTablo) ?? SqlTipi.DateTime2 : null;
-                case "MAX": case "MIN": case "ISNULL": case "COALESCE": case "ABS": case "ROUND": case "FLOOR": case "CEILING":
-                case "SUM": case "AVG": case "NULLIF":
-                {
-                    var tip = Ipucu(argumanlar[0].Where(p => !p.IsAny("DISTINCT")).ToList(), hedefTablo);
-                    if (tip == null && argumanlar.Count > 1) tip = Ipucu(argumanlar[1], hedefTablo);
-                    if (tip is { Tur: TipTuru.Decimal } && x.Deger.Equals("SUM", StringComparison.OrdinalIgnoreCase)) tip = tip with { Duyarlik = 38 };
-                    if (tip is { Tur: TipTuru.SmallInt or TipTuru.TinyInt } && x.Deger.ToUpperInvariant() is "SUM" or "AVG") tip = SqlTipi.Int;
-                    return tip;
-                }
-                case "IIF": return argumanlar.Count == 3 ? Ipucu(argumanlar[1], hedefTablo) ?? Ipucu(argumanlar[2], hedefTablo) : null;
-                case "UPPER": case "LOWER": case "LTRIM": case "RTRIM": case "TRIM": case "SUBSTRING": case "LEFT": case "RIGHT": case "REPLACE":
-                case "CONCAT": case "DB_NAME": case "OBJECT_NAME": case "SUSER_SNAME": case "ERROR_MESSAGE": case "FORMAT": case "STRING_AGG": case "REPLICATE":
-                    return SqlTipi.NVarChar;
+                case "MAX": case "SUM": return Ipucu(argumanlar[0], hedefTablo);
             }
             return null;
         }
@@ -557,44 +400,6 @@ public sealed partial class Oturum : IDisposable
 
     // ---------------- Değişkenler ----------------
 
-    private void Bildir(List<Tok> t)
-    {
-        foreach (var oge in Tsql.VirgulleBol(t.Skip(1).ToList()))
-        {
-            if (oge.Count < 2 || oge[0].Tur != TT.Degisken) throw Desteklenmiyor(t);
-            int i = 1;
-            if (oge[i].Is("AS")) i++;
-            if (oge[i].Is("TABLE") || oge[i].Is("CURSOR")) throw Desteklenmiyor(t);
-            int esit = oge.FindIndex(i, p => p.Op("="));
-            var tip = SqlTipi.Coz(TipMetni(oge.Skip(i).Take((esit < 0 ? oge.Count : esit) - i)));
-            object? deger = null;
-            if (esit > 0) deger = Deger(oge.Skip(esit + 1).ToList());
-            _degiskenler[oge[0].Deger.ToLowerInvariant()] = (tip != null && deger != null ? SqlTipi.Saklanacak(tip.Donustur(deger)) : deger, tip);
-        }
-    }
-
-    private void Ata(List<Tok> t)
-    {
-        if (t.Count > 1 && t[1].Tur == TT.Degisken)
-        {
-            var ad = t[1].Deger.ToLowerInvariant();
-            var op = t[2].Deger;
-            var ifade = t.Skip(3).ToList();
-            if (op.Length == 2) // +=, -= …
-                ifade = new List<Tok> { t[1], new Tok(TT.Isaret, op[..1]), new Tok(TT.Isaret, "(") }.Concat(ifade).Append(new Tok(TT.Isaret, ")")).ToList();
-            DegiskenYaz(ad, Deger(ifade));
-            return;
-        }
-        if (t.Count > 2 && t[1].Is("NOCOUNT")) { _nocount = t[2].Is("ON"); return; }
-        // SET XACT_ABORT/ANSI_NULLS/QUOTED_IDENTIFIER/TRANSACTION ISOLATION LEVEL/DATEFORMAT …: etkisiz.
-    }
-
-    private void DegiskenYaz(string ad, object? deger)
-    {
-        if (!_degiskenler.TryGetValue(ad, out var v)) throw new TsqlHatasi(137, $"Must declare the scalar variable \"{ad}\".");
-        _degiskenler[ad] = (v.Tip != null && deger != null ? SqlTipi.Saklanacak(v.Tip.Donustur(deger)) : deger, v.Tip);
-    }
-
     /// <summary>Bir ifadeyi (FROM'suz) değerlendirir.</summary>
     private object? Deger(List<Tok> ifade)
     {
@@ -617,7 +422,6 @@ public sealed partial class Oturum : IDisposable
                 _degiskenler = new(StringComparer.OrdinalIgnoreCase);
                 foreach (var d in Tsql.Ayir(Tsql.Parcala(metin))) Yurut(d);
             }
-            catch (DonusIstisnasi) { }
             finally
             {
                 _degiskenler = eskiDeg;
@@ -626,20 +430,6 @@ public sealed partial class Oturum : IDisposable
             return;
         }
         var ad = t.Count > 1 ? t[1].Deger : "";
-        if (ad.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-        {
-            var a = Tsql.VirgulleBol(t.Skip(2).ToList());
-            var metin = Convert.ToString(Deger(a[0]), CultureInfo.InvariantCulture) ?? "";
-            var p = new Dictionary<string, (object?, SqlTipi?)>(StringComparer.OrdinalIgnoreCase);
-            var bildirimler = a.Count > 1 ? Tsql.VirgulleBol(Tsql.Parcala(Convert.ToString(Deger(a[1]), CultureInfo.InvariantCulture) ?? "")) : [];
-            foreach (var b in bildirimler.Where(b => b.Count > 1)) p[b[0].Deger] = (null, SqlTipi.Coz(TipMetni(b.Skip(1))));
-            foreach (var x in a.Skip(2))
-                if (x.Count > 2 && x[0].Tur == TT.Degisken && x[1].Op("=")) p[x[0].Deger] = (Deger(x.Skip(2).ToList()), p.GetValueOrDefault(x[0].Deger).Item2);
-            var eski = _degiskenler;
-            try { Calistir(metin, p); }
-            finally { _degiskenler = eski; }
-            return;
-        }
         throw new TsqlHatasi(2812, $"Could not find stored procedure '{ad}'.");
     }
 
@@ -653,7 +443,6 @@ public sealed partial class Oturum : IDisposable
         var eski = Veritabani;
         _c.Dispose();
         _ekli.Clear();
-        _geciciler.Clear();
         _c = _depo.Ac(gercek);
         Veritabani = gercek;
         if (bildir) _cikti.VeritabaniDegisti(gercek, eski);
@@ -666,8 +455,6 @@ public sealed partial class Oturum : IDisposable
         if (sema == null) return [];
         return Meta.Tablolar(_c, sema);
     }
-
-    public bool GeciciVar(string ad) => _geciciler.Contains(ad);
 
     /// <summary>Veritabanının bu bağlantıdaki şema adı: geçerli için "main", diğerleri ekleyerek.</summary>
     private string? Sema(string? db)

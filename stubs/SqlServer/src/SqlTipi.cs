@@ -58,27 +58,6 @@ public sealed record SqlTipi(TipTuru Tur, int Uzunluk = 0, byte Duyarlik = 18, b
     public bool MetinMi => Tur == TipTuru.NVarChar;
     public bool TamsayiMi => Tur is TipTuru.Int or TipTuru.BigInt or TipTuru.SmallInt or TipTuru.TinyInt;
 
-    /// <summary>sys.columns için: system_type_id, ad, max_length.</summary>
-    public (int Id, string Ad, int Uzunluk) SistemBilgisi() => Tur switch
-    {
-        TipTuru.Int => (56, "int", 4),
-        TipTuru.BigInt => (127, "bigint", 8),
-        TipTuru.SmallInt => (52, "smallint", 2),
-        TipTuru.TinyInt => (48, "tinyint", 1),
-        TipTuru.Bit => (104, "bit", 1),
-        TipTuru.Float => (62, "float", 8),
-        TipTuru.Real => (59, "real", 4),
-        TipTuru.Decimal => (106, "decimal", 17),
-        TipTuru.NVarChar => (231, "nvarchar", Uzunluk < 0 ? -1 : Uzunluk * 2),
-        TipTuru.VarBinary => (165, "varbinary", Uzunluk),
-        TipTuru.DateTime2 => (42, "datetime2", 8),
-        TipTuru.DateTime => (61, "datetime", 8),
-        TipTuru.Date => (40, "date", 3),
-        TipTuru.DateTimeOffset => (43, "datetimeoffset", 10),
-        TipTuru.Time => (41, "time", 5),
-        _ => (36, "uniqueidentifier", 16),
-    };
-
     // ---- SQLite'ta saklanan değer ----
 
     /// <summary>Bir CLR değerini SQLite'ta saklanacak biçime çevirir (tarihler ortak metin biçiminde).</summary>
