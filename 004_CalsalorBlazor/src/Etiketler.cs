@@ -44,6 +44,52 @@ public sealed record CalsalorGridEtiketleri
     /// <summary>{0} = görünüm adı.</summary>
     public string GorunumSilOnay { get; init; } = "'{0}' görünümü silinsin mi?";
     public string GorunumSil { get; init; } = "Sil";
+
+    /// <summary>Grid.* anahtarlarından; kaynakta olmayan anahtar varsayılanı korur.</summary>
+    public static CalsalorGridEtiketleri Coz(IStringLocalizer L) => new()
+    {
+        Grupla = Yerel.Al(L, "Grid.Group", Varsayilan.Grupla),
+        Kolonlar = Yerel.Al(L, "Grid.Columns", Varsayilan.Kolonlar),
+        Gruplama = Yerel.Al(L, "Grid.Grouping", Varsayilan.Gruplama),
+        GruplamaIpucu = Yerel.Al(L, "Grid.GroupHint", Varsayilan.GruplamaIpucu),
+        GrupCipBaslik = Yerel.Al(L, "Grid.GroupChipTitle", Varsayilan.GrupCipBaslik),
+        Genislet = Yerel.Al(L, "Grid.ExpandAll", Varsayilan.Genislet),
+        Daralt = Yerel.Al(L, "Grid.CollapseAll", Varsayilan.Daralt),
+        ExcelDuz = Yerel.Al(L, "Grid.ExcelFlat", Varsayilan.ExcelDuz),
+        ExcelGrup = Yerel.Al(L, "Grid.ExcelGrouped", Varsayilan.ExcelGrup),
+        Yazdir = Yerel.Al(L, "Grid.Print", Varsayilan.Yazdir),
+        Kayit = Yerel.Al(L, "Grid.Records", Varsayilan.Kayit),
+        Filtre = Yerel.Al(L, "Grid.Filter", Varsayilan.Filtre),
+        GenelToplam = Yerel.Al(L, "Grid.GrandTotal", Varsayilan.GenelToplam),
+        Tumu = Yerel.Al(L, "Grid.All", Varsayilan.Tumu),
+        Bos = Yerel.Al(L, "Grid.Empty", Varsayilan.Bos),
+        SetFiltre = Yerel.Al(L, "Grid.SetFilter", Varsayilan.SetFiltre),
+        TarihBas = Yerel.Al(L, "Grid.DateFrom", Varsayilan.TarihBas),
+        TarihBit = Yerel.Al(L, "Grid.DateTo", Varsayilan.TarihBit),
+        TarihFiltre = Yerel.Al(L, "Grid.DateFilter", Varsayilan.TarihFiltre),
+        TarihTemizle = Yerel.Al(L, "Grid.DateClear", Varsayilan.TarihTemizle),
+        Ara = Yerel.Al(L, "Grid.Search", Varsayilan.Ara),
+        Gorunumler = Yerel.Al(L, "Grid.Views", Varsayilan.Gorunumler),
+        GorunumYok = Yerel.Al(L, "Grid.NoViews", Varsayilan.GorunumYok),
+        GorunumKaydet = Yerel.Al(L, "Grid.SaveView", Varsayilan.GorunumKaydet),
+        GorunumFarkliKaydet = Yerel.Al(L, "Grid.SaveViewAs", Varsayilan.GorunumFarkliKaydet),
+        GorunumAdi = Yerel.Al(L, "Grid.ViewName", Varsayilan.GorunumAdi),
+        GorunumAdlandir = Yerel.Al(L, "Grid.RenameView", Varsayilan.GorunumAdlandir),
+        GorunumVarsayilan = Yerel.Al(L, "Grid.DefaultView", Varsayilan.GorunumVarsayilan),
+        GorunumSifirla = Yerel.Al(L, "Grid.ResetView", Varsayilan.GorunumSifirla),
+        Tamam = Yerel.Al(L, "Common.Ok", Varsayilan.Tamam),
+        Vazgec = Yerel.Al(L, "Common.Cancel", Varsayilan.Vazgec),
+        GorunumHata = Yerel.Al(L, "Grid.ViewError", Varsayilan.GorunumHata),
+        GorunumAdCakisma = Yerel.Al(L, "Grid.ViewNameTaken", Varsayilan.GorunumAdCakisma),
+        GorunumSilOnay = Yerel.Al(L, "Grid.DeleteViewConfirm", Varsayilan.GorunumSilOnay),
+        GorunumSil = Yerel.Al(L, "Grid.DeleteView", Varsayilan.GorunumSil),
+    };
+}
+
+/// <summary>Grid etiketlerini uygulamanın yerelleştiricisinden (Grid.* anahtarları) veren DI kaynağı.</summary>
+public sealed class CalsalorYerelGridEtiketKaynagi(IStringLocalizer L) : ICalsalorGridEtiketKaynagi
+{
+    public CalsalorGridEtiketleri Getir() => CalsalorGridEtiketleri.Coz(L);
 }
 
 /// <summary>Hızlı tarih aralığı etiketleri.</summary>

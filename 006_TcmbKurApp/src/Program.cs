@@ -138,6 +138,7 @@ builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddCalsalorMarka();
 builder.Services.AddCalsalorSqlGridSablonDeposu(sp => sp.GetRequiredService<DbOptions>().ConnectionString, "TCMBKUR");
+builder.Services.AddScoped<ICalsalorGridEtiketKaynagi>(sp => new CalsalorYerelGridEtiketKaynagi(sp.GetRequiredService<Microsoft.Extensions.Localization.IStringLocalizer<TcmbKur.App.Resources.AppStrings>>()));
 } // kurulum.Hazir (kimlik doğrulama + etkileşimli UI)
 
 if (OperatingSystem.IsWindows())

@@ -23,7 +23,7 @@ window.calsalorDate = (function () {
                 el.addEventListener('change', el.__calsalorYedek);
                 return;
             }
-            var tr = window.flatpickr.l10ns && window.flatpickr.l10ns.tr;
+            var tr = /^tr/i.test(document.documentElement.lang || 'tr') && window.flatpickr.l10ns && window.flatpickr.l10ns.tr;
             window.flatpickr(el, {
                 locale: tr || 'default',
                 dateFormat: 'd.m.Y',
