@@ -1,4 +1,3 @@
-using System.Text;
 using Microsoft.Data.SqlClient;
 using SqlServerStandIn;
 using Erp.Tcmb;
@@ -9,17 +8,6 @@ using TcmbKur.Core.Logo;
 using TcmbKur.Core.Security;
 
 namespace TcmbKur.Core.Tests;
-
-/// <summary>"k:" önekli base64 koruyucu; önek yoksa çözülemez.</summary>
-file sealed class DuzKoruyucu : ISecretProtector
-{
-    public string Protect(string plaintext) => "k:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(plaintext));
-    public SirCozum Coz(string protectedValue, string anahtarAdi) =>
-        string.IsNullOrEmpty(protectedValue) ? SirCozum.Yok
-        : protectedValue.StartsWith("k:") ? SirCozum.Basarili(Unprotect(protectedValue))
-        : SirCozum.Cozulemedi;
-    public string Unprotect(string protectedValue) => Encoding.UTF8.GetString(Convert.FromBase64String(protectedValue[2..]));
-}
 
 /// <summary>SQL Server yerine geçen sunucu; her sınama kendi veritabanını açar.</summary>
 public sealed class CoreVeriSunucusu : IDisposable
@@ -101,7 +89,7 @@ public class CoreVeriTests(CoreVeriSunucusu sunucu) : IClassFixture<CoreVeriSunu
     public void Ayarlar_duz_ve_korumali_olarak_gidip_gelir()
     {
         var depo = new ConfigStore(sunucu.YeniVeritabani());
-        var ayar = new RuntimeSettings(depo, new DuzKoruyucu());
+        var ayar = new RuntimeSettings(depo, new OnekKoruyucu());
         ayar.SetString("Smtp.Host", "posta.firma.local");
         ayar.SetString("Smtp.Host", "posta2.firma.local");
         ayar.SetInt("Smtp.Port", 465);

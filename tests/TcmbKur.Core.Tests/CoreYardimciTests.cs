@@ -13,8 +13,8 @@ using TcmbKur.Core.Security;
 
 namespace TcmbKur.Core.Tests;
 
-/// <summary>Bellekte ayar deposu (yalnız bu dosyanın sınamaları için).</summary>
-file sealed class BellekDepo : IConfigStore
+/// <summary>Bellekte ayar deposu (bu projenin sınamaları için).</summary>
+internal sealed class BellekDepo : IConfigStore
 {
     public readonly Dictionary<string, (string? Deger, string? Korunan)> Satirlar = new();
     public string? Get(string key) => Satirlar.TryGetValue(key, out var s) ? s.Deger : null;
@@ -26,7 +26,7 @@ file sealed class BellekDepo : IConfigStore
 }
 
 /// <summary>"k:" önekli base64 koruyucu; önek yoksa çözülemez.</summary>
-file sealed class OnekKoruyucu : ISecretProtector
+internal sealed class OnekKoruyucu : ISecretProtector
 {
     public string Protect(string plaintext) => "k:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(plaintext));
     public SirCozum Coz(string protectedValue, string anahtarAdi) =>
@@ -36,7 +36,7 @@ file sealed class OnekKoruyucu : ISecretProtector
     public string Unprotect(string protectedValue) => Encoding.UTF8.GetString(Convert.FromBase64String(protectedValue[2..]));
 }
 
-file static class Ornek
+internal static class Ornek
 {
     public static (RuntimeSettings Ayar, BellekDepo Depo) Ayarlar()
     {

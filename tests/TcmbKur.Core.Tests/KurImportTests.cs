@@ -224,11 +224,11 @@ public sealed class KurImportTests : IAsyncLifetime
             var tcmb = new TcmbHttpClient(new HttpClient(el) { Timeout = TimeSpan.FromSeconds(10) });
             Servis = new KurImportService(tcmb, Arsiv, Ayar, _ => Yazici, new SahteMailci(), Kapi,
                 new SabitSaat(simdi ?? new DateTime(2025, 3, 17, 9, 0, 0)), NullLogger<KurImportService>.Instance);
-            var smtp = new RuntimeSettings(new BellekAyar(new()
-            {
-                ["Smtp.Host"] = "127.0.0.1", ["Smtp.Port"] = Smtp.Configuration.Port.ToString(),
-                ["Smtp.Guvenlik"] = "yok", ["Smtp.FromAddress"] = "tcmbkur@example.com",
-            }), new SirsizKoruyucu());
+            var (smtp, _) = Ornek.Ayarlar();
+            smtp.SetString("Smtp.Host", "127.0.0.1");
+            smtp.SetString("Smtp.Port", Smtp.Configuration.Port.ToString());
+            smtp.SetString("Smtp.Guvenlik", "yok");
+            smtp.SetString("Smtp.FromAddress", "tcmbkur@example.com");
             Kontrol = new KurKontrolService(Ayar, tcmb, _ => Yazici, Arsiv, Servis, new MailKitEmailSender(smtp), Arsiv,
                 NullLogger<KurKontrolService>.Instance);
         }
@@ -292,23 +292,6 @@ public sealed class KurImportTests : IAsyncLifetime
     {
         public Task<(string Durum, string? Hata)> GonderAsync(KurCalismaSonucu sonuc, CancellationToken ct) =>
             Task.FromResult<(string, string?)>(("Gönderildi", null));
-    }
-
-    private sealed class BellekAyar(Dictionary<string, string?> d) : IConfigStore
-    {
-        public string? Get(string key) => d.GetValueOrDefault(key);
-        public string? GetProtected(string key) => null;
-        public void Set(string key, string value) => d[key] = value;
-        public void SetProtected(string key, string protectedValue) { }
-        public int Delete(string key) => d.Remove(key) ? 1 : 0;
-        public Dictionary<string, string?> GetAll() => new(d);
-    }
-
-    private sealed class SirsizKoruyucu : ISecretProtector
-    {
-        public string Protect(string plaintext) => throw new NotSupportedException();
-        public SirCozum Coz(string protectedValue, string anahtarAdi) => SirCozum.Yok;
-        public string Unprotect(string protectedValue) => throw new NotSupportedException();
     }
 
     /// <summary>Lisans kapısı: her zaman reddeder; <see cref="Birak"/> gelene dek bekletebilir.</summary>
