@@ -16,11 +16,18 @@ public interface IOfflineStore
     CevrimdisiIceAktarma IceAktar(byte[] icerik);
 }
 
-/// <summary>Doğrulanmış bir çevrimdışı lisans.</summary>
-public sealed class OfflineLicense(OfflineLicensePayload payload, bool fingerprintMatches)
+/// <summary>Doğrulanmış bir çevrimdışı lisans. Yalnız imza doğrulaması üretir; bu stand-in'de hiçbir
+/// dosya doğrulanmadığından dışarıdan kurulamaz.</summary>
+public sealed class OfflineLicense
 {
-    public OfflineLicensePayload Payload { get; } = payload;
-    public bool FingerprintMatches { get; } = fingerprintMatches;
+    internal OfflineLicense(OfflineLicensePayload payload, bool fingerprintMatches)
+    {
+        Payload = payload;
+        FingerprintMatches = fingerprintMatches;
+    }
+
+    public OfflineLicensePayload Payload { get; }
+    public bool FingerprintMatches { get; }
 }
 
 /// <summary>Lisans dosyasının diskteki biçimi: imzalı içerik.</summary>
