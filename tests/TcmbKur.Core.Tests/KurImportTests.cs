@@ -117,6 +117,7 @@ public sealed class KurImportTests : IAsyncLifetime
 
         Assert.Equal(KurTaniTuru.BultenYok, s.Ozet.Tani);
         Assert.Contains("Erken çekim", s.Ozet.Hata);
+        Assert.Null(s.Bulten); // posta "indirildi ama Logo'ya aktarılamadı" demesin
         Assert.Empty(d.Yazici.Yazimlar);
         Directory.Delete(klasor, true);
     }
@@ -157,7 +158,6 @@ public sealed class KurImportTests : IAsyncLifetime
     [Theory]
     [InlineData(false, false, "USD,JPY")]
     [InlineData(true, true, "USD,JPY")]
-    [InlineData(false, false, "")] // seçim boş: bültendeki bütün kodlar beklenir
     public async Task Kontrol_EksikKurlariBildirir(bool eksikseCek, bool cekimDenendi, string kodlar)
     {
         var d = new Dunya(_vekil, Ayar(eksikseCek: eksikseCek, kodlar: kodlar));
@@ -169,7 +169,7 @@ public sealed class KurImportTests : IAsyncLifetime
 
         Assert.Equal("Eksik", k.Durum);
         Assert.Equal(1, k.Logo.EksikSayisi);
-        Assert.Equal(kodlar.Length > 0 ? "USD,JPY" : "USD,EUR,GBP,JPY", string.Join(",", k.Logo.Tablolar[0].Beklenen));
+        Assert.Equal(kodlar, string.Join(",", k.Logo.Tablolar[0].Beklenen));
         Assert.Equal("Gönderildi", k.MailDurumu);
         Assert.Same(k, Assert.Single(d.Arsiv.Kontroller));
         // Kontrol raporu ürünün SMTP göndericisiyle süreç içi SMTP sunucusuna gider.
@@ -180,6 +180,23 @@ public sealed class KurImportTests : IAsyncLifetime
         // Çekim lisans denetiminde reddedilir: neden kontrolün uyarısında kalır.
         Assert.Equal(cekimDenendi, d.Arsiv.Bitenler.Values.Any(o => o.Tani == KurTaniTuru.Lisans));
         Assert.Equal(cekimDenendi, k.Logo.Uyarilar.Any(u => u.Metin.StartsWith("Eksik kurlar çekilemedi")));
+    }
+
+    [Fact]
+    public async Task Kontrol_SecimBossaAktarimGibiXdrBeklenmez()
+    {
+        // Seçim boş: 13.03 hedefinin bülteninde (12.03, XDR eklenmiş) aktarımın yazdığı kodlar beklenir; XDR değil.
+        var klasor = Directory.CreateTempSubdirectory("tcmb-").FullName;
+        File.WriteAllText(Path.Combine(klasor, "12032025.xml"), File.ReadAllText(Path.Combine(Bultenler, "12032025.xml"))
+            .Replace("</Tarih_Date>", "<Currency Kod=\"XDR\"><Unit>1</Unit><ForexBuying>48.9</ForexBuying></Currency></Tarih_Date>"));
+        await using var vekil = TcmbVekili.Baslat(klasor);
+        var d = new Dunya(vekil, Ayar(eksikseCek: false, kodlar: ""));
+
+        var k = await d.Kontrol.CalistirAsync(new DateOnly(2025, 3, 13), "ali");
+
+        Assert.Equal("Tam", k.Durum);
+        Assert.Equal("USD,EUR,GBP,JPY", string.Join(",", k.Logo.Tablolar[0].Beklenen));
+        Directory.Delete(klasor, true);
     }
 
     // ---- Yardımcılar

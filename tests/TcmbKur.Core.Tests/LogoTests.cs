@@ -50,6 +50,9 @@ public sealed class LogoTests : IClassFixture<CoreVeriSunucusu>
     {
         var w = Yazici();
         Assert.Empty(await w.TestAsync(default));
+        // Bağlanamayan test "tablo eksik" listesi değil, hata verir.
+        await Assert.ThrowsAsync<SqlException>(() => new LogoExchangeWriter(
+            new SqlConnectionStringBuilder(_cs) { Password = "yanlis" }.ConnectionString, null).TestAsync(default));
         var firmalar = await w.FirmalariListeleAsync(default);
         Assert.Equal([(1, true), (3, true), (12, false)], firmalar.Select(f => (f.Nr, f.ExchangeTablosuVar)));
         Assert.Equal("ÖRNEK TİCARET", firmalar[0].Ad);

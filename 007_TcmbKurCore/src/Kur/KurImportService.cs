@@ -124,6 +124,12 @@ public sealed class KurImportService
             return await BitirAsync(id, istek, Hatali($"Lisans denetlenemedi: {ex.Message}", KurTaniTuru.Lisans),
                 null, [], ct);
         }
+        catch (OperationCanceledException)
+        {
+            // Kapanışta çalışma "sürüyor" kalmasın (LisansliAsync'teki gibi).
+            _arsiv.CalismaBitir(id, Hatali("Çalışma iptal edildi.", KurTaniTuru.Kusur));
+            throw;
+        }
         return await LisansliAsync(id, istek, a, ct);
     }
 
@@ -166,7 +172,7 @@ public sealed class KurImportService
             var deger = BultenTakvimi.Degerlendir(hedef, bulten.Tarih, Simdi, a.BultenAyniGun);
             if (deger.Engelle && a.ErkenCekimEngelle)
                 return await BitirAsync(id, istek, Hatali(deger.Uyari!, KurTaniTuru.BultenYok, bulten, cekilen.Url),
-                    bulten, [], ct);
+                    null, [], ct);
             if (deger.Uyari is { } u)
                 uyarilar.Add(new Uyari(u));
 

@@ -92,7 +92,7 @@ public sealed class KurKontrolService
         CancellationToken ct) =>
         _logo(a.LogoConnectionString).KontrolAsync(hedef, kodlar, a.FirmaNolari, a.DailyYaz, ct);
 
-    /// <summary>Beklenen kodlar: seçim boşsa hedef günün bültenindeki bütün kodlar (aktarımdaki gibi aranır).</summary>
+    /// <summary>Beklenen kodlar: seçim boşsa hedef günün bültenindeki, aktarımın yazdığı (XDR dışı) kodlar.</summary>
     private async Task<IReadOnlyList<string>> KodlarAsync(KurAyarlari a, DateOnly hedef, CancellationToken ct)
     {
         if (a.Kodlar.Count > 0)
@@ -100,7 +100,7 @@ public sealed class KurKontrolService
         var b = await _tcmb.FetchForTargetAsync(a.BultenAyniGun ? hedef.AddDays(1) : hedef, a.LookbackDays, ct)
                 ?? throw new InvalidOperationException(
                     $"{hedef:dd.MM.yyyy} için TCMB bülteni bulunamadı; beklenen kurlar bilinmiyor.");
-        return b.Bulten.Kurlar.Select(k => k.Kod).ToList();
+        return b.Bulten.Kurlar.Where(k => a.KodSecili(k.Kod)).Select(k => k.Kod).ToList();
     }
 
     /// <summary>Kontrol raporu: e-posta kapalıysa "Kapalı", yalnız eksikte bildirim istenip tamsa "Atlandı".</summary>

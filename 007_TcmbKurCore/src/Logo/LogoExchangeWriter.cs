@@ -39,9 +39,10 @@ public sealed class LogoExchangeWriter : ILogoExchangeWriter
     public async Task<IReadOnlyList<string>> TestAsync(CancellationToken ct)
     {
         var sorunlar = new List<string>();
+        // Bağlantı kurulamazsa istisna çağırana gider (sayfa "bağlantı testi başarısız" der).
+        await using var con = await LogoSql.AcAsync(_cs, ct);
         try
         {
-            await using var con = await LogoSql.AcAsync(_cs, ct);
             var tablolar = await LogoSql.TablolarAsync(con, ct);
             foreach (var t in new[] { "L_CAPIFIRM", "L_CAPIUSER", "L_CURRENCYLIST", GenelTablo })
                 if (!tablolar.Contains(t)) sorunlar.Add($"{t} tablosu bulunamadı.");
