@@ -53,6 +53,13 @@ public sealed class LogoServisTests : IClassFixture<LogoServisSunucusu>
         _ayar = new SabitAyar(new KurAyarlari { LogoConnectionString = _logo, FirmaNolari = [1], LogoKullaniciNo = 1 });
     }
 
+    private LogoTabloIdOgrenmeService Ogrenme(LogoTabloIdDeposu depo, string acik) => new(_ayar, cs => new LogoKurOkuyucu(cs, null), depo,
+        new ConfigurationBuilder().AddInMemoryCollection([new(LogoTabloIdOgrenmeService.AnahtarAcik, acik)]).Build(),
+        NullLogger<LogoTabloIdOgrenmeService>.Instance);
+
+    private LogoDefterTamamlamaService Tamamlama(LogoTabloIdOgrenmeService ogrenme)
+        => new(_arsiv, _ayar, Yazici, ogrenme, NullLogger<LogoDefterTamamlamaService>.Instance);
+
     private static string OrnekDosya()
     {
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
@@ -107,7 +114,7 @@ public sealed class LogoServisTests : IClassFixture<LogoServisSunucusu>
     public async Task Gecmis_tamamlama_onizler_ve_bilinen_tablonun_gecmisini_yazar()
     {
         await CalismaAsync();
-        var servis = new LogoDefterTamamlamaService(_arsiv, _ayar, Yazici, NullLogger<LogoDefterTamamlamaService>.Instance);
+        var servis = Tamamlama(Ogrenme(new LogoTabloIdDeposu(Path.Combine(_s.Klasor, Guid.NewGuid().ToString("N"))), "false"));
 
         var (onizleme, isler) = servis.Onizle();
         Assert.Equal((true, 1, 1), (onizleme.Yapilabilir, onizleme.Yazilabilir, onizleme.Atlanan));
@@ -137,15 +144,18 @@ public sealed class LogoServisTests : IClassFixture<LogoServisSunucusu>
             await cmd.ExecuteNonQueryAsync();
         }
         var depo = new LogoTabloIdDeposu(Path.Combine(_s.Klasor, Guid.NewGuid().ToString("N")));
-        LogoTabloIdOgrenmeService Servis(string acik) => new(_ayar, cs => new LogoKurOkuyucu(cs, null), depo,
-            new ConfigurationBuilder().AddInMemoryCollection([new(LogoTabloIdOgrenmeService.AnahtarAcik, acik)]).Build(),
-            NullLogger<LogoTabloIdOgrenmeService>.Instance);
+        LogoTabloIdOgrenmeService Servis(string acik) => Ogrenme(depo, acik);
 
         var sonuc = await Servis("true").OgrenAsync("LG_EXCHANGE_001", lref, baslangic);
         Assert.Equal(LogoTabloIdOgrenmeDurumu.Ogrenildi, sonuc.Durum);
         Servis("true").Kaydet(sonuc.Kanit!);
 
         Assert.Equal(420, depo.Harita()["LG_EXCHANGE_001"]);
+        // The learned id gives the firm table's write a back-fill job, but only while learning is on.
+        var (onizleme, isler) = Tamamlama(Servis("true")).Onizle();
+        Assert.Equal((2, 0), (onizleme.Yazilabilir, onizleme.Atlanan));
+        Assert.Contains(isler, i => (i.TabloId, i.DataRef) == (420, lref));
+        Assert.Equal(1, Tamamlama(Servis("false")).Onizle().Onizleme.Yazilabilir);
         await Assert.ThrowsAsync<InvalidOperationException>(() => Servis("false").OgrenAsync("LG_EXCHANGE_001", lref, baslangic));
     }
 }

@@ -10,12 +10,14 @@ public sealed class LogoTests : IClassFixture<CoreVeriSunucusu>
 {
     private static readonly DateOnly Gun = new(2024, 3, 15);
     private readonly string _cs;
+    private readonly string _dosya;
 
     public LogoTests(CoreVeriSunucusu s)
     {
         var db = "LOGO_" + Guid.NewGuid().ToString("N")[..8];
         s.Sunucu.Yukle(db, CoreVeriSunucusu.OrnekDosya());
         _cs = s.Sunucu.BaglantiDizesi(db);
+        _dosya = s.Sunucu.Depo.Dosya(db);
     }
 
     private LogoExchangeWriter Yazici() => new(_cs, null);
@@ -60,6 +62,12 @@ public sealed class LogoTests : IClassFixture<CoreVeriSunucusu>
         var kaynak = await Okuyucu().KurKaynaklariAsync(default);
         Assert.Equal("USEDAILYEXCHANGE", kaynak.Sutun);
         Assert.Equal([LogoKurKaynagi.Firma, LogoKurKaynagi.Ortak, LogoKurKaynagi.Ortak], kaynak.Firmalar.Select(f => f.Kaynak));
+
+        // A login that may not write (the stand-in opens a read-only database file read-only) gets a line per missing right.
+        File.SetAttributes(_dosya, FileAttributes.ReadOnly);
+        var salt = new LogoExchangeWriter(new SqlConnectionStringBuilder(_cs) { Pooling = false }.ConnectionString, null);
+        Assert.Equal(["LG_EXCHANGE_001: INSERT izni yok.", "LG_EXCHANGE_001: UPDATE izni yok.", "LG_EXCHANGE_003: INSERT izni yok.",
+            "LG_EXCHANGE_003: UPDATE izni yok.", "L_DAILYEXCHANGES: INSERT izni yok.", "L_DAILYEXCHANGES: UPDATE izni yok."], await salt.TestAsync(default));
     }
 
     [Fact]
@@ -153,7 +161,8 @@ public sealed class LogoTests : IClassFixture<CoreVeriSunucusu>
         // 14 Mart bülteni 15 Mart'ın kurudur; 20 gün sonrasına yakın bülten yoktur.
         var bulten = Gun.AddDays(-1);
         KurSatirKaydi A(string kod, decimal da, int birim = 1) => new(bulten, kod, kod, birim, da, da + 0.1m, da - 0.1m, da + 0.2m, 0);
-        var arsiv = new[] { A("USD", 32m), A("EUR", 35m), A("GBP", 40m), A("CHF", 21m, 100), A("XYZ", 1m) };
+        // Friday's bulletin is Monday's rate, not Saturday's.
+        var arsiv = new[] { A("USD", 32m), A("EUR", 35m), A("GBP", 40m), A("CHF", 21m, 100), A("XYZ", 1m), A("USD", 32m) with { BultenTarihi = Gun } };
         var w = Yazici();
         await w.YazAsync(Istek([Kur("USD", 32, 32.1, 31.9, 32.2), Kur("EUR", 35, 35.1, 31.9, 35.2), Kur("CHF", 0.21, 0.211, 0.209, 0.212)], [1]), default);
         await w.YazAsync(Istek([Kur("USD", 33, 33, 33, 33)], [1]) with { HedefTarih = Gun.AddDays(20) }, default);
@@ -177,8 +186,10 @@ public sealed class LogoTests : IClassFixture<CoreVeriSunucusu>
         Assert.Equal(LogoKurDurum.Tanimsiz, durum[("XYZ", Gun)].Durum);
         Assert.Equal(LogoKurDurum.ArsivdeYok, durum[("USD", Gun.AddDays(20))].Durum);
         Assert.Equal(bulten, durum[("USD", Gun)].BultenTarihi);
+        Assert.Equal((LogoKurDurum.Yazilmamis, Gun), (durum[("USD", Gun.AddDays(3))].Durum, durum[("USD", Gun.AddDays(3))].BultenTarihi));
+        Assert.DoesNotContain(("USD", Gun.AddDays(1)), durum.Keys);
         var ozet = LogoKurKiyas.Ozetle(satirlar);
-        Assert.Equal((2, 1, 1, 1, 1, 6, 4), (ozet.Yazilmis, ozet.DegerFarkli, ozet.Yazilmamis, ozet.ArsivdeYok, ozet.Tanimsiz, ozet.Toplam, ozet.Sorunlu));
+        Assert.Equal((2, 1, 2, 1, 1, 7, 5), (ozet.Yazilmis, ozet.DegerFarkli, ozet.Yazilmamis, ozet.ArsivdeYok, ozet.Tanimsiz, ozet.Toplam, ozet.Sorunlu));
     }
 
     [Fact]
@@ -237,8 +248,14 @@ public sealed class LogoTests : IClassFixture<CoreVeriSunucusu>
         Assert.Equal((tablo, 412, lref), (sonuc.Kanit!.Tablo, sonuc.Kanit.TabloId, sonuc.Kanit.Lref));
         Assert.Equal(LogoTabloIdOgrenmeDurumu.TabloTaninmiyor, LogoTabloIdOgrenme.Ogren("L_CAPIFIRM", lref, baslangic, adaylar, DateTimeOffset.Now).Durum);
 
-        var o = Okuyucu(new Dictionary<string, int> { [tablo] = 412 });
+        var harita = new Dictionary<string, int> { [tablo] = 412 };
+        var o = Okuyucu(harita);
         var kayit = (await o.OkuAsync([new LogoKurTablosu(1, "", tablo)], Gun, Gun, await o.SozlukOkuAsync(default), 10, default)).Single();
         Assert.Equal(new DateTime(2024, 3, 15, 11, 0, 0), kayit.Denetim.DegistirmeAni);
+
+        // A writer given the learned id files its own write to the firm table in the history.
+        await new LogoExchangeWriter(_cs, null, harita).YazAsync(Istek([Kur("EUR", 5, 6, 7, 8)], [1], kullanici: 1), default);
+        var eur = (await o.OkuAsync([new LogoKurTablosu(1, "", tablo)], Gun, Gun, await o.SozlukOkuAsync(default), 10, default)).Single(k => k.Kod == "EUR");
+        Assert.Equal((LogoDenetimKaynagi.Gecmis, 1), (eur.Denetim.Kaynak, eur.Denetim.EkleyenNo));
     }
 }

@@ -129,6 +129,13 @@ public static class TcmbKurRegistration
         // Kur ayarları
         services.AddSingleton<IKurAyarSaglayici, KurAyarOkuyucu>();
 
+        // The learned table-ID map is passed only when Okunan reports it as read; otherwise the
+        // reader and the writer get null. This is checked each time one is created.
+        static IReadOnlyDictionary<string, int>? OgrenilenHarita(IServiceProvider sp)
+            => LogoTabloIdOgrenmeService.Okunan(sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>())
+                ? sp.GetRequiredService<LogoTabloIdDeposu>().Harita()
+                : null;
+
         // Logo writer factory
         services.AddSingleton(sp =>
         {
@@ -137,7 +144,7 @@ public static class TcmbKurRegistration
             return new LogoWriterFactory(connStr =>
             {
                 var ilogger = sp.GetService<Microsoft.Extensions.Logging.ILogger<LogoExchangeWriter>>();
-                return new LogoExchangeWriter(connStr, ilogger);
+                return new LogoExchangeWriter(connStr, ilogger, OgrenilenHarita(sp));
             });
         });
 
@@ -145,15 +152,7 @@ public static class TcmbKurRegistration
 
         services.AddSingleton(sp =>
         {
-            return new LogoOkuyucuFactory(connStr =>
-            {
-                // The learned table-ID map is passed only when Okunan reports it as read;
-                // otherwise the reader gets null. This is checked each time a reader is created.
-                return new LogoKurOkuyucu(connStr,
-                    LogoTabloIdOgrenmeService.Okunan(sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>())
-                        ? sp.GetRequiredService<LogoTabloIdDeposu>().Harita()
-                        : null);
-            });
+            return new LogoOkuyucuFactory(connStr => new LogoKurOkuyucu(connStr, OgrenilenHarita(sp)));
         });
 
         services.AddSingleton<LogoTabloIdOgrenmeService>();

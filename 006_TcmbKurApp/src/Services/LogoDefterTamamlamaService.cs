@@ -15,17 +15,20 @@ public sealed class LogoDefterTamamlamaService
     private readonly KurArsivRepository _arsiv;
     private readonly IKurAyarSaglayici _ayarlar;
     private readonly LogoWriterFactory _writerFactory;
+    private readonly LogoTabloIdOgrenmeService _ogrenme;
     private readonly ILogger<LogoDefterTamamlamaService> _log;
 
     public LogoDefterTamamlamaService(
         KurArsivRepository arsiv,
         IKurAyarSaglayici ayarlar,
         LogoWriterFactory writerFactory,
+        LogoTabloIdOgrenmeService ogrenme,
         ILogger<LogoDefterTamamlamaService> log)
     {
         _arsiv = arsiv;
         _ayarlar = ayarlar;
         _writerFactory = writerFactory;
+        _ogrenme = ogrenme;
         _log = log;
     }
 
@@ -37,8 +40,9 @@ public sealed class LogoDefterTamamlamaService
         var ayarlar = _ayarlar.Oku();
         var adaylar = _arsiv.DefterAdaylari();
         // Jobs are worked out against today's local date, so the same candidates can give
-        // different jobs on another day.
-        var isler = LogoDefterYazim.GecmiseIsler(adaylar, DateOnly.FromDateTime(DateTime.Today));
+        // different jobs on another day. Learned TABLEIDs count only while learning is on.
+        var isler = LogoDefterYazim.GecmiseIsler(adaylar, DateOnly.FromDateTime(DateTime.Today),
+            _ogrenme.Kayitlar().ToDictionary(k => k.Key, k => k.Value.TabloId));
         // The candidate count and the job count are shown side by side, so the gap shows how many
         // candidates produced no job.
         var onizleme = LogoDefterYazim.Onizle(adaylar.Count, isler.Count, ayarlar.LogoKullaniciNo);

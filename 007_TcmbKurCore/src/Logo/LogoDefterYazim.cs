@@ -24,15 +24,16 @@ public sealed record LogoDefterOnizlemesi(bool Yapilabilir, LogoDefterEngeli Eng
 public static class LogoDefterYazim
 {
     /// <summary>
-    /// Sabit TABLEID'si bilinen tabloların yazımları için ekleme/güncelleme işi, geri alındıysa
+    /// TABLEID'si bilinen (sabit ya da <paramref name="ogrenilen"/>) tabloların yazımları için ekleme/güncelleme işi, geri alındıysa
     /// ayrıca geri alma işi; hepsi <paramref name="bugun"/> günü sonradan işlenmiş sayılır.
     /// </summary>
-    public static IReadOnlyList<LogoDefterIsi> GecmiseIsler(IReadOnlyList<KurDefterAdayi> adaylar, DateOnly bugun)
+    public static IReadOnlyList<LogoDefterIsi> GecmiseIsler(IReadOnlyList<KurDefterAdayi> adaylar, DateOnly bugun,
+        IReadOnlyDictionary<string, int>? ogrenilen = null)
     {
         var isler = new List<LogoDefterIsi>();
         foreach (var a in adaylar)
         {
-            if (LogoGecmis.TabloId(a.Yazim.Tablo) is not { } id) continue;
+            if (LogoGecmis.TabloId(a.Yazim.Tablo, ogrenilen) is not { } id) continue;
             var degerler = LogoGecmis.Degerler(a.Yazim);
             var islem = a.Yazim.Islem == LogoYazimIslem.Insert ? LogoDefterIslemi.Ekleme : LogoDefterIslemi.Guncelleme;
             isler.Add(new LogoDefterIsi(id, a.Yazim.LogoRef, islem, degerler, a.AnUtc.ToLocalTime(), bugun));

@@ -18,11 +18,15 @@ public sealed class LogoExchangeWriter : ILogoExchangeWriter
 
     private readonly string _cs;
     private readonly ILogger _log;
+    private readonly IReadOnlyDictionary<string, int>? _tabloIdHaritasi;
 
-    public LogoExchangeWriter(string connectionString, ILogger<LogoExchangeWriter>? logger)
+    /// <param name="tabloIdHaritasi">Öğrenilmiş TABLEID'ler; geçmiş kayıtları sabit TABLEID'ye ek olarak bunlarla yazılır.</param>
+    public LogoExchangeWriter(string connectionString, ILogger<LogoExchangeWriter>? logger,
+        IReadOnlyDictionary<string, int>? tabloIdHaritasi = null)
     {
         _cs = connectionString;
         _log = (ILogger?)logger ?? NullLogger.Instance;
+        _tabloIdHaritasi = tabloIdHaritasi;
     }
 
     /// <summary>Firmanın kur tablosu: 7 → LG_EXCHANGE_007.</summary>
@@ -46,6 +50,10 @@ public sealed class LogoExchangeWriter : ILogoExchangeWriter
             var tablolar = await LogoSql.TablolarAsync(con, ct);
             foreach (var t in new[] { "L_CAPIFIRM", "L_CAPIUSER", "L_CURRENCYLIST", GenelTablo })
                 if (!tablolar.Contains(t)) sorunlar.Add($"{t} tablosu bulunamadı.");
+            // The login must be able to insert and update every rate table that a write may reach.
+            foreach (var t in tablolar.Where(t => t.Equals(GenelTablo, StringComparison.OrdinalIgnoreCase) || FirmaNo(t) is not null).Order(StringComparer.Ordinal))
+                foreach (var izin in new[] { "INSERT", "UPDATE" })
+                    if (!await LogoSql.IzinVarAsync(con, t, izin, ct)) sorunlar.Add($"{t}: {izin} izni yok.");
         }
         catch (SqlException ex) { sorunlar.Add(ex.Message); }
         return sorunlar;
@@ -128,10 +136,10 @@ public sealed class LogoExchangeWriter : ILogoExchangeWriter
         }
         if (istek.KullaniciNo > 0 && kayitlar.Count > 0)
         {
-            // The writing Logo user is recorded in the history table for tables with a known TABLEID.
+            // The writing Logo user is recorded in the history table for tables with a known (fixed or learned) TABLEID.
             var ad = (await LogoSql.KullanicilarAsync(con, ct, tx)).GetValueOrDefault(istek.KullaniciNo, "");
             foreach (var y in kayitlar)
-                if (LogoGecmis.TabloId(y.Tablo) is { } id && tablolar.Contains(LogoGecmis.Tablo))
+                if (LogoGecmis.TabloId(y.Tablo, _tabloIdHaritasi) is { } id && tablolar.Contains(LogoGecmis.Tablo))
                     await LogoSql.GecmisEkleAsync(con, tx, new LogoDefterIsi(id, y.LogoRef,
                         y.Islem == LogoYazimIslem.Insert ? LogoDefterIslemi.Ekleme : LogoDefterIslemi.Guncelleme,
                         LogoGecmis.Degerler(y), DateTime.Now), istek.KullaniciNo, ad, ct);
@@ -176,7 +184,7 @@ public sealed class LogoExchangeWriter : ILogoExchangeWriter
                 await LogoSql.GuncelleAsync(con, tx, y.Tablo, y.LogoRef,
                     [y.OncekiRates1 ?? 0, y.OncekiRates2 ?? 0, y.OncekiRates3 ?? 0, y.OncekiRates4 ?? 0],
                     y.OncekiEdate ?? mevcut.Edate, y.OncekiApprove ?? mevcut.Approve, y.OncekiApproveDate ?? mevcut.ApproveDate, ct);
-            if (kullaniciNo > 0 && LogoGecmis.TabloId(y.Tablo) is { } id && tablolar.Contains(LogoGecmis.Tablo))
+            if (kullaniciNo > 0 && LogoGecmis.TabloId(y.Tablo, _tabloIdHaritasi) is { } id && tablolar.Contains(LogoGecmis.Tablo))
                 await LogoSql.GecmisEkleAsync(con, tx, new LogoDefterIsi(id, y.LogoRef, LogoDefterIslemi.GeriAlma,
                     LogoGecmis.Degerler(y), DateTime.Now), kullaniciNo, ad, ct);
             geri++;

@@ -1,3 +1,4 @@
+using Erp.Tcmb;
 using TcmbKur.Core.Data;
 using TcmbKur.Core.Kur;
 
@@ -100,7 +101,7 @@ public static class LogoKurKiyas
         // Every selected archived code should be in every table on its bulletin's target day.
         foreach (var (bg, kodlar) in bultenler)
         {
-            var hedef = ayniGun ? bg : bg.AddDays(1);
+            var hedef = ayniGun ? bg : BultenTakvimi.IlanGecerliGunu(bg);
             foreach (var t in tablolar)
                 foreach (var (kod, a) in kodlar)
                 {

@@ -53,6 +53,11 @@ internal static class LogoSql
         => new(await OkuAsync(Komut(con, null, "SELECT name FROM sys.tables"), rd => rd.GetString(0), ct),
             StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Bağlantının girişi tabloda bu izne sahip mi (HAS_PERMS_BY_NAME = 1).</summary>
+    internal static async Task<bool> IzinVarAsync(SqlConnection con, string tablo, string izin, CancellationToken ct)
+        => (await OkuAsync(Komut(con, null, "SELECT HAS_PERMS_BY_NAME(@tablo, 'OBJECT', @izin)", ("@tablo", tablo), ("@izin", izin)),
+            rd => Int(rd, 0), ct)).FirstOrDefault() == 1;
+
     internal static async Task<SortedDictionary<int, string>> FirmalarAsync(SqlConnection con, CancellationToken ct)
         => new((await OkuAsync(Komut(con, null, "SELECT NR, NAME FROM L_CAPIFIRM WHERE NR > 0 ORDER BY NR"),
             rd => (Nr: Int(rd, 0), Ad: Str(rd, 1)), ct)).DistinctBy(f => f.Nr).ToDictionary(f => f.Nr, f => f.Ad));

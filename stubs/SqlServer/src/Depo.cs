@@ -85,7 +85,10 @@ public sealed class Depo
     /// <summary>Veritabanının SQLite dosyasına bağlantı açar ve T-SQL işlevlerini kaydeder.</summary>
     public SqliteConnection Ac(string ad)
     {
-        var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Dosya(ad), Pooling = false }.ToString());
+        // A database file marked read-only on disk is opened read-only: its login may read it but not write it.
+        var saltOkunur = File.Exists(Dosya(ad)) && File.GetAttributes(Dosya(ad)).HasFlag(FileAttributes.ReadOnly);
+        var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Dosya(ad), Pooling = false,
+            Mode = saltOkunur ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWriteCreate }.ToString());
         c.Open();
         using (var k = c.CreateCommand())
         {

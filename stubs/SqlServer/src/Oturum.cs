@@ -364,7 +364,7 @@ public sealed partial class Oturum : IDisposable
             var argumanlar = Tsql.VirgulleBol(ic);
             switch (x.Deger.ToUpperInvariant())
             {
-                case "COUNT": case "OBJECT_ID": case "DB_ID": case "HAS_DBACCESS":
+                case "COUNT": case "OBJECT_ID": case "DB_ID": case "HAS_DBACCESS": case "HAS_PERMS_BY_NAME":
                     return SqlTipi.Int;
                 case "SYSUTCDATETIME": return SqlTipi.DateTime2;
                 case "SYSDATETIMEOFFSET": return SqlTipi.DateTimeOffset;

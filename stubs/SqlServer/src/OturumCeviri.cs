@@ -169,6 +169,16 @@ public sealed partial class Oturum
                 sonuc = nesne == null ? "NULL" : Meta.NesneKimligi(this, nesne, tur)?.ToString(CultureInfo.InvariantCulture) ?? "NULL";
                 break;
             }
+            case "HAS_PERMS_BY_NAME" when argumanlar.Count == 3 && argumanlar.All(SabitMi):
+            {
+                // The login owns every database: every right on an object that exists, but no write
+                // to a database opened read-only. An unknown object gives NULL, as on SQL Server.
+                var (db, nesne) = Meta.AdCoz(Convert.ToString(Sabit(argumanlar[0]), CultureInfo.InvariantCulture) ?? "");
+                var yazma = Convert.ToString(Sabit(argumanlar[2]), CultureInfo.InvariantCulture)?.ToUpperInvariant() is "INSERT" or "UPDATE" or "DELETE";
+                sonuc = !Tablolar(db).Any(x => x.Ad.Equals(nesne, StringComparison.OrdinalIgnoreCase)) ? "NULL"
+                    : yazma && SQLitePCL.raw.sqlite3_db_readonly(_c.Handle, Sema(db)) == 1 ? "0" : "1";
+                break;
+            }
             case "SYSUTCDATETIME": case "SYSDATETIMEOFFSET":
                 sonuc = ad.ToLowerInvariant() + "()"; break;
         }
