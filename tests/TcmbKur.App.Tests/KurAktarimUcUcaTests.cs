@@ -53,16 +53,50 @@ public sealed class KurAktarimUcUcaTests : IAsyncLifetime
         throw new FileNotFoundException("logo-ornek.sql");
     }
 
-    [Fact]
-    public async Task Lisans_sonrasi_calisma_vekilden_ceker_arsivler_Logo_ornegine_yazar_ve_postalar()
+    /// <summary>Programın servisleri (AddTcmbKur), veritabanı stand-in'de kurulmuş.</summary>
+    private ServiceCollection Servisler()
     {
         // Program.CreateDatabaseIfPossible'ın master'a gönderdiği deyim
         new SqlHelper(new DbOptions(_sql.BaglantiDizesi())).Execute("IF DB_ID(N'TCMBKUR') IS NULL CREATE DATABASE [TCMBKUR]");
         var cfg = new ConfigurationBuilder().Build();
-        var sc = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(cfg)
-            .AddTcmbKur(cfg, KurulumDurumu.Coz(_sql.BaglantiDizesi("TCMBKUR")));
+        var sc = new ServiceCollection();
+        sc.AddLogging().AddSingleton<IConfiguration>(cfg).AddTcmbKur(cfg, KurulumDurumu.Coz(_sql.BaglantiDizesi("TCMBKUR")));
         // Makinenin anahtar halkası yerine bellekte bir halka.
         sc.AddSingleton<IDataProtectionProvider>(new EphemeralDataProtectionProvider());
+        return sc;
+    }
+
+    [Fact]
+    public async Task Zamanlayici_her_calismada_o_anki_ayarlarin_hedef_gununu_kullanir()
+    {
+        await using var sp = Servisler().BuildServiceProvider();
+        sp.GetRequiredService<SchemaInitializer>().EnsureCreated();
+        var ayar = sp.GetRequiredService<RuntimeSettings>();
+        ayar.SetSecret("Logo.ConnectionString", _sql.BaglantiDizesi("LOGO_DB"));
+        foreach (var (k, v) in new[] { ("Kur.Firmalar", "3"), (KurAyarKeys.Mode, "Interval"), (KurAyarKeys.IntervalMinutes, "1"),
+            (KurAyarKeys.RunAtStart, "false"), (KurAyarKeys.KontrolAktif, "false"), (KurAyarKeys.HedefOfset, "0") })
+            ayar.SetString(k, v);
+        var worker = ActivatorUtilities.CreateInstance<TcmbKur.App.Worker.KurWorker>(sp);
+        await worker.StartAsync(default);
+        // The worker plans its first run after its 5 s start delay; "Hedef gün = Yarın" is saved after that.
+        await Task.Delay(TimeSpan.FromSeconds(10));
+        ayar.SetString(KurAyarKeys.HedefOfset, "1");
+
+        var arsiv = sp.GetRequiredService<KurArsivRepository>();
+        var bitis = DateTime.UtcNow.AddSeconds(100);
+        while (arsiv.SonCalisma() is null && DateTime.UtcNow < bitis) await Task.Delay(1000);
+        await worker.StopAsync(default);
+
+        // The licence stand-in refuses, but the run is recorded with its target day.
+        var calisma = arsiv.SonCalisma();
+        Assert.NotNull(calisma);
+        Assert.Equal(DateOnly.FromDateTime(DateTime.Now).AddDays(1), calisma.HedefTarih);
+    }
+
+    [Fact]
+    public async Task Lisans_sonrasi_calisma_vekilden_ceker_arsivler_Logo_ornegine_yazar_ve_postalar()
+    {
+        var sc = Servisler();
         // Programın TCMB istemcisi gibi (vekil: AyarliVekil); yalnız stand-in'in test CA'sına güvenilir.
         sc.AddSingleton<ITcmbClient>(sp =>
         {

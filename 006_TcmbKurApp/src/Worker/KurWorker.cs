@@ -83,12 +83,10 @@ public sealed class KurWorker : BackgroundService
                 var now = DateTime.Now;
                 var yeni = _ayarlar.Oku();
                 // The plan is rebuilt only when no settings were held yet or PlanDegisti finds a
-                // change in the timing fields.
-                if (a == null || PlanDegisti(a, yeni))
-                {
-                    a = yeni;
-                    Planla(a);
-                }
+                // change in the timing fields; runs and checks always use the settings read now.
+                var planDegisti = a == null || PlanDegisti(a, yeni);
+                a = yeni;
+                if (planDegisti) Planla(a);
                 // Planla after a run recomputes _next from the current time, so a due time fires
                 // only once.
                 if (_next.HasValue && now >= _next.Value)
