@@ -80,12 +80,7 @@ builder.Host.UseSerilog((ctx, cfg) =>
                      rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14,
                      fileSizeLimitBytes: 1L * 1024 * 1024 * 1024);
     // Kurulum ve Logo yazım günlükleri ayrı dosyalarda.
-    cfg.WriteTo.Logger(alt => alt
-        .Filter.ByIncludingOnly(Serilog.Filters.Matching.FromSource("Kurulum"))
-        .WriteTo.File(KurulumGunlugu.DosyaDeseni,
-                      rollingInterval: RollingInterval.Day, retainedFileCountLimit: 30,
-                      fileSizeLimitBytes: 1L * 1024 * 1024 * 1024,
-                      outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}"));
+    KurulumGunlugu.Dosyala(cfg);
     cfg.WriteTo.Logger(alt => alt
         .Filter.ByIncludingOnly(Serilog.Filters.Matching.FromSource("TcmbKur.Core.Logo"))
         .WriteTo.File(Path.Combine(AppContext.BaseDirectory, "logs", "logo-yazim-.log"),

@@ -22,6 +22,14 @@ public static class KurulumGunlugu
     /// </summary>
     public static string DosyaDeseni => Path.Combine(Klasor, "kurulum-.log");
 
+    /// <summary>Kurulum olaylarını <see cref="DosyaDeseni"/>'ne dosyalayan alt günlük; program ve kurulum aracı aynı biçimde.</summary>
+    public static LoggerConfiguration Dosyala(LoggerConfiguration cfg) => cfg.WriteTo.Logger(alt => alt
+        .Filter.ByIncludingOnly(Serilog.Filters.Matching.FromSource(Kaynak))
+        .WriteTo.File(DosyaDeseni,
+                      rollingInterval: RollingInterval.Day, retainedFileCountLimit: 30,
+                      fileSizeLimitBytes: 1L * 1024 * 1024 * 1024,
+                      outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}"));
+
     private static string Klasor =>
         Path.Combine(AppContext.BaseDirectory, "logs");
 

@@ -106,14 +106,7 @@ public static class SetupApp
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         // The wizard's steps (KurulumGunlugu, Serilog's static logger) are filed as in the normal program.
-        Log.Logger = new LoggerConfiguration()
-            .WriteTo.Logger(alt => alt
-                .Filter.ByIncludingOnly(Serilog.Filters.Matching.FromSource(KurulumGunlugu.Kaynak))
-                .WriteTo.File(KurulumGunlugu.DosyaDeseni,
-                              rollingInterval: RollingInterval.Day, retainedFileCountLimit: 30,
-                              fileSizeLimitBytes: 1L * 1024 * 1024 * 1024,
-                              outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}"))
-            .CreateLogger();
+        Log.Logger = KurulumGunlugu.Dosyala(new LoggerConfiguration()).CreateLogger();
 
         // Hizmet denetleyicisi yalnızca okuma/yönetim için gerekli; hiçbir worker
         // görevi (servis, e-posta, kur çekme) kaydedilmez — setup'ta çalışma zamanı
