@@ -167,10 +167,12 @@ public class CalsalorConfirm : ComponentBase, IAsyncDisposable
 
     /// <summary>
     /// The registration is removed before the object reference is disposed, so the coordinator
-    /// never keeps a dead reference.
+    /// never keeps a dead reference. A question still pending is answered false, as a second
+    /// AskAsync would.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
+        _tcs?.TrySetResult(false);
         if (_escKayitli)
             await EscKaydiniSilAsync();
         _self?.Dispose();

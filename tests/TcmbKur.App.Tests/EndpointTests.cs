@@ -228,6 +228,17 @@ public sealed class EndpointTests(Uygulama u) : IClassFixture<Uygulama>
         Assert.Contains(r.Headers.GetValues("Set-Cookie"), v => v.StartsWith(".AspNetCore.Culture=c%3Den-US%7Cuic%3Den-US"));
     }
 
+    [Theory]
+    [InlineData("/kurlar?a=1&lang=en&b=2", "/kurlar?a=1&b=2")]
+    [InlineData("//kotu.example/x?lang=en", "/kotu.example/x")]
+    public async Task Lang_anahtari_cerez_yazip_yerel_yola_doner(string istek, string beklenen)
+    {
+        using var c = u.Istemci();
+        var r = await c.GetAsync(c.BaseAddress!.GetLeftPart(UriPartial.Authority) + istek);
+        Assert.Equal(beklenen, Yer(r));
+        Assert.Contains(r.Headers.GetValues("Set-Cookie"), v => v.StartsWith(".AspNetCore.Culture=c%3Den-US%7Cuic%3Den-US"));
+    }
+
     [Fact]
     public async Task Saglik_uclari_hazir_modda_veritabani_ve_kullanicilari_bildirir()
     {

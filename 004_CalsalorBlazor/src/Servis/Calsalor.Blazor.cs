@@ -72,8 +72,8 @@ namespace Calsalor.Blazor.Servis
                 if (kod is not null) (cerezYaz ?? StandartCerezYaz)(ctx, kod);
                 // Always redirects when lang is present, even if the value maps to no culture; the
                 // cookie is just not written then. Stripping lang from the target query prevents a
-                // redirect loop.
-                ctx.Response.Redirect(ctx.Request.PathBase + ctx.Request.Path + LangsizSorgu(ctx.Request.QueryString.Value));
+                // redirect loop. Leading slashes fold into one, so "//host/x" stays a local path.
+                ctx.Response.Redirect("/" + (ctx.Request.PathBase + ctx.Request.Path).ToString().TrimStart('/', '\\') + LangsizSorgu(ctx.Request.QueryString.Value));
                 return System.Threading.Tasks.Task.CompletedTask;
             });
 
