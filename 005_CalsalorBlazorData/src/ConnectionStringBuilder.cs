@@ -86,8 +86,9 @@ public static class ConnectionStringBuilder
 
         // The builder reports a default timeout even when the string sets none, so only an
         // explicit key yields a value. This keeps parse-then-compose from adding a timeout.
-        bool hasTimeout = b.ContainsKey("Connect Timeout")
-                          || b.ContainsKey("Connection Timeout");
+        // ContainsKey is true for every supported keyword; ShouldSerialize only for one set (under
+        // either synonym).
+        bool hasTimeout = b.ShouldSerialize("Connect Timeout");
 
         return new SqlConnectionParts(
             Server: dataSource,
