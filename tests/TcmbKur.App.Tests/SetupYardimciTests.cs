@@ -142,4 +142,23 @@ public sealed class SetupYardimciTests
         Assert.True(d.Hazir);
         Assert.Contains("Pool Blocking Period=NeverBlock", d.BaglantiDizesi);
     }
+
+    private sealed class SahteSc : IProcessRunner
+    {
+        private string Durum = "RUNNING";
+        private int _sorgu;
+        public CommandResult Run(string fileName, string arguments)
+        {
+            if (arguments.StartsWith("stop")) { Durum = "STOP_PENDING"; _sorgu = 0; }
+            else if (arguments.StartsWith("query") && Durum == "STOP_PENDING" && ++_sorgu == 3) Durum = "STOPPED";
+            else if (arguments.StartsWith("start")) return Durum == "STOPPED" ? new(0, "", "") : new(1056, "", "");
+            return new(0, "STATE : " + Durum, "");
+        }
+    }
+
+#pragma warning disable CA1416 // sc.exe is faked; the wrapper's logic runs anywhere
+    [Fact]
+    public void Yeniden_baslatma_servis_durana_dek_bekleyip_baslatir()
+        => Assert.True(new WindowsServiceController(new SahteSc()).Restart("ERP TcmbKur").Success);
+#pragma warning restore CA1416
 }

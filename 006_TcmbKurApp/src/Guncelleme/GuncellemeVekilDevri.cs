@@ -109,7 +109,9 @@ public static class GuncellemeVekilDevri
             ? $"{uri.Host}:{uri.Port}"
             : ham;
 
-        var windowsKimligi = b["WindowsKimligi"]?.GetValue<bool>() ?? false;
+        // A hand-written "true" counts as the boolean; any other non-boolean value as false.
+        var windowsKimligi = b["WindowsKimligi"] is JsonValue w
+            && (w.TryGetValue<bool>(out var wk) ? wk : bool.TryParse(w.ToString(), out wk) && wk);
         // The password is never part of the summary.
         string kimlik = windowsKimligi
             ? " (Windows/makine kimliği)"

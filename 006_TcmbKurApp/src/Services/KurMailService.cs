@@ -193,9 +193,17 @@ public sealed class KurMailService : IKurMailci
         try
         {
             await _sender.SendAsync(mesaj, ct);
-            _arsiv.MailKaydet(
-                sonuc.CalismaId == Guid.Empty ? null : sonuc.CalismaId,
-                to, konu, "Gönderildi", null);
+            // A delivered mail stays delivered even when its log row cannot be written.
+            try
+            {
+                _arsiv.MailKaydet(
+                    sonuc.CalismaId == Guid.Empty ? null : sonuc.CalismaId,
+                    to, konu, "Gönderildi", null);
+            }
+            catch (Exception ex)
+            {
+                _log.LogWarning(ex, "Gönderilen kur e-postası kaydedilemedi: {To}", to);
+            }
             _log.LogInformation("Kur e-postası gönderildi: {To} · {Konu}", to, konu);
             return ("Gönderildi", null);
         }

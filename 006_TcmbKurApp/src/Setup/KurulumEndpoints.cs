@@ -221,19 +221,19 @@ namespace TcmbKur.App.Setup;
         grup.MapPost("/logo-dbler", async (SunucuIstegi req, CancellationToken ct) =>
         {
             var sunucular = new List<string>();
-            // A failed scan leaves the list empty. A typed server is trimmed, added at the front,
-            // and skipped if the scan already found it (case-insensitive).
+            var hatalar = new List<string>();
+            // A failed scan leaves the list empty and reports its error. A typed server is trimmed,
+            // added at the front, and skipped if the scan already found it (case-insensitive).
             if (req.Tara)
             {
                 try { sunucular.AddRange(TcmbKur.Core.Data.SqlOrnekKesfi.YerelSunucular()); }
-                catch { /* liste boş kalır */ }
+                catch (Exception ex) { hatalar.Add("SQL Server örnek taraması: " + ex.Message); }
             }
             if (!string.IsNullOrWhiteSpace(req.Sunucu)
                 && !sunucular.Contains(req.Sunucu.Trim(), StringComparer.OrdinalIgnoreCase))
                 sunucular.Insert(0, req.Sunucu.Trim());
 
             var adaylar = new List<object>();
-            var hatalar = new List<string>();
             // The password is resolved per server because the server name is passed to both
             // lookups. The same request can therefore use different passwords on different
             // servers.

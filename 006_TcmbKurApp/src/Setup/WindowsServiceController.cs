@@ -74,8 +74,11 @@ public sealed class WindowsServiceController
 
     public CommandResult Restart(string serviceName)
     {
-        // The stop result is ignored, and only the start result reaches the caller.
+        // The stop result is ignored, and only the start result reaches the caller. sc stop returns
+        // once the stop is asked for, so start waits (up to 30 s) until the service has stopped.
         _runner.Run("sc.exe", BuildStopArgs(serviceName));
+        for (int i = 0; i < 60 && Query(serviceName) is ServiceState.StopPending or ServiceState.Running; i++)
+            System.Threading.Thread.Sleep(500);
         return _runner.Run("sc.exe", BuildStartArgs(serviceName));
     }
 

@@ -682,6 +682,7 @@ public class Calismalar : ComponentBase
     async Task GeriAlAsync()
     {
         if (_secili is null) return;
+        var id = _secili.Id;
         // Runs.RollbackConfirm takes {0} as the target date and {1} as the number of writes about
         // to be undone.
         var govde = string.Format(L["Runs.RollbackConfirm"], _secili.HedefTarih.ToString("dd.MM.yyyy"), _yazimlar.Count);
@@ -703,7 +704,7 @@ public class Calismalar : ComponentBase
             // null and is passed on as it is.
             var state = await AuthStateTask!;
             var kim = state.User.Identity?.Name;
-            var sonuc = await GeriAlma.GeriAlAsync(_secili.Id, kim);
+            var sonuc = await GeriAlma.GeriAlAsync(id, kim);
             // A rollback that undid nothing is shown as an error even when no exception was
             // thrown. For example, 0 undone and 3 skipped gives a red alert.
             _hata = sonuc.GeriAlinan == 0;
@@ -712,9 +713,10 @@ public class Calismalar : ComponentBase
                 _mesaj += "\n" + string.Join("\n", sonuc.Uyarilar);
             // Reloads the list and re-reads the selected run so the drawer shows the new
             // rolled-back time, user and note. If the run can no longer be read, _secili becomes
-            // null, the writes list keeps its old contents and the drawer body renders empty.
+            // null, the writes list keeps its old contents and the drawer body renders empty. A
+            // drawer closed meanwhile stays closed.
             Yukle();
-            _secili = Arsiv.CalismaGetir(_secili.Id);
+            if (_secili is not null) _secili = Arsiv.CalismaGetir(_secili.Id);
             if (_secili is not null) _yazimlar = Arsiv.YazimlariGetir(_secili.Id, false);
         }
         catch (Exception ex) { _hata = true; _mesaj = ex.Message; }

@@ -101,9 +101,9 @@ public class Dashboard : ComponentBase
         builder.OpenElement(22, "button");
         builder.AddAttribute(23, "class", "btn btn-primary");
         builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SimdiCekAsync));
-        // Disabled while a run is in progress, to prevent a second manual import from this page,
-        // and when no Logo connection is configured.
-        builder.AddAttribute(25, "disabled", _calisiyor || !_logoHazir);
+        // Disabled while a run or a check is in progress, to prevent a second manual import or
+        // both at once from this page, and when no Logo connection is configured.
+        builder.AddAttribute(25, "disabled", _calisiyor || _kontrolCalisiyor || !_logoHazir);
         // The tooltip explains the disabled state only when the Logo connection is missing.
         builder.AddAttribute(26, "title", _logoHazir ? "" : L["Dashboard.LogoMissing"].Value);
         if (_calisiyor)

@@ -496,8 +496,8 @@ public class Users : ComponentBase {
       return;
     }
 
-    // Protect: last admin cannot be demoted/deactivated
-    if (existing.Role == "Admin" && (_editRole != "Admin" || !_editIsActive)) {
+    // Protect: last admin cannot be demoted/deactivated; an inactive admin's edit takes none away
+    if (existing.Role == "Admin" && existing.IsActive && (_editRole != "Admin" || !_editIsActive)) {
       int activeAdminCount = _users.Count(u => u.Role == "Admin" && u.IsActive);
       // Both checks block when there is at most one active admin. Checking self first means an
       // admin demoting themselves gets the self message. With two active admins, either may demote

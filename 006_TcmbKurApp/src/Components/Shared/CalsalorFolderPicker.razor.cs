@@ -129,9 +129,10 @@ public class CalsalorFolderPicker : ComponentBase
                 b.AddAttribute(37, "type", "button");
                 b.AddAttribute(38, "class", "list-group-item list-group-item-action d-flex align-items-center gap-2 py-1");
                 // A single click opens the folder; a double click selects it and closes the
-                // dialog.
-                b.AddAttribute(39, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Ac(d)));
-                b.AddAttribute(40, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Sec(d)));
+                // dialog. The first click has already opened it and the list may have re-rendered
+                // under the pointer, so the second click is ignored and the open folder is taken.
+                b.AddAttribute(39, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => { if (e.Detail < 2) Ac(d); }));
+                b.AddAttribute(40, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Sec(_yol)));
                 b.AddMarkupContent(41, "<i class=\"bi bi-folder-fill text-warning\"></i>");
                 b.OpenElement(42, "span");
                 // Only the last part of the path is shown, while the full path is kept for Ac and
