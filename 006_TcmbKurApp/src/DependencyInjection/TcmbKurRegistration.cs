@@ -129,12 +129,10 @@ public static class TcmbKurRegistration
         // Kur ayarları
         services.AddSingleton<IKurAyarSaglayici, KurAyarOkuyucu>();
 
-        // The learned table-ID map is passed only when Okunan reports it as read; otherwise the
-        // reader and the writer get null. This is checked each time one is created.
-        static IReadOnlyDictionary<string, int>? OgrenilenHarita(IServiceProvider sp)
-            => LogoTabloIdOgrenmeService.Okunan(sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>())
-                ? sp.GetRequiredService<LogoTabloIdDeposu>().Harita()
-                : null;
+        // The learned table-ID map holds entries only while learning is on; otherwise the reader
+        // and the writer get an empty one. This is checked each time one is created.
+        static IReadOnlyDictionary<string, int> OgrenilenHarita(IServiceProvider sp)
+            => sp.GetRequiredService<LogoTabloIdOgrenmeService>().Harita();
 
         // Logo writer factory
         services.AddSingleton(sp =>

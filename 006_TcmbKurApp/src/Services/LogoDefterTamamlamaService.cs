@@ -42,7 +42,7 @@ public sealed class LogoDefterTamamlamaService
         // Jobs are worked out against today's local date, so the same candidates can give
         // different jobs on another day. Learned TABLEIDs count only while learning is on.
         var isler = LogoDefterYazim.GecmiseIsler(adaylar, DateOnly.FromDateTime(DateTime.Today),
-            _ogrenme.Kayitlar().ToDictionary(k => k.Key, k => k.Value.TabloId));
+            _ogrenme.Harita());
         // The candidate count and the job count are shown side by side, so the gap shows how many
         // candidates produced no job.
         var onizleme = LogoDefterYazim.Onizle(adaylar.Count, isler.Count, ayarlar.LogoKullaniciNo);

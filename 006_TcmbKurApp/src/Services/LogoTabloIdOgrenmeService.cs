@@ -82,6 +82,10 @@ public sealed class LogoTabloIdOgrenmeService
     public IReadOnlyDictionary<string, LogoTabloIdKaniti> Kayitlar()
         => Acik ? _depo.Oku() : new Dictionary<string, LogoTabloIdKaniti>();
 
+    /// <summary>Kayıtlı TABLEID'ler tablo → kimlik (okuyucu, yazıcı ve geçmiş tamamlama). Kapalıysa boş.</summary>
+    public IReadOnlyDictionary<string, int> Harita()
+        => Acik ? _depo.Harita() : new Dictionary<string, int>();
+
     /// <summary><paramref name="tablo"/>'nun kaydını depodan siler. Kapalıysa istisna.</summary>
     public bool Unut(string tablo)
     {
