@@ -104,12 +104,12 @@ public static class BultenTakvimi
     /// <summary>Bir sonraki bülten ilanının tarih ve saati.</summary>
     public static DateTime SonrakiIlan(DateTime simdi)
     {
-        var hedef = DateOnly.FromDateTime(simdi);
+        var bugun = DateOnly.FromDateTime(simdi);
         // At exactly 15:30 today's bulletin counts as released, so the next release moves to the
         // following workday.
-        var gun = IsGunuMu(hedef) && TimeOnly.FromDateTime(simdi) < IlanSaati
-            ? hedef
-            : SonrakiIsGunu(hedef);
+        var gun = IsGunuMu(bugun) && TimeOnly.FromDateTime(simdi) < IlanSaati
+            ? bugun
+            : SonrakiIsGunu(bugun);
         return gun.ToDateTime(IlanSaati);
     }
 
