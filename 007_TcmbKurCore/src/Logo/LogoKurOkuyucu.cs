@@ -79,8 +79,8 @@ public sealed class LogoKurOkuyucu(string connectionString, IReadOnlyDictionary<
             : await LogoSql.BayraklarAsync(con, sutun, ct);
         var liste = firmalar.Select(f =>
         {
-            var var = tablolar.Contains(LogoExchangeWriter.FirmaTablosu(f.Nr));
-            return new LogoFirmaKurKaynagi(f.Nr, f.Ad, var, OrtakKurBayragi.Karar(f.Bayrak, var));
+            var tablosuVar = tablolar.Contains(LogoExchangeWriter.FirmaTablosu(f.Nr));
+            return new LogoFirmaKurKaynagi(f.Nr, f.Ad, tablosuVar, OrtakKurBayragi.Karar(f.Bayrak, tablosuVar));
         }).ToList();
         return new LogoKurKaynaklari(sutun!, liste);
     }
