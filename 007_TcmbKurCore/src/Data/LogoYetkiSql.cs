@@ -34,7 +34,7 @@ public static class LogoYetkiSql
         // The principal name is compared as N''...'' inside the EXEC string, so quotes are doubled
         // twice: a name O'Neil becomes O''''Neil in the output and O'Neil once SQL Server runs the
         // EXEC.
-        var sql = Metin(Metin(asil)); // EXEC('...') içindeki N''...'': tırnaklar iki kez kaçışlanır
+        var asilExec = Metin(Metin(asil)); // EXEC('...') içindeki N''...'': tırnaklar iki kez kaçışlanır
         // The name inside brackets also sits within EXEC('...'), so after bracket escaping any
         // quote is doubled once more.
         var adExec = Metin(ad);
@@ -50,7 +50,7 @@ public static class LogoYetkiSql
         // that batch, so the caller's connection keeps its own database.
         return loginAsamasi +
                $"EXEC('USE [{vt}]; " +
-               $"IF NOT EXISTS (SELECT 1 FROM sys.database_principals WHERE name = N''{sql}'') " +
+               $"IF NOT EXISTS (SELECT 1 FROM sys.database_principals WHERE name = N''{asilExec}'') " +
                $"CREATE USER [{adExec}] FOR LOGIN [{adExec}]; " +
                $"ALTER ROLE db_owner ADD MEMBER [{adExec}];');";
     }
