@@ -8,7 +8,7 @@ namespace TcmbKur.Core.Logo;
 /// </summary>
 /// <param name="HedefTarih">Yazılacak tarih.</param>
 /// <param name="Kurlar">Kur satırları (USD/EUR/JPY).</param>
-/// <param name="FirmaNolari">Yazılacak Logo firma numaraları (CAPIFIRM.FIRMNR).</param>
+/// <param name="FirmaNolari">Yazılacak Logo firma numaraları (L_CAPIFIRM.NR).</param>
 /// <param name="Onayli">true ise firma veritabanına gerçek yazılır.</param>
 /// <param name="Guncelle">Aynı anahtarlı satır varsa güncellenir.</param>
 /// <param name="DailyYaz">Daily tablosuna da yaz.</param>
