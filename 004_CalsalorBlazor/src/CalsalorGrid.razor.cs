@@ -44,7 +44,7 @@ namespace Calsalor.Blazor
         /// views.
         /// </summary>
         [Parameter] public string GridKey { get; set; } = "grid"; // tablo ve dışa aktarma dosya anahtarı
-        [Parameter] public string Title2 { get; set; } = "Liste"; // dışa aktarma başlığı
+        [Parameter] public string ExportTitle { get; set; } = "Liste"; // dışa aktarma başlığı
         [Parameter] public string? EmptyText { get; set; }
         [Parameter] public string? SearchPlaceholder { get; set; }
 
@@ -1052,7 +1052,7 @@ namespace Calsalor.Blazor
             var cols = VisibleCols.Where(c => !c.ActionOnly).ToList();
             var header = cols.Select(c => c.Title).ToList();
             var rows = _filtered.Select(r => cols.Select(c => CellText(r, c)).ToArray()).ToList();
-            var bytes = ExcelYazici.Yaz(Title2, header, rows);
+            var bytes = ExcelYazici.Yaz(ExportTitle, header, rows);
             await Download(GridKey + ".xlsx", bytes);
         }
 
@@ -1121,7 +1121,7 @@ namespace Calsalor.Blazor
                 }
                 satirlar.Add(new ExcelYazici.ExcelSatir(ExcelYazici.ExcelSatirTipi.GenelToplam, 0, hucre));
             }
-            var bytes = ExcelYazici.YazFormatli(Title2, kolonlar, satirlar);
+            var bytes = ExcelYazici.YazFormatli(ExportTitle, kolonlar, satirlar);
             await Download(GridKey + "-formatli.xlsx", bytes);
         }
 

@@ -141,7 +141,7 @@ public class CalsalorLookup<TItem, TKey> : ComponentBase
             // The prefix keeps this grid's stored state apart from a normal grid that uses the
             // same GridKey.
             govde.AddComponentParameter(43, "GridKey", "secici-" + GridKey);
-            govde.AddComponentParameter(44, "Title2", Title ?? "");
+            govde.AddComponentParameter(44, "ExportTitle", Title ?? "");
             govde.AddComponentParameter(45, "SearchPlaceholder", E.AraIpucu);
             govde.AddComponentParameter(46, "Fill", true);
             govde.AddComponentParameter(47, "RowClass", new Func<TItem, string?>(SatirSinifi));

@@ -35,7 +35,7 @@ public class GridTests : BunitContext
         Render<CalsalorGrid<Satir>>(p => p
             .Add(x => x.Items, Veri).Add(x => x.Columns, Kolonlar()).Add(x => x.GridKey, "test")
             .Add(x => x.EnableGrouping, grup).Add(x => x.DefaultGroup, varsayilanGrup)
-            .Add(x => x.EnableExport, true).Add(x => x.Title2, "Liste"));
+            .Add(x => x.EnableExport, true).Add(x => x.ExportTitle, "Liste"));
 
     private static List<string> Kodlar(IRenderedComponent<CalsalorGrid<Satir>> cut) =>
         cut.FindAll("tr.calsalor-data-row").Select(r => r.QuerySelector("td")!.TextContent.Trim()).ToList();

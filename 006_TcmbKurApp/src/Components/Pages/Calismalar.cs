@@ -138,7 +138,7 @@ public class Calismalar : ComponentBase
             __builder.AddComponentParameter(42, "EnableExport", true);
             __builder.AddComponentParameter(43, "Fill", true);
             __builder.AddComponentParameter(44, "OnRowClick", EventCallback.Factory.Create<KurCalismaKaydi>(this, Ac));
-            __builder.AddComponentParameter(45, "Title2", L["Runs.Title"].Value);
+            __builder.AddComponentParameter(45, "ExportTitle", L["Runs.Title"].Value);
             __builder.AddComponentParameter(46, "SearchPlaceholder", L["Runs.Search"].Value);
             __builder.AddComponentParameter(47, "L_Group", L["Grid.Group"].Value);
             __builder.AddComponentParameter(48, "L_Columns", L["Grid.Columns"].Value);

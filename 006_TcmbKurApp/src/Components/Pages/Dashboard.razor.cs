@@ -555,7 +555,7 @@ public class Dashboard : ComponentBase
             builder.AddComponentParameter(299, "GridKey", "dash-rates");
             builder.AddComponentParameter(300, "EnableGrouping", false);
             builder.AddComponentParameter(301, "EnableExport", true);
-            builder.AddComponentParameter(302, "Title2", L["Dashboard.LatestRates"].Value);
+            builder.AddComponentParameter(302, "ExportTitle", L["Dashboard.LatestRates"].Value);
             builder.AddComponentParameter(303, "SearchPlaceholder", L["Rates.Search"].Value);
             builder.AddComponentParameter(304, "L_Group", L["Grid.Group"].Value);
             builder.AddComponentParameter(305, "L_Columns", L["Grid.Columns"].Value);

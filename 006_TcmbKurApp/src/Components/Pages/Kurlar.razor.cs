@@ -169,7 +169,7 @@ public class Kurlar : ComponentBase
             // requested with withDate: true in OnInitialized.
             builder.AddComponentParameter(68, "DefaultGroup", "Tarih");
             builder.AddComponentParameter(69, "Fill", true);
-            builder.AddComponentParameter(70, "Title2", L["Rates.Title"].Value);
+            builder.AddComponentParameter(70, "ExportTitle", L["Rates.Title"].Value);
             builder.AddComponentParameter(71, "SearchPlaceholder", L["Rates.Search"].Value);
             builder.AddComponentParameter(72, "L_Group", L["Grid.Group"].Value);
             builder.AddComponentParameter(73, "L_Columns", L["Grid.Columns"].Value);

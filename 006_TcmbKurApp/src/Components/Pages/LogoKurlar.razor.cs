@@ -312,7 +312,7 @@ public class LogoKurlar : ComponentBase
             b.AddComponentParameter(127, "EnableExport", true);
             b.AddComponentParameter(128, "Fill", true);
             b.AddComponentParameter(129, "OnRowClick", EventCallback.Factory.Create<LogoKurKiyasSatiri>(this, Detay));
-            b.AddComponentParameter(130, "Title2", L["LogoRates.Title"].Value);
+            b.AddComponentParameter(130, "ExportTitle", L["LogoRates.Title"].Value);
             b.AddComponentParameter(131, "SearchPlaceholder", L["LogoRates.Search"].Value);
             b.AddComponentParameter(132, "L_Group", L["Grid.Group"].Value);
             b.AddComponentParameter(133, "L_Columns", L["Grid.Columns"].Value);

@@ -126,7 +126,7 @@ public class Logs : ComponentBase
             builder.AddComponentParameter(38, "GridKey", "logs");
             builder.AddComponentParameter(39, "EnableGrouping", true);
             builder.AddComponentParameter(40, "EnableExport", true);
-            builder.AddComponentParameter(41, "Title2", L["Logs.Title"].Value);
+            builder.AddComponentParameter(41, "ExportTitle", L["Logs.Title"].Value);
             builder.AddComponentParameter(42, "SearchPlaceholder", L["Logs.Search"].Value);
             builder.AddComponentParameter(43, "OnRowClick", EventCallback.Factory.Create<AppLogEntry>(this, OpenDetail));
             builder.AddComponentParameter(44, "L_Group", L["Grid.Group"].Value);

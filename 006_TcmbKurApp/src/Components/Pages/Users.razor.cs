@@ -247,7 +247,7 @@ public class Users : ComponentBase {
     b.AddComponentParameter(143, "GridKey", "users");
     b.AddComponentParameter(144, "EnableGrouping", true);
     b.AddComponentParameter(145, "EnableExport", true);
-    b.AddComponentParameter(146, "Title2", L["Users.Title"].Value);
+    b.AddComponentParameter(146, "ExportTitle", L["Users.Title"].Value);
     b.AddComponentParameter(147, "SearchPlaceholder", L["Users.Search"].Value);
     b.AddComponentParameter(148, "L_Group", L["Grid.Group"].Value);
     b.AddComponentParameter(149, "L_Columns", L["Grid.Columns"].Value);
