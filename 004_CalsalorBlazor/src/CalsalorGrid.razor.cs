@@ -104,12 +104,12 @@ namespace Calsalor.Blazor
         [Parameter] public string? L_DateClear { get; set; }
 
         // Hızlı tarih aralığı seçici (bir tarih filtresi kolonuna bağlı)
-        [Parameter] public CalsalorAralik? HızlıTarihAraligi { get; set; }
-        [Parameter] public EventCallback<CalsalorAralik> HızlıTarihAraligiChanged { get; set; }
-        [Parameter] public string? HızlıTarihAraligiKolonu { get; set; }
-        [Parameter] public string? HızlıTarihAraligiStorageKey { get; set; }
-        [Parameter] public CalsalorAralikEtiketleri? HızlıTarihAraligiEtiketleriParam { get; set; }
-        [Parameter] public bool HızlıTarihAraligiDisabled { get; set; }
+        [Parameter] public CalsalorAralik? HizliTarihAraligi { get; set; }
+        [Parameter] public EventCallback<CalsalorAralik> HizliTarihAraligiChanged { get; set; }
+        [Parameter] public string? HizliTarihAraligiKolonu { get; set; }
+        [Parameter] public string? HizliTarihAraligiStorageKey { get; set; }
+        [Parameter] public CalsalorAralikEtiketleri? HizliTarihAraligiEtiketleriParam { get; set; }
+        [Parameter] public bool HizliTarihAraligiDisabled { get; set; }
 
         // Parametrelerden çözülmüş etiket takımı: elle verilen L_* tek tek
         // baskındır, sonra Etiketler parametresi, sonra DI kaynağı,
@@ -150,28 +150,28 @@ namespace Calsalor.Blazor
             };
         }
 
-        private CalsalorAralikEtiketleri HızlıTarihAraligiEtiketleri =>
-            HızlıTarihAraligiEtiketleriParam ?? CalsalorAralikEtiketleri.Varsayilan;
+        private CalsalorAralikEtiketleri HizliTarihAraligiEtiketleri =>
+            HizliTarihAraligiEtiketleriParam ?? CalsalorAralikEtiketleri.Varsayilan;
 
         // Hızlı aralık seçici bu kolonda mı gösterilir: kolon verilmemişse ilk tarih filtresi kolonu.
-        private bool HızlıTarihAraligiEtkin(string key)
+        private bool HizliTarihAraligiEtkin(string key)
         {
             // The quick range needs both a value and a Changed delegate, which means two-way
             // binding.
-            if (!HızlıTarihAraligi.HasValue || !HızlıTarihAraligiChanged.HasDelegate) return false;
-            var kolon = string.IsNullOrWhiteSpace(HızlıTarihAraligiKolonu)
+            if (!HizliTarihAraligi.HasValue || !HizliTarihAraligiChanged.HasDelegate) return false;
+            var kolon = string.IsNullOrWhiteSpace(HizliTarihAraligiKolonu)
                 ? DateFilterCols.FirstOrDefault()?.ResolvedKey
-                : HızlıTarihAraligiKolonu;
+                : HizliTarihAraligiKolonu;
             // The comparison is case-insensitive. With no column given and no date filter column,
             // kolon is null and no key matches.
             return string.Equals(key, kolon, StringComparison.OrdinalIgnoreCase);
         }
 
-        private string HızlıTarihAraligiEtiketi =>
-            HızlıTarihAraligiEtiketleri.Etiket(HızlıTarihAraligi!.Value);
+        private string HizliTarihAraligiEtiketi =>
+            HizliTarihAraligiEtiketleri.Etiket(HizliTarihAraligi!.Value);
 
-        private Task HızlıTarihAraligiDegistiAsync(CalsalorAralik aralik) =>
-            HızlıTarihAraligiChanged.InvokeAsync(aralik);
+        private Task HizliTarihAraligiDegistiAsync(CalsalorAralik aralik) =>
+            HizliTarihAraligiChanged.InvokeAsync(aralik);
 
         // ---------------- Durum ----------------
 
