@@ -1069,7 +1069,7 @@ namespace Calsalor.Blazor
                 if (v.Header)
                 {
                     // This is true when the group path is in _collapsed.
-                    var acik = _collapsed.Contains(v.Path);
+                    var kapali = _collapsed.Contains(v.Path);
                     // The first cell holds the label, indented three spaces per level, so an
                     // aggregate on the first column is never exported on header, footer or total
                     // rows.
@@ -1079,7 +1079,7 @@ namespace Calsalor.Blazor
                         var col = cols[i];
                         // Yalnız daraltılmış grupta başlığa toplam yazılır; açıkken
                         // aynı değer grup toplamı satırında zaten var.
-                        hucre.Add(acik && col.Aggregate != GridAggregate.None && v.Agg is not null
+                        hucre.Add(kapali && col.Aggregate != GridAggregate.None && v.Agg is not null
                                   && v.Agg.TryGetValue(col.ResolvedKey, out var gv)
                             ? new ExcelYazici.ExcelHucre(null, gv)
                             : new ExcelYazici.ExcelHucre(null, null));
