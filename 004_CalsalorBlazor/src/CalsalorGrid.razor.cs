@@ -1440,12 +1440,12 @@ namespace Calsalor.Blazor
         }
 
         // Mutasyon + liste tazele; depo hata fırlatırsa panelde bildir.
-        private async Task DepoIslemAsync(Func<Task> is_)
+        private async Task DepoIslemAsync(Func<Task> islem)
         {
             // The error is cleared first. Any failure shows the generic message, and the list is
             // reloaded either way so the panel matches the store.
             _gorHata = null;
-            try { await is_(); }
+            try { await islem(); }
             catch (Exception) { _gorHata = _e.GorunumHata; }
             await SablonlariYukleAsync();
         }
