@@ -39,19 +39,19 @@ public static class CalsalorGridDurumJson
     /// <summary>Artık olmayan kolonlara ait kayıtları atar (anahtarlar büyük/küçük harf duyarsız).</summary>
     public static CalsalorGridDurum Temizle(CalsalorGridDurum d, List<string> keys)
     {
-        var var_ = new HashSet<string>(keys, StringComparer.OrdinalIgnoreCase);
+        var mevcut = new HashSet<string>(keys, StringComparer.OrdinalIgnoreCase);
         Dictionary<string, TV> Suz<TV>(Dictionary<string, TV>? s) =>
-            (s ?? new()).Where(kv => var_.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
+            (s ?? new()).Where(kv => mevcut.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
         return new CalsalorGridDurum
         {
             Arama = d.Arama ?? "",
-            Siralama = (d.Siralama ?? new()).Where(s => var_.Contains(s.Kolon)).ToList(),
+            Siralama = (d.Siralama ?? new()).Where(s => mevcut.Contains(s.Kolon)).ToList(),
             KolonFiltre = Suz(d.KolonFiltre),
             SetHaric = Suz(d.SetHaric),
             TarihFiltre = Suz(d.TarihFiltre),
-            Gruplar = (d.Gruplar ?? new()).Where(var_.Contains).ToList(),
-            Gizli = (d.Gizli ?? new()).Where(var_.Contains).ToList(),
-            KolonSirasi = (d.KolonSirasi ?? new()).Where(var_.Contains).ToList(),
+            Gruplar = (d.Gruplar ?? new()).Where(mevcut.Contains).ToList(),
+            Gizli = (d.Gizli ?? new()).Where(mevcut.Contains).ToList(),
+            KolonSirasi = (d.KolonSirasi ?? new()).Where(mevcut.Contains).ToList(),
             Genislik = Suz(d.Genislik),
         };
     }
