@@ -209,8 +209,7 @@ public class CalsalorConnectionBuilder : ComponentBase
         {
             // Leaving advanced mode parses the raw text back into the fields. Emit then sends the
             // result, so the bound value reflects the raw edits.
-            var p = ConnectionStringBuilder.Parse(_raw);
-            Seed(p);
+            Seed(ConnectionStringBuilder.Parse(_raw));
             Emit();
         }
         // Raised after the mode change is applied. If the host echoes the new AdvancedRaw,
