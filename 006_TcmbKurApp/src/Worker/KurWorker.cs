@@ -238,7 +238,7 @@ public sealed class KurWorker : BackgroundService
         _sonrakiTemizlik = DateTime.UtcNow.Add(LogSaklama.Sikligi);
         try
         {
-            var gun = _settings.GetInt("Log.SaklamaGun", 60);
+            var gun = _settings.GetInt("Log.SaklamaGun", LogSaklama.VarsayilanGun);
             var sinir = LogSaklama.Sinir(gun, DateTime.UtcNow);
             // When no bound can be computed, nothing is deleted.
             if (sinir == null)
