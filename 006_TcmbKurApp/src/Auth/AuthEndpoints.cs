@@ -102,9 +102,9 @@ public static class AuthEndpoints
             if (!PasswordHasher.Verify(user.PasswordHash, currentPassword))
                 return Results.Redirect("/change-password?error=1");
 
-            // An empty new password fails the length check. The minimum of 8 matches
-            // Kurtarma.EnAzParolaUzunlugu but is written separately here.
-            if (newPassword != confirmPassword || newPassword.Length < 8)
+            // An empty new password fails the length check. The minimum is the same
+            // Kurtarma.EnAzParolaUzunlugu that account recovery uses.
+            if (newPassword != confirmPassword || newPassword.Length < Kurtarma.EnAzParolaUzunlugu)
                 return Results.Redirect("/change-password?error=policy");
 
             users.UpdatePassword(user.Id, PasswordHasher.Hash(newPassword), false);

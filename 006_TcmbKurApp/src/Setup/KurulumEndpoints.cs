@@ -419,7 +419,7 @@ namespace TcmbKur.App.Setup;
                     // The length is checked after Trim, so a value like "  abc1234 " counts as 7
                     // characters and is rejected. Rejection aborts setup after the schema has
                     // already been created and before the settings file is written.
-                    if (parolaKurulum.Length < 8)
+                    if (parolaKurulum.Length < Kurtarma.EnAzParolaUzunlugu)
                     {
                         adimlar.Add(new Adim("Yönetici hesabı", false,
                             "Yönetici parolası en az 8 karakter olmalıdır."));
