@@ -77,7 +77,7 @@ public static class AgAdresleri
     /// </summary>
     public static string[] Baglantilar(int port)
     {
-        int p = ErisimKapsami.GecerliPort(port) ? port : 5230;
+        int p = ErisimKapsami.GecerliPort(port) ? port : ErisimKapsami.VarsayilanPort;
         return Yerel()
             .Select(ip => System.FormattableString.Invariant($"http://{ip}:{p}"))
             .ToArray();

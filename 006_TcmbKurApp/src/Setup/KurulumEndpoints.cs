@@ -108,7 +108,7 @@ namespace TcmbKur.App.Setup;
             // A missing or invalid port falls back to 5230. This port drives the firewall query
             // and the link list. It is independent of the port in the listening address, which is
             // reported separately as dinlenenPort.
-            int p = port.HasValue && ErisimKapsami.GecerliPort(port.Value) ? port.Value : 5230;
+            int p = port.HasValue && ErisimKapsami.GecerliPort(port.Value) ? port.Value : ErisimKapsami.VarsayilanPort;
             string adres = DinlenenAdres();
             var kapsam = ErisimKapsami.Coz(adres);
             return Results.Json(new
