@@ -85,7 +85,7 @@ public sealed class LogoKurGorunumService
         var sozluk = await okuyucu.SozlukOkuAsync(ct);
         // With no tables, Logo is not queried for rows and the comparison runs on an empty list.
         var kayitlar = tablolar.Count == 0
-            ? (IReadOnlyList<LogoKurKaydi>)Array.Empty<LogoKurKaydi>()
+            ? Array.Empty<LogoKurKaydi>()
             : await okuyucu.OkuAsync(tablolar, bas, bit, sozluk, EnFazlaSatir, ct);
 
         // Arşiv, bülten gününe göre kaydırılmış başlangıçtan okunur; karşılaştırma sonucu

@@ -55,8 +55,8 @@ public static partial class ServisAciklamasi
         {
             // Joker (0.0.0.0/[::]) → somut makine IP'leri; bulunamazsa joker kalsın (bozulmasın).
             var ipler = d.Joker
-                ? (makineIpleri.Count > 0 ? makineIpleri : (IReadOnlyList<string>)new[] { "0.0.0.0" })
-                : (IReadOnlyList<string>)new[] { d.Host.Trim('[', ']') };
+                ? (makineIpleri.Count > 0 ? makineIpleri : new[] { "0.0.0.0" })
+                : new[] { d.Host.Trim('[', ']') };
             var kapsam = d.YalnizBuMakine ? " (yalnız bu makine)" : "";
             var url = string.Join(", ", ipler.Select(ip => $"{d.Sema}://{(ip.Contains(':') ? "[" + ip + "]" : ip)}:{d.Port}"));
             dinleyenler.Add($"IP: {string.Join(", ", ipler)}{kapsam} · Port: {d.Port} · Adres: {url}");
