@@ -30,13 +30,12 @@ public static class DetachedServiceCommand
         var bekle = Bekle(s);
         // Every branch waits first and then stops the service; Restart and Uninstall add a further
         // 4-second wait so the stop can finish before start or delete runs.
-        var kisim = islem switch
+        return islem switch
         {
             Islem.Stop      => $"{bekle} & sc stop {ad}",
             Islem.Restart   => $"{bekle} & sc stop {ad} & {Bekle(4)} & sc start {ad}",
             _               => $"{bekle} & sc stop {ad} & {Bekle(4)} & sc delete {ad}",
         };
-        return kisim;
     }
 
     /// <summary>
