@@ -71,10 +71,10 @@ public static class ErisimKapsami
         // The colon must come after the last ']', so "[::1]" is not read as port 1.
         // NumberStyles.None rejects signs and spaces. A bad or out-of-range port falls back to the
         // scheme default.
-        int iki = govde.LastIndexOf(']');
-        int sonDy = govde.LastIndexOf(':');
-        if (sonDy > iki && sonDy >= 0 &&
-            int.TryParse(govde[(sonDy + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out int port) &&
+        int kapali = govde.LastIndexOf(']');
+        int iki = govde.LastIndexOf(':');
+        if (iki > kapali && iki >= 0 &&
+            int.TryParse(govde[(iki + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out int port) &&
             GecerliPort(port))
             return port;
 
@@ -140,12 +140,12 @@ public static class ErisimKapsami
         var ilk = Parcala(urls).FirstOrDefault();
         if (ilk is null) return Url(ErisimTuru.YalnizSunucu, VarsayilanPort);
 
-        // This holds the scheme, not the body.
-        string govde = ilk.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? "https" : "http";
+        // This holds the scheme of the first address.
+        string sema = ilk.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? "https" : "http";
         string konak = Konak(ilk);
         // Bütün arayüzlere dinleyen adreste kendi makinemiz 127.0.0.1'dir — orada yoklarız.
         string hedef = JokerKonak(konak) ? "127.0.0.1" : konak.Contains(':') ? "[" + konak + "]" : konak;
-        return string.Create(CultureInfo.InvariantCulture, $"{govde}://{hedef}:{Port(urls)}");
+        return string.Create(CultureInfo.InvariantCulture, $"{sema}://{hedef}:{Port(urls)}");
     }
 
     /// <summary>

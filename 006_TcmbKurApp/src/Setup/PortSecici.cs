@@ -54,11 +54,11 @@ public static class PortSecici
         if (yol >= 0) s = s[..yol];
 
         // [::1]:5230 veya host:5230 biçimleri; port ayırıcısı kapanan köşeli parenten sonra gelmeli.
-        var ikiNok = s.LastIndexOf(']');
+        var kapanis = s.LastIndexOf(']');
         // The last ':' must come after any ']', so a bare "[::1]" with no port is rejected instead
         // of splitting inside the IPv6 address.
         var sonIki = s.LastIndexOf(':');
-        if (sonIki < 0 || sonIki <= ikiNok) return null;
+        if (sonIki < 0 || sonIki <= kapanis) return null;
 
         var host = s[..sonIki];
         var portStr = s[(sonIki + 1)..];
