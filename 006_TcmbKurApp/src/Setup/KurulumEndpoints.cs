@@ -490,8 +490,8 @@ namespace TcmbKur.App.Setup;
         {
             // The state decides the branch: NotFound installs a new service, and any other state
             // rewrites the listening address and restarts.
-            var var = svc.Query(servisAdi);
-            if (var != ServiceState.NotInstalled)
+            var durum = svc.Query(servisAdi);
+            if (durum != ServiceState.NotInstalled)
             {
                 // Servis zaten kuruluysa mevcut komut satırındaki dinleme adresini güncelle.
                 var mevcutYol = svc.QueryBinPath(servisAdi);
@@ -517,7 +517,7 @@ namespace TcmbKur.App.Setup;
                 }
             }
 
-            if (var == ServiceState.NotInstalled)
+            if (durum == ServiceState.NotInstalled)
             {
                 // An install failure aborts setup. The result of Start is not checked here, so the
                 // health wait below is what reveals a failed start.
