@@ -273,22 +273,22 @@ app.MapGet("/healthz", async (SqlHelper sql, AppUserRepository users,
     string db;
     try { db = sql.ExecuteScalar<int>("SELECT 1") == 1 ? "ok" : "hata"; }
     catch (Exception ex) { db = "hata: " + ex.Message; }
-    string kullaniciYok;
+    string kullaniciSayisi;
     try
     {
         var n = users.Count();
-        kullaniciYok = n > 0 ? n.ToString() : "yok";
+        kullaniciSayisi = n > 0 ? n.ToString() : "yok";
     }
-    catch { kullaniciYok = "bilinmiyor"; }
+    catch { kullaniciSayisi = "bilinmiyor"; }
     // Degraded when the DB check fails or the user count is zero. "bilinmiyor" still counts as
     // ready, e.g. db "ok" with a failed count gives "ok".
-    var hazır = db == "ok" && kullaniciYok != "yok";
+    var hazır = db == "ok" && kullaniciSayisi != "yok";
     return Microsoft.AspNetCore.Http.Results.Json(new
     {
         servis = "TcmbKur",
         durum = hazır ? "ok" : "degraded",
         surum = SurumBilgisi.Surum, yayinTarihi = SurumBilgisi.YayinTarihi,
-        db, kullanicilar = kullaniciYok,
+        db, kullanicilar = kullaniciSayisi,
         lisans = await TcmbKur.App.Health.LisansSaglik.OzetAsync(lisansKapisi, ct),
     });
 }).AllowAnonymous();
