@@ -82,14 +82,14 @@ public static class TcmbKurRegistration
 
         if (OperatingSystem.IsWindows())
         {
-            var dpProtect = AnahtarHalkasiYolu.Hazirla("TCMBKUR");
+            var halkaKlasoru = AnahtarHalkasiYolu.Hazirla("TCMBKUR");
             // The old key ring is copied before the folder is persisted, so secrets protected
             // under the old folder still decrypt.
-            AnahtarHalkasiYolu.EskiyiKopyala(AnahtarHalkasiYolu.EskiKlasor(), dpProtect);
+            AnahtarHalkasiYolu.EskiyiKopyala(AnahtarHalkasiYolu.EskiKlasor(), halkaKlasoru);
             // Machine-scope DPAPI lets any account on this machine unwrap the keys, so changing
             // the service account keeps them readable. Off Windows, the library's default key
             // location is used.
-            dpApiBuilder.PersistKeysToFileSystem(new DirectoryInfo(dpProtect))
+            dpApiBuilder.PersistKeysToFileSystem(new DirectoryInfo(halkaKlasoru))
                         .ProtectKeysWithDpapi(protectToLocalMachine: true);
         }
 
