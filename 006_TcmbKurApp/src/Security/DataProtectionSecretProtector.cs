@@ -8,7 +8,7 @@ namespace TcmbKur.App.Security;
 /// </summary>
 public sealed class DataProtectionSecretProtector : ISecretProtector
 {
-    private readonly IDataProtector _p;
+    private readonly IDataProtector _protector;
     private readonly ILogger<DataProtectionSecretProtector> _log;
 
     /// <param name="provider">DP sağlayıcı.</param>
@@ -18,10 +18,10 @@ public sealed class DataProtectionSecretProtector : ISecretProtector
         _log = log;
         // The purpose string scopes the payloads: anything protected under another purpose fails
         // in Unprotect and comes back as Cozulemedi.
-        _p = provider.CreateProtector("TcmbKur.Secrets.v1");
+        _protector = provider.CreateProtector("TcmbKur.Secrets.v1");
     }
 
-    public string Protect(string plaintext) => _p.Protect(plaintext);
+    public string Protect(string plaintext) => _protector.Protect(plaintext);
 
     /// <summary>
     /// Sırrı çözer; başarısızlıkta WARNING yazılır ve <see cref="SirCozum.Cozulemedi"/> döner.
@@ -32,7 +32,7 @@ public sealed class DataProtectionSecretProtector : ISecretProtector
     {
         // Null or empty means the secret was never set, so nothing is logged.
         if (string.IsNullOrEmpty(protectedValue)) return SirCozum.Yok;
-        try { return SirCozum.Basarili(_p.Unprotect(protectedValue)); }
+        try { return SirCozum.Basarili(_protector.Unprotect(protectedValue)); }
         catch (System.Security.Cryptography.CryptographicException e)
         {
             // Only the key name and the key-ring folder are logged, never the stored or decrypted
