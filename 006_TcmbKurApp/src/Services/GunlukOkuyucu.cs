@@ -11,7 +11,7 @@ namespace TcmbKur.App.Services
         /// <summary>Tüm satırları belleğe alınmadan, TextReader'dan sonda <paramref name="enFazla"/> satır okunur. Verilirse yalnızca içinde <paramref name="ara"/> geçen satırlar sayılır (büyük/küçük harf duyarsız).</summary>
         public static IReadOnlyList<string> SonSatirlar(System.IO.TextReader okuyucu, int enFazla, string? ara = null)
         {
-            var en = new LinkedList<string>();
+            var halka = new LinkedList<string>();
             while (okuyucu.ReadLine() is { } satir)
             {
                 // A null or blank ara means no filter. With a filter, enFazla counts matching
@@ -19,11 +19,11 @@ namespace TcmbKur.App.Services
                 if (!string.IsNullOrWhiteSpace(ara) && !satir.Contains(ara, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                en.AddLast(satir);
-                if (en.Count > enFazla)
-                    en.RemoveFirst();
+                halka.AddLast(satir);
+                if (halka.Count > enFazla)
+                    halka.RemoveFirst();
             }
-            return en.ToArray();
+            return halka.ToArray();
         }
 
         /// <summary>Bir kaynağın dosya kümesi (en yeni önce). Klasör yoksa veya okunamazsa boş.</summary>
