@@ -345,7 +345,7 @@ public partial class Ayarlar : ComponentBase, IDisposable
         // A failure to write this flag is only logged, so the settings already written still
         // report as saved.
         try { Settings.SetBool("Kurulum.Tamamlandi", true); }
-        catch (Exception ewe) { Log.LogWarning(ewe, "Kurulum tamamlandı bayrağı yazılamadı."); }
+        catch (Exception ex) { Log.LogWarning(ex, "Kurulum tamamlandı bayrağı yazılamadı."); }
     }
 
     private void SaveLogo()
