@@ -4,6 +4,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
 using TcmbKur.App.Lisans;
+using TcmbKur.App.Logging;
 using TcmbKur.App.Resources;
 using TcmbKur.App.Setup;
 using TcmbKur.Core.Data;
@@ -61,7 +62,7 @@ namespace TcmbKur.App.Components.Pages
         int _hour = 6;
         int _interval = 60;
         int _lookback = 10;
-        int _logSaklama = 60;
+        int _logSaklama = LogSaklama.VarsayilanGun;
         bool _runAtStart = true;
         bool _dailyYaz = true;
 

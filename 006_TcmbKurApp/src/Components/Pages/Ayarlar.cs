@@ -83,7 +83,7 @@ public partial class Ayarlar : ComponentBase, IDisposable
         _minute = kurAyar.Minute;
         _interval = kurAyar.IntervalMinutes;
         _lookback = kurAyar.LookbackDays;
-        _logSaklama = Settings.GetInt("Log.SaklamaGun", 60);
+        _logSaklama = Settings.GetInt("Log.SaklamaGun", LogSaklama.VarsayilanGun);
         _runAtStart = kurAyar.RunAtStart;
         _dailyYaz = kurAyar.DailyYaz;
         _onayli = kurAyar.Onayli;
@@ -430,7 +430,7 @@ public partial class Ayarlar : ComponentBase, IDisposable
         Settings.SetInt("Kur.LookbackDays", Math.Clamp(_lookback, 1, 60));
         // If retention counts as off it is stored as 0. Otherwise it is kept between 7 and 3650,
         // so 3 becomes 7.
-        Settings.SetInt("Log.SaklamaGun", LogSaklama.Kapali(_logSaklama) ? 0 : Math.Clamp(_logSaklama, 7, 3650));  // 0 = kapalı
+        Settings.SetInt("Log.SaklamaGun", LogSaklama.Kapali(_logSaklama) ? 0 : Math.Clamp(_logSaklama, LogSaklama.EnAzGun, LogSaklama.EnCokGun));  // 0 = kapalı
         Settings.SetBool("Schedule.RunAtStart", _runAtStart);
         Settings.SetBool("Kur.DailyYaz", _dailyYaz);
         Settings.SetBool("Kur.Onayli", _onayli);

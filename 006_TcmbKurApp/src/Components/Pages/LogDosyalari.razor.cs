@@ -31,7 +31,7 @@ public class LogDosyalari : ComponentBase
     private string _kaynak = GunlukKaynaklari.Tumu[0].Anahtar;
     private string? _dosya;
     private string? _ara;
-    private int _enFazla = 300;
+    private int _enFazla = GunlukOkuyucu.VarsayilanSatir;
     private IReadOnlyList<FileInfo> _dosyalar = Array.Empty<FileInfo>();
     private IReadOnlyList<string> _satirlar = Array.Empty<string>();
     private string _yol = "";
