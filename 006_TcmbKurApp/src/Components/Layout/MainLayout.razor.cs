@@ -194,9 +194,9 @@ public class MainLayout : LayoutComponentBase
         // Placed after the shell and outside the boundary, so confirmations still work while a
         // page is in error. The labels are read from the localizer on every render.
         __builder.OpenComponent<Calsalor.Blazor.CalsalorConfirm>(67);
-        __builder.AddComponentParameter(68, "L_Confirm", (object)(string)L["Common.Confirm"]);
-        __builder.AddComponentParameter(69, "L_Yes", (object)(string)L["Common.Yes"]);
-        __builder.AddComponentParameter(70, "L_Cancel", (object)(string)L["Common.Cancel"]);
+        __builder.AddComponentParameter(68, "L_Confirm", (string)L["Common.Confirm"]);
+        __builder.AddComponentParameter(69, "L_Yes", (string)L["Common.Yes"]);
+        __builder.AddComponentParameter(70, "L_Cancel", (string)L["Common.Cancel"]);
         __builder.AddComponentReferenceCapture(71, (__value) =>
         {
             _confirm = (Calsalor.Blazor.CalsalorConfirm)__value;

@@ -83,7 +83,7 @@ public class ServiceControlPanel : ComponentBase
         builder.AddMarkupContent(16, "\r\n    ");
         builder.OpenElement(17, "button");
         builder.AddAttribute(18, "class", "btn btn-sm btn-outline-secondary ms-auto");
-        builder.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(RefreshAsync)));
+        builder.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RefreshAsync));
         builder.AddAttribute(20, "disabled", _busy);
         builder.AddAttribute(21, "title", L["Common.Refresh"].Value);
         builder.AddMarkupContent(22, "<i class=\"bi bi-arrow-clockwise\"></i>");
@@ -99,7 +99,7 @@ public class ServiceControlPanel : ComponentBase
 
             builder.OpenElement(25, "button");
             builder.AddAttribute(26, "class", "btn btn-outline-success");
-            builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(InstallAsync)));
+            builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, InstallAsync));
             builder.AddAttribute(28, "disabled", _busy || !CanInstall);
             builder.AddAttribute(29, "title", CanInstall ? null : L["Service.Tip.AlreadyInstalled"].Value);
             builder.AddMarkupContent(30, "<i class=\"bi bi-plus-circle me-1\"></i>");
@@ -109,7 +109,7 @@ public class ServiceControlPanel : ComponentBase
 
             builder.OpenElement(33, "button");
             builder.AddAttribute(34, "class", "btn btn-success");
-            builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(StartAsync)));
+            builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StartAsync));
             builder.AddAttribute(36, "disabled", _busy || !CanStart);
             builder.AddAttribute(37, "title", CanStart ? null : L["Service.Tip.MustBeStopped"].Value);
             builder.AddMarkupContent(38, "<i class=\"bi bi-play-circle me-1\"></i>");
@@ -119,7 +119,7 @@ public class ServiceControlPanel : ComponentBase
 
             builder.OpenElement(41, "button");
             builder.AddAttribute(42, "class", "btn btn-warning");
-            builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(StopAsync)));
+            builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StopAsync));
             builder.AddAttribute(44, "disabled", _busy || !CanStop);
             builder.AddAttribute(45, "title", CanStop ? null : L["Service.Tip.NotRunning"].Value);
             builder.AddMarkupContent(46, "<i class=\"bi bi-stop-circle me-1\"></i>");
@@ -129,7 +129,7 @@ public class ServiceControlPanel : ComponentBase
 
             builder.OpenElement(49, "button");
             builder.AddAttribute(50, "class", "btn btn-info");
-            builder.AddAttribute(51, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(RestartAsync)));
+            builder.AddAttribute(51, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RestartAsync));
             builder.AddAttribute(52, "disabled", _busy || !CanRestart);
             builder.AddAttribute(53, "title", CanRestart ? null : L["Service.Tip.MustBeInstalled"].Value);
             builder.AddMarkupContent(54, "<i class=\"bi bi-arrow-repeat me-1\"></i>");
@@ -139,7 +139,7 @@ public class ServiceControlPanel : ComponentBase
 
             builder.OpenElement(57, "button");
             builder.AddAttribute(58, "class", "btn btn-outline-danger");
-            builder.AddAttribute(59, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(UninstallAsync)));
+            builder.AddAttribute(59, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, UninstallAsync));
             builder.AddAttribute(60, "disabled", _busy || !CanUninstall);
             builder.AddAttribute(61, "title", CanUninstall ? null : L["Service.Tip.NotInstalled"].Value);
             builder.AddMarkupContent(62, "<i class=\"bi bi-trash me-1\"></i>");

@@ -28,7 +28,7 @@ public class TcmbPolitikaNotu : ComponentBase
         __builder.OpenElement(4, "div");
         __builder.AddAttribute(5, "class", "small lh-sm");
         __builder.OpenElement(6, "div");
-        __builder.AddContent(7, (string)((Microsoft.Extensions.Localization.IStringLocalizer)L)["Policy.Rule"]);
+        __builder.AddContent(7, (string)L["Policy.Rule"]);
         __builder.CloseElement();
         __builder.AddMarkupContent(8, "\n        ");
         __builder.OpenElement(9, "div");
@@ -36,7 +36,7 @@ public class TcmbPolitikaNotu : ComponentBase
         // The three values fill placeholders {0}, {1} and {2} of "Policy.Current" in this order.
         // The third value is the day on which the next announcement takes effect, worked out from
         // that announcement's calendar date.
-        __builder.AddContent(11, string.Format(((Microsoft.Extensions.Localization.IStringLocalizer)L)["Policy.Current"].Value, (object)BultenTakvimi.GecerliBultenGunu(_simdi).ToString("dd.MM.yyyy"), (object)BultenTakvimi.SonrakiIlan(_simdi).ToString("dd.MM.yyyy HH:mm"), (object)BultenTakvimi.IlanGecerliGunu(System.DateOnly.FromDateTime(BultenTakvimi.SonrakiIlan(_simdi))).ToString("dd.MM.yyyy")));
+        __builder.AddContent(11, string.Format(L["Policy.Current"].Value, BultenTakvimi.GecerliBultenGunu(_simdi).ToString("dd.MM.yyyy"), BultenTakvimi.SonrakiIlan(_simdi).ToString("dd.MM.yyyy HH:mm"), BultenTakvimi.IlanGecerliGunu(System.DateOnly.FromDateTime(BultenTakvimi.SonrakiIlan(_simdi))).ToString("dd.MM.yyyy")));
         __builder.CloseElement();
         __builder.CloseElement();
         __builder.CloseElement();
