@@ -66,8 +66,7 @@ public partial class Ayarlar : ComponentBase, IDisposable
             _logoParts = ConnectionStringBuilder.Parse(_logoSavedCs);
         }
 
-        var parsedFirms = KurAyarOkuyucu.ParseInts(Settings.GetString("Kur.Firmalar", ""));
-        _secFirmalar = parsedFirms.ToHashSet();
+        _secFirmalar = KurAyarOkuyucu.ParseInts(Settings.GetString("Kur.Firmalar", "")).ToHashSet();
 
         // A negative stored user number is treated as 0, meaning no user.
         _logoKullaniciNo = Math.Max(0, Settings.GetInt("Logo.KullaniciNo", 0));

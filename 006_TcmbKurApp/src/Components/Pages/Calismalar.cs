@@ -702,8 +702,7 @@ public class Calismalar : ComponentBase
         {
             // Relies on the cascading authentication state being present. The user name can be
             // null and is passed on as it is.
-            var state = await AuthStateTask!;
-            var kim = state.User.Identity?.Name;
+            var kim = (await AuthStateTask!).User.Identity?.Name;
             var sonuc = await GeriAlma.GeriAlAsync(id, kim);
             // A rollback that undid nothing is shown as an error even when no exception was
             // thrown. For example, 0 undone and 3 skipped gives a red alert.

@@ -455,8 +455,7 @@ public class Kurlar : ComponentBase
     /// </summary>
     private async Task<string?> Kullanici()
     {
-        var st = await AuthStateTask;
-        return st.User.Identity?.Name;
+        return (await AuthStateTask).User.Identity?.Name;
     }
 
     /// <summary>

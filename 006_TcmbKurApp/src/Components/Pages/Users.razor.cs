@@ -281,8 +281,7 @@ public class Users : ComponentBase {
 
   protected override async Task OnInitializedAsync () {
     // The current username is read once here and used by every later self check on this page.
-    AuthenticationState authState = await AuthStateTask!;
-    _currentUsername = authState.User.Identity?.Name;
+    _currentUsername = (await AuthStateTask!).User.Identity?.Name;
     // Columns are built after L is injected because their titles and Yes/No texts are localized at
     // build time.
     BuildColumns();
