@@ -791,7 +791,7 @@ public class Calismalar : ComponentBase
 
     /// <summary>
     /// RozetSinifi and RozetMetni must branch on the same classification so that colour and label
-    /// agree. Any class other than Yen or Doldurulan is shown as an update.
+    /// agree. Any class other than Eklendi or EksikTamamlandi is shown as an update.
     /// </summary>
     static string RozetSinifi(LogoYazimKaydi y) => LogoYazimSiniflandirma.Sinifla(y) switch
     {

@@ -757,7 +757,7 @@ public class LogoKurlar : ComponentBase
         {
             switch (o.Durum)
             {
-                // A Bulundu result without evidence does not match this arm. It falls through to
+                // An Ogrenildi result without evidence does not match this arm. It falls through to
                 // the default "unknown" message, so nothing can be saved without a Kanit.
                 case LogoTabloIdOgrenmeDurumu.Ogrenildi when o.Kanit is { } kanit:
                     b.OpenElement(441, "div");
